@@ -1,0 +1,8 @@
+/*
+ * Immutable records describing an offered update version and the progress of downloading it.
+ */
+namespace XmlAktar.Yerel.Guncelleme;
+
+public sealed record SurumTeklifi(string SurumNo, string? Notlar, bool Zorunlu, DateTimeOffset? UygulamaSonTarihi, long Boyut, string Sha256, string Imza);
+
+public sealed record IndirmeIlerlemesi(string SurumNo, IndirmeAsamasi Asama, long Inen, long Toplam, string? Hata = null);
