@@ -216,7 +216,7 @@ internal sealed class ReceiptWriter
             foreach (var satir in fis.Satirlar)
             {
                 var tarih = TarihSaat(satir.EvrakTarihi);
-                var borç = satir.Taraf == FisTarafi.Borç;
+                var borç = satir.Taraf == FisTarafi.Borc;
                 // A line counts as stocked only with a non-empty stock code and a non-null,
                 // non-zero quantity; a quantity of 0 leaves both quantity and stock code null.
                 bool stokluMu = !string.IsNullOrEmpty(satir.StokKodu) && satir.Miktar is not null and not 0m;

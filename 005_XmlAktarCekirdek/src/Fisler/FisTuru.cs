@@ -10,4 +10,5 @@ public enum FisTuru
 {
     AnaAktarim,
     StokDetay,
+    Acilis,
 }

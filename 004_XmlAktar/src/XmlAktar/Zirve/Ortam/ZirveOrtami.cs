@@ -88,7 +88,7 @@ public sealed class ZirveOrtami(string zirveKlasoru)
     /// </summary>
     public string YedekKlasoru(string firma, int yil) => Path.Combine(zirveKlasoru, StringTable.GetString59(), VeritabaniAdi(firma, yil));
 
-    public Task<ZirveBaglantiSonucu> BaglantiyiDeneAsync(string firma, int yil, string sifre, CancellationToken ct)
+    public Task<ZirveBaglantiSonucu> BaglantiyiDeneAsync(string firma, int yil, string sifre, CancellationToken ct = default)
         => ConnectionTestCore(firma, yil, sifre, null, ct);
 
     /// <summary>
@@ -117,7 +117,7 @@ public sealed class ZirveOrtami(string zirveKlasoru)
         }
     }
 
-    public Task<IReadOnlyList<int>> YillarAsync(string firma, string sifre, CancellationToken ct)
+    public Task<IReadOnlyList<int>> YillarAsync(string firma, string sifre, CancellationToken ct = default)
         => ReadYears(firma, sifre, null, ct);
 
     /// <summary>
