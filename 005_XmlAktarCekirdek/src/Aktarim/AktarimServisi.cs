@@ -305,7 +305,7 @@ public sealed partial class AktarimServisi
             // Completed only after a successful write; the result reports any newly opened account
             // through its last field.
             islem.Complete();
-            return new FaturaAktarimSonucu(fatura.DosyaYolu, "aktarıldı", null, cariBildirimi);
+            return new FaturaAktarimSonucu(fatura.DosyaYolu, "OK", null, cariBildirimi);
         }
     }
 
@@ -467,7 +467,7 @@ public sealed partial class AktarimServisi
             // completes, so a rolled-back account is never recorded on them and the rows stop
             // asking for a new account.
             CarkodlariniYaz(i.Ham, carikodu);
-            return StokSatirlariniReddet(i.Ham, i.FaturaKimligi, "aktarıldı", bildirim);
+            return StokSatirlariniReddet(i.Ham, i.FaturaKimligi, "OK", bildirim);
         }
     }
 
@@ -509,7 +509,7 @@ public sealed partial class AktarimServisi
 
     /// <summary>
     /// Writes the same status onto every row, which also keeps those rows out of later runs; it is
-    /// used for successful transfers too, with "aktarıldı".
+    /// used for successful transfers too, with "OK".
     /// </summary>
     private static FaturaAktarimSonucu StokSatirlariniReddet(List<StokSatiri> satirlar, string kimlik, string sonuc, string log)
     {

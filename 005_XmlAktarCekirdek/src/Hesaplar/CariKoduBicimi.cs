@@ -1,3 +1,7 @@
+/*
+ * Ten code formats: a Nokta or Bosluk prefix, an optional Grup, then Vkn or a numbered Sira
+ * variant; an unset value is NoktaVkn.
+ */
 namespace XmlAktar.Cekirdek.Hesaplar;
 
 /// <summary>

@@ -12,7 +12,7 @@ namespace XmlAktar.Cekirdek.Hesaplar;
 /// <param name="Hane">Sıralı biçimlerde sıra numarasının kaç haneye doldurulduğu; değilse 0.</param>
 public sealed record CariKoduKalibi(
     string Onek,
-    string AraHesap,
+    string? AraHesap,
     int Hane)
 {
     /// <summary>

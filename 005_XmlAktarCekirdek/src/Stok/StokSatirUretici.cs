@@ -27,7 +27,7 @@ public static class StokSatirUretici
         int  siraNo   = 0;
 
         foreach (FaturaSatiri s in f.Satirlar)
-            Ekle(StokSatirTuru.Kalem, s.MalHizmet, s.Tutar, false, miktar: s.Miktar, urunKodu: s.SaticiUrunKodu);
+            Ekle(StokSatirTuru.MalHizmet, s.MalHizmet, s.Tutar, false, miktar: s.Miktar, urunKodu: s.SaticiUrunKodu);
 
         foreach (VergiAltToplami v in f.VergiAltToplamlari)
             Ekle(StokSatirTuru.Vergi, v.Ad ?? Uyarilar.EksikDeger, v.Tutar, false, v.Kod, v.Yuzde);
@@ -41,7 +41,7 @@ public static class StokSatirUretici
         foreach (VergiAltToplami t in f.SatirTevkifatlari.Count > 0 ? f.SatirTevkifatlari : f.FaturaTevkifatlari)
             Ekle(StokSatirTuru.Tevkifat, t.Ad ?? Uyarilar.EksikDeger, t.Tutar, true, t.Kod, t.Yuzde);
 
-        Ekle(StokSatirTuru.ToplamOdenecek, "TOPLAM TUTAR", f.ToplamOdenecek, true);
+        Ekle(StokSatirTuru.Kapatma, StokSatirUretici.KapatmaMetni, f.ToplamOdenecek, true);
 
         // This must run after the total line is added, because the difference is taken over all
         // lines.

@@ -1,0 +1,9 @@
+/*
+ * Sample identity number shown in account code previews.
+ */
+namespace XmlAktar.Cekirdek.Guvenlik;
+
+public static class Il
+{
+    public const string Ornek = "1234567890";
+}
