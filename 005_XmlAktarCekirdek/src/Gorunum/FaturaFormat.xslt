@@ -85,8 +85,7 @@
   </xsl:template>
 
   <xsl:template match="cac:Party">
-    <div><xsl:value-of select="cac:PartyName/cbc:Name"/>
-      <xsl:if test="cac:Person"><xsl:value-of select="concat(' ', cac:Person/cbc:FirstName, ' ', cac:Person/cbc:FamilyName)"/></xsl:if></div>
+    <div><xsl:value-of select="normalize-space(concat(cac:PartyName/cbc:Name, ' ', cac:Person/cbc:FirstName, ' ', cac:Person/cbc:FamilyName))"/></div>
     <div><xsl:value-of select="cac:PostalAddress/cbc:StreetName"/>&#160;<xsl:value-of select="cac:PostalAddress/cbc:CitySubdivisionName"/>&#160;<xsl:value-of select="cac:PostalAddress/cbc:CityName"/></div>
     <div>Vergi Dairesi: <xsl:value-of select="cac:PartyTaxScheme/cac:TaxScheme/cbc:Name"/></div>
     <xsl:for-each select="cac:PartyIdentification/cbc:ID">
