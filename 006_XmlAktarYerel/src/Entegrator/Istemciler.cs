@@ -180,7 +180,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
             // exist) bir kez giriş yapıp yeniden deneyelim.
             if (Soap.Hata(yanit) is { } hata)
             {
-                if (deneme == 0 && hata.Ileti.Contains("session", StringComparison.OrdinalIgnoreCase))
+                if (deneme == 0 && hata.Mesaj.Contains("session", StringComparison.OrdinalIgnoreCase))
                 {
                     // Dropping the cached entry makes OturumAsync log in again on the next pass
                     // instead of returning the stale session.
@@ -190,7 +190,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
 
                 // Any other fault, or a session fault on the second attempt, ends the call with
                 // the portal's message.
-                throw new EntegratorHatasi(Ad + ": " + hata.Ileti);
+                throw new EntegratorHatasi(Ad + ": " + hata.Mesaj);
             }
 
             return yanit;
@@ -216,7 +216,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         ], ct).ConfigureAwait(false);
 
         if (Soap.Hata(yanit) is { } hata)
-            throw new EntegratorHatasi(Ad + ": " + hata.Ileti);
+            throw new EntegratorHatasi(Ad + ": " + hata.Mesaj);
 
         // The session id is the text of the first loginResult element found anywhere in the
         // response.
@@ -398,9 +398,9 @@ public sealed class QnbIstemcisi(IHttpClientFactory istemciler) : IEntegratorIst
         // message; any other fault text is passed on after the portal name.
         if (Soap.Hata(yanit) is { } hata)
             throw new EntegratorHatasi(
-                hata.Ileti.Contains("username.pwd.mismatch", StringComparison.OrdinalIgnoreCase)
+                hata.Mesaj.Contains("username.pwd.mismatch", StringComparison.OrdinalIgnoreCase)
                     ? Ad + ": kullanıcı adı veya şifre hatalı."
-                    : Ad + ": " + hata.Ileti);
+                    : Ad + ": " + hata.Mesaj);
 
         return yanit;
     }
@@ -523,14 +523,14 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
         {
             // The code is the text after the first colon of the fault name, so "a:5010" gives
             // "5010"; a name with no colon is used whole.
-            var kod = hata.Ad.Contains(':') ? hata.Ad[(hata.Ad.IndexOf(':') + 1)..] : hata.Ad;
+            var kod = hata.Kod.Contains(':') ? hata.Kod[(hata.Kod.IndexOf(':') + 1)..] : hata.Kod;
             // Two codes get fixed messages, and any other code is shown in parentheses after the
             // portal's own message.
             throw new EntegratorHatasi(kod switch
             {
                 "5000" => Ad + ": kullanıcı adı veya şifre hatalı.",
                 "5010" => Ad + ": kimlik bilgisi gönderilemedi.",
-                _ => $"{Ad}: {hata.Ileti} ({kod})",
+                _ => $"{Ad}: {hata.Mesaj} ({kod})",
             });
         }
 
