@@ -81,9 +81,11 @@ builder.Services.AddDbContext<YerelDbContext>((sp, o) =>
 
 // The fixed application name and the key folder VeriKlasoru/anahtar/dp decide which keys can read
 // protected data; changing either makes existing cookies and protected values unreadable.
-builder.Services.AddDataProtection()
-	.SetApplicationName("XmlAktarYerel")
-	.ProtectKeysWithDpapi();
+IDataProtectionBuilder koruma = builder.Services.AddDataProtection()
+	.SetApplicationName("XmlAktarYerel");
+// DPAPI exists only on Windows; elsewhere the keys stay unencrypted in the key folder.
+if (OperatingSystem.IsWindows())
+	koruma.ProtectKeysWithDpapi();
 
 builder.Services.AddOptions<KeyManagementOptions>()
     .Configure<IOptions<YerelAyarlari>, ILoggerFactory>((o, ayar, lf) => o

@@ -8,6 +8,8 @@
  * execution context: Begin, attach helpers, set attributes, run, write, End.
  */
 #pragma warning disable 1591
+// Registers the class below as the compiled view /Views/Aktarim/Index.cshtml, so the view engine finds it.
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Aktarim_Index), @"mvc.1.0.view", @"/Views/Aktarim/Index.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {
@@ -17,10 +19,6 @@ namespace AspNetCoreGeneratedDocument
     using global::System.Threading.Tasks;
     using global::Microsoft.AspNetCore.Mvc;
     using global::Microsoft.AspNetCore.Mvc.Rendering;
-    using XmlAktar.Cekirdek.Modeller;
-    using XmlAktar.Yerel.Arayuz;
-    using XmlAktar.Yerel.Arayuz.Bilesenler;
-    using XmlAktar.Yerel.Ortak;
 
     #line default
     #line hidden

@@ -278,7 +278,7 @@ public sealed class AktarimController(
     {
         if (!s.HesapAdiAciklamaya || string.IsNullOrEmpty(k.CariAdi))
             return k.Fatura;
-        return k.Yon == Yon.GelenFatura
+        return k.Yon == Yon.Alis
             ? k.Fatura with { Satici = k.Fatura.Satici with { Unvan = k.CariAdi } }
             : k.Fatura with { Alici = k.Fatura.Alici with { Unvan = k.CariAdi } };
     }
@@ -468,9 +468,9 @@ public sealed class AktarimController(
             faturaNo = f.FaturaNo,
             tur = f.Tur,
             yon = k.Yon.ToString(),
-            aliciUnvan = k.Yon == Yon.GelenFatura ? f.Alici.Unvan : hesapAdi ?? f.Alici.Unvan,
+            aliciUnvan = k.Yon == Yon.Alis ? f.Alici.Unvan : hesapAdi ?? f.Alici.Unvan,
             aliciKimlik = f.Alici.KimlikNo,
-            saticiUnvan = k.Yon == Yon.GidenFatura ? f.Satici.Unvan : hesapAdi ?? f.Satici.Unvan,
+            saticiUnvan = k.Yon == Yon.Satis ? f.Satici.Unvan : hesapAdi ?? f.Satici.Unvan,
             saticiKimlik = f.Satici.KimlikNo,
             paraBirimi = f.ParaBirimi,
             toplamTutar = f.ToplamTutar,

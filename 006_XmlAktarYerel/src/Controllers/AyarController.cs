@@ -165,16 +165,16 @@ public sealed class HesapKodlariController : AlanKontrolcusu
     /// </summary>
     private static readonly (CariKoduBicimi Bicim, string Aciklama)[] CariBicimleri =
     {
-        (CariKoduBicimi.N0,    "120.VKN — vergi/TC numarası (varsayılan)"),
-        (CariKoduBicimi.N01,   "120.01.VKN — grup + vergi/TC numarası"),
-        (CariKoduBicimi.N001,  "120.001 — sıra numarası, 3 hane"),
-        (CariKoduBicimi.N0001, "120.0001 — sıra numarası, 4 hane"),
-        (CariKoduBicimi.N00001,"120.00001 — sıra numarası, 5 hane"),
-        (CariKoduBicimi.N01v2, "120.01.001 — grup + sıra numarası, 3 hane"),
-        (CariKoduBicimi.N01v3, "120.01.0001 — grup + sıra numarası, 4 hane"),
-        (CariKoduBicimi.N0b,   "120 VKN — boşluklu, vergi/TC numarası"),
-        (CariKoduBicimi.N01b,  "120 01 VKN — boşluklu, grup + vergi/TC numarası"),
-        (CariKoduBicimi.N01bSira, "120 01 0001 — boşluklu, grup + sıra numarası"),
+        (CariKoduBicimi.NoktaVkn, "120.VKN — vergi/TC numarası (varsayılan)"),
+        (CariKoduBicimi.NoktaGrupVkn, "120.01.VKN — grup + vergi/TC numarası"),
+        (CariKoduBicimi.NoktaSira3, "120.001 — sıra numarası, 3 hane"),
+        (CariKoduBicimi.NoktaSira4, "120.0001 — sıra numarası, 4 hane"),
+        (CariKoduBicimi.NoktaSira5, "120.00001 — sıra numarası, 5 hane"),
+        (CariKoduBicimi.NoktaGrupSira3, "120.01.001 — grup + sıra numarası, 3 hane"),
+        (CariKoduBicimi.NoktaGrupSira4, "120.01.0001 — grup + sıra numarası, 4 hane"),
+        (CariKoduBicimi.BoslukVkn, "120 VKN — boşluklu, vergi/TC numarası"),
+        (CariKoduBicimi.BoslukGrupVkn, "120 01 VKN — boşluklu, grup + vergi/TC numarası"),
+        (CariKoduBicimi.BoslukGrupSira4, "120 01 0001 — boşluklu, grup + sıra numarası"),
     };
 
     /// <summary>

@@ -34,7 +34,7 @@ public sealed class FaturaController(CalismaAlanlari alanlar, GorunumCalistirici
     [HttpGet("/fatura/{id}")]
     public async Task<IActionResult> Index(string id)
     {
-        var (alan, _) = Alan();
+        var (alan, _, _) = Alan();
 
         // If the request is aborted, WaitAsync throws before the try, so Release is never called
         // without a matching acquire.
@@ -75,7 +75,7 @@ public sealed class FaturaController(CalismaAlanlari alanlar, GorunumCalistirici
         if (!string.IsNullOrEmpty(tur) && (!Enum.TryParse(tur, ignoreCase: true, out secim) || !Enum.IsDefined(secim)))
             return BadRequest();
 
-        var (alan, _) = Alan();
+        var (alan, _, _) = Alan();
 
         await alan.Kilit.WaitAsync(HttpContext.RequestAborted);
         byte[] xml;
@@ -97,7 +97,7 @@ public sealed class FaturaController(CalismaAlanlari alanlar, GorunumCalistirici
 
         Response.Headers.ContentSecurityPolicy = Csp;
         Response.Headers.XContentTypeOptions = "nosniff";
-        Response.Headers.ReferrerPolicy = "no-referrer";
+        Response.Headers["Referrer-Policy"] = "no-referrer";
         Response.Headers.CacheControl = "no-store";
 
         return Content(sonuc.Html, "text/html; charset=utf-8");

@@ -110,7 +110,7 @@ public sealed class GuncellemeIlerlemesiController : ControllerBase
     {
         try
         {
-            return File.Exists(yol) ? JsonSerializer.Deserialize<T>(File.ReadAllText(yol), GuncelleyiciSozlesmesi.Json) : null;
+            return System.IO.File.Exists(yol) ? JsonSerializer.Deserialize<T>(System.IO.File.ReadAllText(yol), GuncelleyiciSozlesmesi.Json) : null;
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {

@@ -93,7 +93,7 @@ public sealed class HesapPlaniController : AlanKontrolcusu
             // ElleCari with Atama.CariKodu set still counts as filled and is rejected.
             if (!string.IsNullOrWhiteSpace(!string.IsNullOrWhiteSpace(kayit.ElleCari) ? kayit.ElleCari : kayit.Atama?.CariKodu)) return Hata(CariDolu);
             // For a sent invoice the counterparty is the buyer; otherwise it is the seller.
-            var d = kayit.Yon == Cekirdek.Faturalar.Yon.Gonderilen ? kayit.Fatura.Alici : kayit.Fatura.Satici;
+            var d = kayit.Yon == Cekirdek.Faturalar.Yon.Satis ? kayit.Fatura.Alici : kayit.Fatura.Satici;
             var ust = CariKodu.UstKod(kayit.Yon);
             // Ust and Kod both start as the parent code, so the form opens with the parent
             // prefilled as the code; VergiNo becomes empty when KimlikNo is null.

@@ -148,7 +148,7 @@ public sealed class StokController : AlanKontrolcusu
 
             // Account and card codes are collected into ordinal sets, so matching against them is
             // case-sensitive and culture-independent.
-            var detay = (await oturum.DetayHesaplarAsync()).Select(h => h.Hesap)
+            var detay = (await oturum.DetayHesaplarAsync()).Select(h => h.Kod)
                 .ToHashSet(StringComparer.Ordinal);
             var kartlar = (await oturum.StokKartlariAsync()).Select(k => k.Kod).ToHashSet(StringComparer.Ordinal);
             StokHesapHafizasi.Uygula(satirlar, kayitlar, detay, kartlar);
@@ -175,8 +175,8 @@ public sealed class StokController : AlanKontrolcusu
     {
         // Account codes for both directions are read regardless of y, and both lists are passed to
         // StokHesapAtayici.AtaAsync.
-        var gelen = await oturum.HesapKodlariniOkuAsync(Yon.Gelen);
-        var giden = await oturum.HesapKodlariniOkuAsync(Yon.Giden);
+        var gelen = await oturum.HesapKodlariniOkuAsync(Yon.Alis);
+        var giden = await oturum.HesapKodlariniOkuAsync(Yon.Satis);
         var secenekler = alan.Secenekler;
         // The current-account lookup is passed as a delegate bound to this session and direction,
         // so AtaAsync can call it once per kimlik value it needs.
@@ -230,7 +230,7 @@ public sealed class StokController : AlanKontrolcusu
             // Reads the target without the workspace lock, since nothing in the workspace is read
             // or changed; failures other than cancellation go through HedefHatasiYaniti.
             var hesaplar = await _hedef.Ac(firma, yil).DetayHesaplarAsync();
-            return Json(hesaplar.Select(h => new { kod = h.Hesap, ad = h.Aciklama }));
+            return Json(hesaplar.Select(h => new { kod = h.Kod, ad = h.Ad }));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

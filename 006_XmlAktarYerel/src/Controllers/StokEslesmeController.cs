@@ -166,7 +166,7 @@ public sealed class StokEslesmeController(CalismaAlanlari alanlar, Hedef.IHedefO
 
     private static async Task<Durumlar> DurumlarAsync(Hedef.IHedefOturum oturum)
     {
-        var plan = await oturum.HesapPlaniAsync();
+        var plan = await oturum.HesapPlaniAsync(null);
         // Grouping keeps the first row's Detay when the plan repeats a code, so ToDictionary
         // cannot fail on duplicate keys; ordinal comparison treats codes that differ only in case
         // as different.

@@ -58,6 +58,9 @@ public sealed class ZirveHedefOrtami : IHedefOrtami
         return string.IsNullOrEmpty(sifre) ? null : (ayar.ZirveKlasoru.Trim(), sifre);
     }
 
+    /// <summary>Zirve klasörü ve çözülebilen SQL parolası kayıtlıysa doğru.</summary>
+    public bool HazirMi => Ayar() is not null;
+
     /// <summary>Ayar eksikse hata fırlatır.</summary>
     private (ZirveOrtami ort, string Sifre) Gerekli()
     {
@@ -163,7 +166,7 @@ public sealed class ZirveOturumu : IHedefOturum, IHedefProgram
     public Task<IReadOnlyList<(string Kod, string Ad)>> DetayHesaplarAsync() =>
         _program.HesapKodlari.DetayHesaplarAsync();
 
-    public Task<IReadOnlyList<HesapPlaniSatiri>> HesapPlaniAsync(string ustKod) => _program.HesapPlaniAsync(ustKod);
+    public Task<IReadOnlyList<HesapPlaniSatiri>> HesapPlaniAsync(string? ustKod) => _program.HesapPlaniAsync(ustKod);
 
     public Task<HesapAcmaSonucu> HesapAcAsync(string kod, string ad, string? vergiNo) =>
         _program.HesapAcAsync(kod, ad, vergiNo);
@@ -184,7 +187,7 @@ public sealed class ZirveOturumu : IHedefOturum, IHedefProgram
     private readonly StokEslesmeDeposu _eslesmeler;
 
     public Task<IReadOnlyList<StokEslesmeKaydi>> StokEslesmeleriAsync(Yon yon) =>
-        _eslesmeler.OkuAsync(yon == Yon.Gelen ? "Gelen" : "Giden");
+        _eslesmeler.OkuAsync(yon == Yon.Alis ? "Gelen" : "Giden");
 
     public Task StokEslesmeleriKaydetAsync(IReadOnlyList<StokEslesmeKaydi> kayitlar, string? kaydeden) =>
         _eslesmeler.KaydetAsync(kayitlar, kaydeden);

@@ -38,7 +38,7 @@ public static class MakineKimligi
             using var anahtar = taban.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             ham = anahtar?.GetValue("MachineGuid") as string;
         }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
         {
             // Kayıt okunamadı; bilgisayar adı yedekte kullanılır.
         }

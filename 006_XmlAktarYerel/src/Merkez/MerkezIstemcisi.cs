@@ -85,6 +85,48 @@ public sealed class MerkezIstemcisi
     private static string AnahtarYokMesaji(BuroAyari? buro)
         => buro?.CihazAnahtariSifreli is { Length: > 0 } ? AnahtarOkunamiyorMesaji : BuroYokMesaji;
 
+    /// <summary>
+    /// Güncelleme paketini <paramref name="hedefDosya"/>'ya indirir; inen bayt sayısı
+    /// <paramref name="ilerleme"/>'ye bildirilir. Boyut <paramref name="beklenenBoyut"/>'tan farklıysa başarısızdır.
+    /// </summary>
+    public Task<MerkezYaniti<long>> DosyaIndirAsync(string yol, string hedefDosya, long beklenenBoyut,
+        CancellationToken ct, Action<long>? ilerleme = null)
+        => IstekAsync(HttpMethod.Get, yol, null, IndirmeZamanAsimi, ct,
+            okuyucu: (yanit, sinir) => DosyayaYazAsync(yanit, hedefDosya, beklenenBoyut, ilerleme, sinir));
+
+    private static async Task<MerkezYaniti<long>> DosyayaYazAsync(HttpResponseMessage yanit, string hedefDosya,
+        long beklenenBoyut, Action<long>? ilerleme, CancellationToken ct)
+    {
+        if (!yanit.IsSuccessStatusCode)
+            return await OkuAsync<long>(yanit, ct);
+        // A declared length other than the offer's is refused before anything is written.
+        if (yanit.Content.Headers.ContentLength is { } uzunluk && uzunluk != beklenenBoyut)
+            return Ulasilamadi<long>(BoyutHatasi);
+        long inen = 0;
+        try
+        {
+            await using var kaynak = await yanit.Content.ReadAsStreamAsync(ct);
+            await using var hedef = new FileStream(hedefDosya, FileMode.Create, FileAccess.Write, FileShare.None);
+            var tampon = new byte[81920];
+            int n;
+            while ((n = await kaynak.ReadAsync(tampon, ct)) > 0)
+            {
+                inen += n;
+                if (inen > beklenenBoyut)
+                    return Ulasilamadi<long>(BoyutHatasi);
+                await hedef.WriteAsync(tampon.AsMemory(0, n), ct);
+                ilerleme?.Invoke(inen);
+            }
+        }
+        catch (HttpIOException)
+        {
+            return Ulasilamadi<long>("Merkezi Sunucuya ulaşılamadı.");
+        }
+        return inen == beklenenBoyut ? new MerkezYaniti<long>(false, yanit.StatusCode, inen, null, null) : Ulasilamadi<long>(BoyutHatasi);
+    }
+
+    private const string BoyutHatasi = "İnen paketin boyutu beklenenden farklı.";
+
     private async Task<MerkezYaniti<T>> IstekAsync<T>(
         HttpMethod yontem,
         string yol,
@@ -93,7 +135,8 @@ public sealed class MerkezIstemcisi
         CancellationToken ct,
         bool cihazGerekli = true,
         string? adresEzme = null,
-        string? anahtarEzme = null)
+        string? anahtarEzme = null,
+        Func<HttpResponseMessage, CancellationToken, Task<MerkezYaniti<T>>>? okuyucu = null)
     {
         // Returns null when no row with Id 1 exists, and the code below treats that like a missing
         // key or address.
@@ -125,8 +168,10 @@ public sealed class MerkezIstemcisi
             // filters below use this to tell the two apart.
             using var sinir = CancellationTokenSource.CreateLinkedTokenSource(ct);
             sinir.CancelAfter(zamanAsimi);
-            using HttpResponseMessage yanit = await _fabrika.CreateClient(IstemciAdi).SendAsync(istek, sinir.Token);
-            return await OkuAsync<T>(yanit, sinir.Token);
+            // A custom reader (a file download) reads the body as a stream, so only the headers are awaited here.
+            using HttpResponseMessage yanit = await _fabrika.CreateClient(IstemciAdi).SendAsync(istek,
+                okuyucu is null ? HttpCompletionOption.ResponseContentRead : HttpCompletionOption.ResponseHeadersRead, sinir.Token);
+            return await (okuyucu ?? OkuAsync<T>)(yanit, sinir.Token);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
