@@ -427,7 +427,7 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
     public const string VknGerekli = "Firmanın vergi numarası Zirve şirket bilgilerinde bulunamadı.";
 
     /// <summary>
-    /// Validates the mailbox and tax number first, then sends one request for the whole range.
+    /// Validates the mailbox and tax number first, then sends one request a day of the range.
     /// </summary>
     public async Task<IReadOnlyList<EntegratorBelgesi>> ListeleAsync(
         EntegratorBaglantisi b, DateOnly baslangic, DateOnly bitis, BelgeYonu yon,
@@ -435,37 +435,43 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
     {
         Dogrula(b);
         var alan = yon == BelgeYonu.Gelen ? "INBOUND" : "OUTBOUND";
-        var istek = new XElement(Ns + "getUBLListRequest",
-            new XElement("Identifier", b.PostaKutusu),
-            new XElement("VKN_TCKN", b.Vkn),
-            new XElement("DocType", "INVOICE"),
-            new XElement("Type", alan),
-            new XElement("FromDate", baslangic.ToString("yyyy-MM-dd") + "T00:00:00+03:00"),
-            new XElement("ToDate", bitis.ToString("yyyy-MM-dd") + "T23:59:59+03:00"));
-
-        var yanit = await GonderAsync(b, "getUBLList", istek, ct).ConfigureAwait(false);
-
         var sonuc = new List<EntegratorBelgesi>();
         var gorulen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Rows are recognised by having a UUID child rather than by element name, so any element
-        // shape holding a UUID counts as an invoice.
-        foreach (var satir in yanit.Descendants().Where(e =>
-                     e.Elements().Any(c => c.Name.LocalName == "UUID")))
+        // getUBLList answers at most one day a call (Sovos e-Fatura WS API guide), so the range
+        // is asked day by day.
+        for (var gun = baslangic; gun <= bitis; gun = gun.AddDays(1))
         {
-            var id = Soap.Alan(satir, "UUID");
-            if (string.IsNullOrWhiteSpace(id) || !gorulen.Add(id)) continue;
+            var istek = new XElement(Ns + "getUBLListRequest",
+                new XElement("Identifier", b.PostaKutusu),
+                new XElement("VKN_TCKN", b.Vkn),
+                new XElement("DocType", "INVOICE"),
+                new XElement("Type", alan),
+                new XElement("FromDate", gun.ToString("yyyy-MM-dd") + "T00:00:00+03:00"),
+                new XElement("ToDate", gun.ToString("yyyy-MM-dd") + "T23:59:59+03:00"));
 
-            // Each field falls back to a second element name. The date is stored as received and
-            // is not shortened here, unlike in the other clients.
-            sonuc.Add(new EntegratorBelgesi(
-                id,
-                Soap.Alan(satir, "ID") ?? Soap.Alan(satir, "CUST_INV_ID"),
-                Soap.Alan(satir, "INSERT_DATETIME") ?? Soap.Alan(satir, "ISSUE_DATE"),
-                Soap.Alan(satir, "SENDER") ?? Soap.Alan(satir, "RECEIVER"),
-                null));
-            if (sonuc.Count > 5000)
-                throw new EntegratorHatasi(
-                    $"Bu aralıkta {5000} faturadan fazlası var. Tarih aralığını daraltın.");
+            var yanit = await GonderAsync(b, "getUBLList", istek, ct).ConfigureAwait(false);
+
+            // Rows are recognised by having a UUID child rather than by element name, so any element
+            // shape holding a UUID counts as an invoice.
+            foreach (var satir in yanit.Descendants().Where(e =>
+                         e.Elements().Any(c => c.Name.LocalName == "UUID")))
+            {
+                var id = Soap.Alan(satir, "UUID");
+                if (string.IsNullOrWhiteSpace(id) || !gorulen.Add(id)) continue;
+
+                // UBLList names the number ID (or CustInvID) and the time InsertDateTime
+                // (ClientEInvoiceServicesTypes XSD). The time is stored as received and is not
+                // shortened here, unlike in the other clients.
+                sonuc.Add(new EntegratorBelgesi(
+                    id,
+                    Soap.Alan(satir, "ID") ?? Soap.Alan(satir, "CustInvID"),
+                    Soap.Alan(satir, "InsertDateTime"),
+                    Soap.Alan(satir, "SENDER") ?? Soap.Alan(satir, "RECEIVER"),
+                    null));
+                if (sonuc.Count > 5000)
+                    throw new EntegratorHatasi(
+                        $"Bu aralıkta {5000} faturadan fazlası var. Tarih aralığını daraltın.");
+            }
         }
 
         return sonuc;
@@ -481,7 +487,8 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
             new XElement("VKN_TCKN", b.Vkn),
             new XElement("UUID", belge.Ettn),
             new XElement("DocType", "INVOICE"),
-            new XElement("Type", "UBL"),
+            // Type is the direction, INBOUND or OUTBOUND, as in getUBLList (getUBL SOAP sample).
+            new XElement("Type", yon == BelgeYonu.Gelen ? "INBOUND" : "OUTBOUND"),
             new XElement("Parameters", "DOC_DATA"));
 
         var yanit = await GonderAsync(b, "getUBL", istek, ct).ConfigureAwait(false);
@@ -509,6 +516,9 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
     private async Task<XElement> GonderAsync(
         EntegratorBaglantisi b, string islem, XElement icerik, CancellationToken ct)
     {
+        // The service's schema is elementFormDefault="qualified": every child element is in the
+        // operation's namespace, as the published SOAP samples write them (ein:Identifier...).
+        foreach (var e in icerik.Descendants()) e.Name = Ns + e.Name.LocalName;
         var (yanit, _) = await Soap.GonderAsync(
             istemciler.CreateClient("Entegrator"),
             b.TestOrtami ? TestAdresi : CanliAdresi,
