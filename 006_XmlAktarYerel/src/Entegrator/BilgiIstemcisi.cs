@@ -23,7 +23,8 @@ public sealed class BilgiIstemcisi(IHttpClientFactory istemciler, TimeProvider z
 {
     public EntegratorTuru Tur => EntegratorTuru.Bilgi;
 
-    // The host is the portal's; the paths are the platform's published service names.
+    // The paths are the platform's published service names; the portal's own host name was in no
+    // published description found and is to be checked with the portal.
     public const string GirisAdresi = "https://efatura.bilgiedonusum.com.tr/AuthenticationWS";
 
     public const string Adres = "https://efatura.bilgiedonusum.com.tr/EFaturaOIB";
