@@ -10,7 +10,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Xml.Linq;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
@@ -28,26 +27,23 @@ public sealed class EntegratorTests(EntegratorTests.Uygulama uygulama) : IClassF
     private static readonly DateOnly Gun1 = new(2026, 1, 5);
 
     /// <summary>
-    /// The app on a data folder of its own, background jobs off, with the "Entegrator" client's
-    /// handler replaced by the portal double.
+    /// The shared app fixture with the "Entegrator" client's handler replaced by the portal double.
     /// </summary>
-    public sealed class Uygulama : WebApplicationFactory<Program>
+    public sealed class Uygulama : IDisposable
     {
         public readonly Portal Portal = new();
-        private readonly string veriKlasoru = Path.Combine(Path.GetTempPath(), "xmlaktar-entegrator-" + Guid.NewGuid().ToString("N"));
+        private readonly YerelUygulama yerel = new();
+        private readonly WebApplicationFactory<Program> fabrika;
 
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.UseSetting("Yerel:VeriKlasoru", veriKlasoru);
-            builder.UseSetting("Yerel:LisansYenileyiciEtkin", "false");
-            builder.UseSetting("Yerel:SurumDenetleyiciEtkin", "false");
-            builder.ConfigureTestServices(s => s.AddHttpClient(Soap.IstemciAdi).ConfigurePrimaryHttpMessageHandler(() => Portal));
-        }
+        public Uygulama() => fabrika = yerel.WithWebHostBuilder(b => b.ConfigureTestServices(
+            s => s.AddHttpClient(Soap.IstemciAdi).ConfigurePrimaryHttpMessageHandler(() => Portal)));
 
-        protected override void Dispose(bool disposing)
+        public IServiceProvider Services => fabrika.Services;
+
+        public void Dispose()
         {
-            base.Dispose(disposing);
-            if (Directory.Exists(veriKlasoru)) Directory.Delete(veriKlasoru, true);
+            fabrika.Dispose();
+            yerel.Dispose();
         }
     }
 
