@@ -82,8 +82,8 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
             return null;
         }
 
-        string? eski = SurumNo.Normallestir(durum.HazirSurum);
-        string? yeni = SurumNo.Normallestir(durum.Surum);
+        string? eski = SurumNo.Normallestir(durum.Surum);
+        string? yeni = SurumNo.Normallestir(durum.HazirSurum);
         if (eski is null || yeni is null || string.IsNullOrEmpty(durum.Sha256))
         {
             return null;
@@ -91,12 +91,12 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
 
         // A version that Bitir recorded as failed is not retried on every check; a later result
         // for another version rewrites guncelleyici.json and lifts the block.
-        if (DurumOku().BasarisizSurum == eski)
+        if (DurumOku().BasarisizSurum == yeni)
         {
             return null;
         }
 
-        return await UygulaAsync(yeni, eski, durum.Sha256!, ct);
+        return await UygulaAsync(eski, yeni, durum.Sha256!, ct);
     }
 
     /// <summary>
