@@ -78,5 +78,5 @@ public class ServiceController : IDisposable
     [DllImport("libc", SetLastError = true)]
     private static extern int kill(int pid, int sig);
 
-    public void Dispose() => GC.SuppressFinalize(this);
+    public void Dispose() { }
 }
