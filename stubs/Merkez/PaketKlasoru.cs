@@ -18,7 +18,8 @@ public sealed class PaketKlasoru(string klasor, Imzalayici imzalayici)
             ? Directory.EnumerateFiles(klasor, "*.zip")
                 .Select(y => (Yol: y, No: SurumNo.Normallestir(Path.GetFileNameWithoutExtension(y))))
                 .Where(p => p.No is not null)
-                .MaxBy(p => Version.Parse(p.No!))
+                .OrderByDescending(p => Version.Parse(p.No!))
+                .FirstOrDefault()
             : default;
         if (son.No is null) return new SurumYaniti(false, null, null, false, null, null, null, null, null);
 
