@@ -6,7 +6,10 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using XmlAktar.Cekirdek.Faturalar;
+using XmlAktar.Cekirdek.Stok;
 using XmlAktar.Cekirdek.Ubl;
 using XmlAktar.Yerel.Calisma;
 using XmlAktar.Yerel.Controllers;
@@ -14,8 +17,11 @@ using XmlAktar.Yerel.Gorunum;
 using XmlAktar.Yerel.Guvenlik;
 using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Lisans;
+using XmlAktar.Yerel;
 using XmlAktar.Yerel.Log;
+using XmlAktar.Yerel.Merkez;
 using XmlAktar.Yerel.Veri;
+using XmlAktar.Zirve.StokEslesme;
 
 namespace XmlAktar.Tests;
 
@@ -211,5 +217,70 @@ public class YerelTests(YerelUygulama uygulama) : IClassFixture<YerelUygulama>
 			alan.Ekle(new FaturaKaydi(alan.SiraAl(), fatura, Yon.Satis, [], "x.xml"));
 		Assert.Equal(EklemeDurumu.AlanDolu, (await Ekle(alan, new IslemLogcusu(db, TimeProvider.System), "a.xml", FaturaXml)).Durum);
 		Assert.Equal(CalismaAlani.EnCokKayit, alan.Kayitlar.Count);
+	}
+
+	private static StokSatiri Kalem(string ad, string? urunKodu = null) => new()
+	{
+		FaturaKimligi = "1", FaturaNo = "A1", Aciklama = "Satıcı", MalHizmet = ad, UrunKodu = urunKodu,
+		KarsiTarafKimlikNo = "1111111111", Tur = StokSatirTuru.MalHizmet,
+	};
+
+	[Fact]
+	public void Stok_hafizasi_ogrenileni_uygular_ve_aktarilandan_ogrenir()
+	{
+		var kayitlar = new[]
+		{
+			new StokEslesmeKaydi("Gelen", "1111111111", StokHesapHafizasi.UrunKodu, "U1", "kalem", "153.01", "S1", "Stok 1"),
+			new StokEslesmeKaydi("Gelen", "", StokHesapHafizasi.Ad, "SİLGİ", "silgi", "153.02", "YOK", "Yok"),
+			new StokEslesmeKaydi("Gelen", "", StokHesapHafizasi.Ad, "DEFTER", "defter", "999", "", ""),
+		};
+		var satirlar = new List<StokSatiri> { Kalem("kalem", "U1"), Kalem("silgi"), Kalem("defter") };
+		StokHesapHafizasi.Uygula(satirlar, kayitlar, new HashSet<string> { "153.01", "153.02" }, new HashSet<string> { "S1" });
+		Assert.Equal(("153.01", "S1", true), (satirlar[0].HesapKodu, satirlar[0].StokKodu, satirlar[0].HesapOgrenildi));
+		// A learned stock code without a card is dropped with a warning, and the account's own stock is looked up.
+		Assert.Equal(("153.02", null), (satirlar[1].HesapKodu, satirlar[1].StokKodu));
+		Assert.StartsWith(StokHesapHafizasi.StokKartiYokUyarisi, satirlar[1].Uyari);
+		Assert.True(StokHesapHafizasi.StokYenidenBulunacak(satirlar[1]));
+		// 999 is not a detail account, so nothing is applied.
+		Assert.Null(satirlar[2].HesapKodu);
+
+		satirlar[2].HesapKodu = "770";
+		satirlar.ForEach(s => s.Sonuc = "OK");
+		Assert.Equal([new StokEslesmeKaydi("Gelen", "", StokHesapHafizasi.Ad, "DEFTER", "defter", "770", "", "")],
+			StokHesapHafizasi.Ogrenilecekler(satirlar, Yon.Alis));
+	}
+
+	private sealed class Istemciler(Func<HttpRequestMessage, HttpResponseMessage> yanit) : HttpMessageHandler, IHttpClientFactory
+	{
+		public HttpClient CreateClient(string ad) => new(this, false);
+		protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage istek, CancellationToken ct) => Task.FromResult(yanit(istek));
+	}
+
+	[Theory]
+	[InlineData(HttpStatusCode.OK, 5, true)]
+	[InlineData(HttpStatusCode.OK, 4, false)]
+	[InlineData(HttpStatusCode.NotFound, 5, false)]
+	public async Task Paket_indirme_cihaz_anahtariyla_ister_ve_boyutu_denetler(HttpStatusCode durum, long beklenen, bool basarili)
+	{
+		using var db = Bellek();
+		var kasa = new SifreKasasi();
+		db.BuroAyarlari.Add(new BuroAyari { Id = 1, CihazAnahtariSifreli = kasa.Sifrele("cihaz.1") });
+		await db.SaveChangesAsync();
+		string? anahtar = null;
+		var istemci = new MerkezIstemcisi(new Istemciler(istek =>
+		{
+			anahtar = istek.Headers.GetValues("X-Cihaz-Anahtari").Single();
+			return new HttpResponseMessage(durum) { Content = new ByteArrayContent([1, 2, 3, 4, 5]) };
+		}), db, kasa, Options.Create(new YerelAyarlari { MerkezAdresi = "http://127.0.0.1:9" }), NullLogger<MerkezIstemcisi>.Instance);
+		var dosya = Path.GetTempFileName();
+		long inen = 0;
+		var sonuc = await istemci.DosyaIndirAsync("/api/v1/surum/1.0.1/paket", dosya, beklenen, default, n => inen = n);
+		Assert.Equal((basarili, "cihaz.1"), (sonuc.Basarili, anahtar));
+		if (basarili)
+		{
+			Assert.Equal([1, 2, 3, 4, 5], File.ReadAllBytes(dosya));
+			Assert.Equal(5, inen);
+		}
+		File.Delete(dosya);
 	}
 }
