@@ -3,8 +3,9 @@
  * MerkezYaniti. The public methods differ only in body factory, timeout and overrides, and all of
  * them go through IstekAsync. IstekAsync reads the settings row with Id 1, decrypts the device key
  * with SifreKasasi, picks the server address and sends with the named client. OkuAsync maps the
- * response to data or an error code; a package download streams the body to a file instead. Network errors and timeouts become an unreachable result, and
- * only cancellation by the caller is rethrown.
+ * response to data or an error code; a package download streams the body to a file instead.
+ * Network errors and timeouts become an unreachable result, and only cancellation by the caller is
+ * rethrown.
  */
 using System.Net.Http.Json;
 using System.Text.Json;
