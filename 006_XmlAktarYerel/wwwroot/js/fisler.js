@@ -1,0 +1,78 @@
+/*
+ * Voucher list page (/fisler): lists the vouchers of the chosen month (/fisler/liste?ay=1..12 or
+ * tumu) and deletes the selected ones by refno (POST /fisler/sil) after a confirmation.
+ */
+(function () {
+    'use strict';
+
+    function $(id) { return document.getElementById(id); }
+
+    function belirtec() {
+        var m = document.querySelector('meta[name="RequestVerificationToken"]') || document.querySelector('meta[name="csrf-token"]');
+        if (m) return m.getAttribute('content');
+        var g = document.querySelector('input[name="__RequestVerificationToken"]');
+        return g ? g.value : '';
+    }
+
+    function istek(yontem, adres, govde) {
+        var basliklar = { 'X-Requested-With': 'XMLHttpRequest', 'RequestVerificationToken': belirtec() };
+        var ayar = { method: yontem, headers: basliklar, credentials: 'same-origin' };
+        if (govde !== undefined) { basliklar['Content-Type'] = 'application/json'; ayar.body = JSON.stringify(govde); }
+        return fetch(adres, ayar).then(function (y) {
+            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
+            return y.text().then(function (metin) {
+                var veri = null;
+                try { veri = metin ? JSON.parse(metin) : null; } catch (e) { veri = null; }
+                if (!y.ok) throw new Error((veri && veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
+                return veri;
+            });
+        });
+    }
+
+    function goster(id, metin) { var el = $(id); el.textContent = metin || ''; el.hidden = !metin; }
+    function hataGoster(h) { goster('fis-hata', h && h.message ? h.message : String(h)); }
+    function temizle() { goster('fis-hata', ''); goster('fis-mesaj', ''); }
+
+    var para = { type: 'fixedPoint', precision: 2 };
+    var izgara = new DevExpress.ui.dxDataGrid($('fis-izgarasi'), {
+        dataSource: new DevExpress.data.CustomStore({
+            key: 'refno',
+            load: function () { return istek('GET', '/fisler/liste?ay=' + encodeURIComponent($('fis-ay').value)); }
+        }),
+        showBorders: true,
+        columnAutoWidth: true,
+        allowColumnResizing: true,
+        paging: { pageSize: 50 },
+        filterRow: { visible: true },
+        searchPanel: { visible: true, placeholder: 'Ara' },
+        selection: { mode: 'multiple', showCheckBoxesMode: 'always' },
+        noDataText: 'Bu ayda fiş yok.',
+        columns: [
+            { dataField: 'refno', caption: 'Refno', dataType: 'number', width: 80 },
+            { dataField: 'tarih', caption: 'Tarih', dataType: 'date', format: 'dd.MM.yyyy' },
+            { dataField: 'fisNo', caption: 'Fiş No' },
+            { dataField: 'aciklama', caption: 'Açıklama' },
+            { dataField: 'borc', caption: 'Borç', dataType: 'number', format: para },
+            { dataField: 'alacak', caption: 'Alacak', dataType: 'number', format: para },
+            { dataField: 'kullanici', caption: 'Kullanıcı' },
+            { dataField: 'kayitTarihi', caption: 'Kayıt Tarihi', dataType: 'datetime', format: 'dd.MM.yyyy HH:mm' }
+        ],
+        onDataErrorOccurred: function (e) { hataGoster(e.error); }
+    });
+
+    function listele() { temizle(); izgara.clearSelection(); return izgara.refresh(); }
+
+    $('fis-ay').addEventListener('change', listele);
+    $('fis-listele').addEventListener('click', listele);
+    $('fis-sil').addEventListener('click', function () {
+        var refnolar = izgara.getSelectedRowKeys();
+        temizle();
+        if (!refnolar.length) { goster('fis-hata', 'Silinecek fiş seçilmedi.'); return; }
+        Promise.resolve(DevExpress.ui.dialog.confirm(refnolar.length + ' fiş Zirve\'den silinsin mi? Bu işlem geri alınamaz.', 'Onay')).then(function (evet) {
+            if (!evet) return;
+            return istek('POST', '/fisler/sil', { refnolar: refnolar }).then(function (c) {
+                return listele().then(function () { goster('fis-mesaj', c.silinen + ' fiş silindi.'); });
+            });
+        }).catch(hataGoster);
+    });
+})();
