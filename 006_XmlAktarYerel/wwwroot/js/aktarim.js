@@ -135,6 +135,7 @@
             headerFilter: { visible: true },
             columnChooser: { enabled: true, mode: 'select' },
             searchPanel: { visible: false },
+            toolbar: { visible: false },
             editing: { mode: 'cell', allowUpdating: true },
             noDataText: 'Listede fatura yok.',
             columns: [
