@@ -3,33 +3,19 @@
  * DevExtreme widgets: direction box, status filter, invoice grid, option boxes and the integrator
  * button. Uploads files one at a time to /aktarim/yukle, edits account codes in place, selects,
  * deletes, matches codes, starts vouchers and follows background jobs through /isler/{id}.
- * Every request sends the antiforgery token and X-Requested-With; errors show the server's "hata".
+ * Requests go through the layout's XmlAktar.istek; errors show the server's "hata".
  */
 (function () {
     'use strict';
 
     function $(id) { return document.getElementById(id); }
 
-    function belirtec() {
-        var m = document.querySelector('meta[name="RequestVerificationToken"]') || document.querySelector('meta[name="csrf-token"]');
-        if (m) return m.getAttribute('content');
-        var g = document.querySelector('input[name="__RequestVerificationToken"]');
-        return g ? g.value : '';
-    }
-
+    // Through the layout's XmlAktar.istek (token and X-Requested-With); rejects with the server's "hata".
     function istek(yontem, adres, govde) {
-        var basliklar = { 'X-Requested-With': 'XMLHttpRequest', 'RequestVerificationToken': belirtec() };
-        var ayar = { method: yontem, headers: basliklar, credentials: 'same-origin' };
-        if (govde instanceof FormData) ayar.body = govde;
-        else if (govde !== undefined) { basliklar['Content-Type'] = 'application/json'; ayar.body = JSON.stringify(govde); }
-        return fetch(adres, ayar).then(function (y) {
+        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
             if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            return y.text().then(function (metin) {
-                var veri = null;
-                try { veri = metin ? JSON.parse(metin) : null; } catch (e) { veri = null; }
-                if (!y.ok) throw new Error((veri && veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-                return veri;
-            });
+            if (!y.ok) throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
+            return y.veri;
         });
     }
 
@@ -317,11 +303,9 @@
             });
         });
         var kap = $('izgara-kabi');
-        kap.addEventListener('dragover', function (e) { e.preventDefault(); kap.classList.add('fx-birak-uzerinde'); });
-        kap.addEventListener('dragleave', function () { kap.classList.remove('fx-birak-uzerinde'); });
+        kap.addEventListener('dragover', function (e) { e.preventDefault(); });
         kap.addEventListener('drop', function (e) {
             e.preventDefault();
-            kap.classList.remove('fx-birak-uzerinde');
             yukle(e.dataTransfer.files);
         });
     }
@@ -513,34 +497,33 @@
     function dugme(id, is_) { $(id).addEventListener('click', is_); }
 
     function baslat() {
-        istek('GET', '/gorunum').then(function (g) { if (g && typeof g.fiyatHane === 'number') tutarHane = g.fiyatHane; }, function () { })
-            .then(function () {
-                turKur();
-                suzgecKur();
-                izgaraKur();
-                seceneklerKur();
-                yuklemeKur();
-                new DevExpress.ui.dxButton($('entegrator-dugmesi'), { text: 'Entegratör', icon: 'download', stylingMode: 'text', onClick: entegratorAc });
-                dugme('stok-detay', stokDetay);
-                dugme('excel-aktar', excelAktar);
-                dugme('fatura-goruntule', goruntule);
-                dugme('tumunu-sec', function () { sec(true); });
-                dugme('secimi-kaldir', function () { sec(false); });
-                dugme('filtreleri-kaldir', filtreleriKaldir);
-                dugme('filtre-satiri', filtreSatiri);
-                dugme('hesap-plani-ac', hesapPlani);
-                dugme('secili-satiri-sil', seciliSil);
-                dugme('aktarilanlari-sil', function () { topluSil('/aktarim/aktarilanlari-sil', 'Aktarılan kayıtlar listeden silinsin mi?'); });
-                dugme('listeyi-temizle', function () { topluSil('/aktarim/temizle', 'Listedeki bütün faturalar silinsin mi?'); });
-                dugme('sutun-sec', function () { izgara.showColumnChooser(); });
-                dugme('eslestir', eslestir);
-                dugme('fis-olustur', fisOlustur);
-                $('liste-ara').addEventListener('input', function (e) { izgara.searchByText(e.target.value); });
-                document.addEventListener('keydown', function (e) {
-                    if ((e.ctrlKey || e.metaKey) && (e.key === 'f' || e.key === 'F')) { e.preventDefault(); $('liste-ara').focus(); }
-                    else if (e.key === 'F1') { e.preventDefault(); hesapPlani(); }
-                });
-            });
+        var hane = parseInt(document.body.getAttribute('data-fiyat-hane'), 10);
+        if (!isNaN(hane)) tutarHane = hane;
+        turKur();
+        suzgecKur();
+        izgaraKur();
+        seceneklerKur();
+        yuklemeKur();
+        new DevExpress.ui.dxButton($('entegrator-dugmesi'), { text: 'Entegratör', icon: 'download', stylingMode: 'text', onClick: entegratorAc });
+        dugme('stok-detay', stokDetay);
+        dugme('excel-aktar', excelAktar);
+        dugme('fatura-goruntule', goruntule);
+        dugme('tumunu-sec', function () { sec(true); });
+        dugme('secimi-kaldir', function () { sec(false); });
+        dugme('filtreleri-kaldir', filtreleriKaldir);
+        dugme('filtre-satiri', filtreSatiri);
+        dugme('hesap-plani-ac', hesapPlani);
+        dugme('secili-satiri-sil', seciliSil);
+        dugme('aktarilanlari-sil', function () { topluSil('/aktarim/aktarilanlari-sil', 'Aktarılan kayıtlar listeden silinsin mi?'); });
+        dugme('listeyi-temizle', function () { topluSil('/aktarim/temizle', 'Listedeki bütün faturalar silinsin mi?'); });
+        dugme('sutun-sec', function () { izgara.showColumnChooser(); });
+        dugme('eslestir', eslestir);
+        dugme('fis-olustur', fisOlustur);
+        $('liste-ara').addEventListener('input', function (e) { izgara.searchByText(e.target.value); });
+        document.addEventListener('keydown', function (e) {
+            if ((e.ctrlKey || e.metaKey) && (e.key === 'f' || e.key === 'F')) { e.preventDefault(); $('liste-ara').focus(); }
+            else if (e.key === 'F1') { e.preventDefault(); hesapPlani(); }
+        });
     }
 
     if (document.readyState === 'loading') document.addEventListener('DOMContentLoaded', baslat);

@@ -7,25 +7,12 @@
 
     function $(id) { return document.getElementById(id); }
 
-    function belirtec() {
-        var m = document.querySelector('meta[name="RequestVerificationToken"]') || document.querySelector('meta[name="csrf-token"]');
-        if (m) return m.getAttribute('content');
-        var g = document.querySelector('input[name="__RequestVerificationToken"]');
-        return g ? g.value : '';
-    }
-
+    // Through the layout's XmlAktar.istek (token and X-Requested-With); rejects with the server's "hata".
     function istek(yontem, adres, govde) {
-        var basliklar = { 'X-Requested-With': 'XMLHttpRequest', 'RequestVerificationToken': belirtec() };
-        var ayar = { method: yontem, headers: basliklar, credentials: 'same-origin' };
-        if (govde !== undefined) { basliklar['Content-Type'] = 'application/json'; ayar.body = JSON.stringify(govde); }
-        return fetch(adres, ayar).then(function (y) {
+        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
             if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            return y.text().then(function (metin) {
-                var veri = null;
-                try { veri = metin ? JSON.parse(metin) : null; } catch (e) { veri = null; }
-                if (!y.ok) throw new Error((veri && veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-                return veri;
-            });
+            if (!y.ok) throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
+            return y.veri;
         });
     }
 

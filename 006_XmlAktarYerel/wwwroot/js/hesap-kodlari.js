@@ -9,30 +9,17 @@
 
     function $(id) { return document.getElementById(id); }
 
-    function belirtec() {
-        var m = document.querySelector('meta[name="RequestVerificationToken"]') || document.querySelector('meta[name="csrf-token"]');
-        if (m) return m.getAttribute('content');
-        var g = document.querySelector('input[name="__RequestVerificationToken"]');
-        return g ? g.value : '';
-    }
-
-    // Rejects with an Error carrying the server's "hata" and, when given, the refused field "alan".
+    // Through the layout's XmlAktar.istek; rejects with an Error carrying the server's "hata" and,
+    // when given, the refused field "alan".
     function istek(yontem, adres, govde) {
-        var basliklar = { 'X-Requested-With': 'XMLHttpRequest', 'RequestVerificationToken': belirtec() };
-        var ayar = { method: yontem, headers: basliklar, credentials: 'same-origin' };
-        if (govde !== undefined) { basliklar['Content-Type'] = 'application/json'; ayar.body = JSON.stringify(govde); }
-        return fetch(adres, ayar).then(function (y) {
+        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
             if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            return y.text().then(function (metin) {
-                var veri = null;
-                try { veri = metin ? JSON.parse(metin) : null; } catch (e) { veri = null; }
-                if (!y.ok) {
-                    var h = new Error((veri && veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-                    h.alan = veri && veri.alan;
-                    throw h;
-                }
-                return veri;
-            });
+            if (!y.ok) {
+                var h = new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
+                h.alan = y.veri && y.veri.alan;
+                throw h;
+            }
+            return y.veri;
         });
     }
 

@@ -8,27 +8,26 @@
 (function () {
     'use strict';
 
-    function belirtec() {
-        var m = document.querySelector('meta[name="RequestVerificationToken"]') || document.querySelector('meta[name="csrf-token"]');
-        if (m) return m.getAttribute('content');
-        var g = document.querySelector('input[name="__RequestVerificationToken"]');
-        return g ? g.value : '';
+    // Through the layout's XmlAktar.istek; rejects with the server's "hata".
+    function istek(yontem, adres, govde) {
+        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
+            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
+            if (!y.ok) throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
+            return y.veri;
+        });
     }
 
-    // Returns the parsed JSON, or the text when the answer is not JSON (the popup's HTML).
-    function istek(yontem, adres, govde) {
-        var basliklar = { 'X-Requested-With': 'XMLHttpRequest', 'RequestVerificationToken': belirtec() };
-        var ayar = { method: yontem, headers: basliklar, credentials: 'same-origin' };
-        if (govde !== undefined) { basliklar['Content-Type'] = 'application/json'; ayar.body = JSON.stringify(govde); }
-        return fetch(adres, ayar).then(function (y) {
-            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            return y.text().then(function (metin) {
-                var veri = metin;
-                try { veri = metin ? JSON.parse(metin) : null; } catch (e) { veri = metin; }
-                if (!y.ok) throw new Error((veri && veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-                return veri;
+    // The popup's HTML; an error answer is JSON with "hata".
+    function html(adres) {
+        return fetch(adres, { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest', 'RequestVerificationToken': XmlAktar.belirtec() } })
+            .then(function (y) {
+                return y.text().then(function (metin) {
+                    if (y.ok) return metin;
+                    var veri = null;
+                    try { veri = JSON.parse(metin); } catch (e) { veri = null; }
+                    throw new Error((veri && veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
+                });
             });
-        });
     }
 
     // "120.01.005" -> "120.01"; "120" -> "" (the top level).
@@ -100,7 +99,7 @@
 
     // F1 popup for one invoice row without a customer code.
     function popupAc(satirId, bitince, hataGoster) {
-        istek('GET', '/hesap-plani/popup?id=' + encodeURIComponent(satirId)).then(function (html) {
+        html('/hesap-plani/popup?id=' + encodeURIComponent(satirId)).then(function (html) {
             var kap = document.createElement('div'), icerik = document.createElement('div');
             icerik.innerHTML = html;
             document.body.appendChild(kap);
