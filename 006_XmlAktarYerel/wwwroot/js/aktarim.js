@@ -98,6 +98,8 @@
         $('fatura-adedi').value = satirlar.length;
         $('fatura-adedi').textContent = satirlar.length;
         $('bos-liste').hidden = satirlar.length > 0;
+        // The page's own hint speaks for an empty list; the grid's text only for an empty filter.
+        if (izgara) izgara.option('noDataText', satirlar.length ? 'Süzgece uyan fatura yok.' : '');
         if (c.surenIsId && !izlenenIs) isIzle(c.surenIsId);
     }
 
@@ -123,7 +125,7 @@
             searchPanel: { visible: false },
             toolbar: { visible: false },
             editing: { mode: 'cell', allowUpdating: true },
-            noDataText: 'Listede fatura yok.',
+            noDataText: '',
             columns: [
                 { dataField: 'sec', caption: 'Seç', dataType: 'boolean', width: 50 },
                 { dataField: 'kayitDurumu', caption: 'Durum', allowEditing: false },
@@ -172,7 +174,8 @@
                 var sinif = durumSinifi(e.data);
                 if (sinif) (e.rowElement.get ? e.rowElement.get(0) : e.rowElement).classList.add(sinif);
             },
-            onDataErrorOccurred: function (e) { hataGoster(e.error); }
+            errorRowEnabled: false,
+        onDataErrorOccurred: function (e) { hataGoster(e.error); }
         });
     }
 
@@ -281,7 +284,8 @@
         sonraki().then(function () {
             $('yukleme-izleme').hidden = true;
             $('yukleme-durumu').textContent = '';
-            goster('yukleme-ozeti', eklenen + ' fatura listeye eklendi' + (reddedilen ? ', ' + reddedilen + ' fatura alınmadı (ayrıntı Log Kayıtları\'nda).' : '.'));
+            if (eklenen || reddedilen)
+                goster('yukleme-ozeti', eklenen + ' fatura listeye eklendi' + (reddedilen ? ', ' + reddedilen + ' fatura alınmadı (ayrıntı Log Kayıtları\'nda).' : '.'));
             if (hatalar.length) goster('hata-alani', hatalar.join(' '));
             return yenile();
         }).then(function () {

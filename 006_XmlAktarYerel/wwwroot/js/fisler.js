@@ -44,6 +44,7 @@
             { dataField: 'kullanici', caption: 'Kullanıcı' },
             { dataField: 'kayitTarihi', caption: 'Kayıt Tarihi', dataType: 'datetime', format: 'dd.MM.yyyy HH:mm' }
         ],
+        errorRowEnabled: false,
         onDataErrorOccurred: function (e) { hataGoster(e.error); }
     });
 

@@ -53,6 +53,7 @@
             scrolling: { mode: 'virtual' },
             searchPanel: { visible: true, placeholder: 'Ara' },
             noDataText: 'Bu düzeyde hesap yok.',
+            errorRowEnabled: false,
             columns: [
                 { dataField: 'kod', caption: 'Hesap Kodu', width: 150 },
                 { dataField: 'ad', caption: 'Hesap Adı' },

@@ -36,6 +36,7 @@
             { dataField: 'faturaTuru', caption: 'Fatura Türü' },
             { dataField: 'dosyaAdi', caption: 'Dosya' }
         ],
+        errorRowEnabled: false,
         onDataErrorOccurred: function (e) { hataGoster(e.error); }
     });
 

@@ -58,6 +58,7 @@
             { dataField: 'sonKullanim', caption: 'Son Kullanım', allowEditing: false },
             { dataField: 'kaydeden', caption: 'Kaydeden', allowEditing: false }
         ],
+        errorRowEnabled: false,
         onDataErrorOccurred: function (e) { hataGoster(e.error); }
     });
 

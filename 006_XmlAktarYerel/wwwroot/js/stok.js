@@ -121,7 +121,8 @@
                 var sinif = durumSinifi(e.data);
                 if (sinif) (e.rowElement.get ? e.rowElement.get(0) : e.rowElement).classList.add(sinif);
             },
-            onDataErrorOccurred: function (e) { hataGoster(e.error); }
+            errorRowEnabled: false,
+        onDataErrorOccurred: function (e) { hataGoster(e.error); }
         });
     }
 
