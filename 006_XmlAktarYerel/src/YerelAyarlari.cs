@@ -25,9 +25,6 @@ public sealed class YerelAyarlari
 
     public bool SurumDenetleyiciEtkin { get; set; } = true;
 
-    /// <summary>Giriş hız sınırının penceresi (saniye); Program.cs doğrudan yapılandırmadan okur.</summary>
-    public int GirisSiniriPenceresiSn { get; set; } = 60;
-
     /// <summary>Veri klasörü boşsa ya da tam yol değilse <see cref="InvalidOperationException"/>.</summary>
     public static void VeriKlasorunuDogrula(string? veriKlasoru)
     {
