@@ -1,17 +1,11 @@
 /*
  * EDM's EFaturaEDM SOAP service (WCF; operation elements in http://tempuri.org/, their children
- * unqualified; the SOAPAction is the request element's name). Login gives a SESSION_ID that every
- * later call carries in REQUEST_HEADER; sessions are kept per user and password for a while, and a
- * call that faults on a kept session logs in once more and is sent again. Listing is one
- * GetInvoice call per direction with HEADER_ONLY=Y over the invoice-date window, asking for one row
- * more than the 5000 cap so that a too-full range is seen. The download is a GetInvoice by UUID with
- * HEADER_ONLY=N; its CONTENT (base64 of the XML, or of a ZIP) goes through Soap.XmlCikar.
+ * unqualified; the SOAPAction is the request element's name), on the i2i platform's GetInvoice
+ * service that I2iServisi speaks. One address, test or live, serves login and calls; the login
+ * header carries SESSION_ID 0, every header a CLIENT_TXN_ID, and the download asks for XML content.
+ * A kept session is reused for ten minutes from its login.
  */
-using System.Collections.Concurrent;
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
-using System.Xml.Linq;
 
 namespace XmlAktar.Yerel.Entegrator;
 
@@ -26,151 +20,14 @@ public sealed class EdmIstemcisi(IHttpClientFactory istemciler, TimeProvider zam
 
     public const string TestAdresi = "https://test.edmbilisim.com.tr/EFaturaEDM21ea/EFaturaEDM.svc";
 
-    private const string Ad = "EDM";
+    private readonly I2iServisi servis = new(istemciler, zaman, new(
+        "EDM", "http://tempuri.org/", TimeSpan.FromMinutes(10), "0", true,
+        istek => istek.Name.LocalName, (b, _) => b.TestOrtami ? TestAdresi : CanliAdresi, "XML"));
 
-    internal const string Uygulama = "XmlAktar";
+    public Task<IReadOnlyList<EntegratorBelgesi>> ListeleAsync(
+        EntegratorBaglantisi b, DateOnly baslangic, DateOnly bitis, BelgeYonu yon, CancellationToken ct)
+        => servis.ListeleAsync(b, baslangic, bitis, yon, ct);
 
-    private static readonly XNamespace Ns = "http://tempuri.org/";
-
-    /// <summary>
-    /// A kept session is reused for ten minutes from its login.
-    /// </summary>
-    private static readonly TimeSpan OturumSuresi = TimeSpan.FromMinutes(10);
-
-    private readonly ConcurrentDictionary<string, (string Oturum, DateTimeOffset Gecerli)> oturumlar = new();
-
-    public async Task<IReadOnlyList<EntegratorBelgesi>> ListeleAsync(
-        EntegratorBaglantisi b, DateOnly baslangic, DateOnly bitis, BelgeYonu yon,
-        CancellationToken ct)
-    {
-        // LIMIT is one more than the cap, so a range holding more than 5000 invoices is caught
-        // below instead of being cut silently. READ_INCLUDED=true also returns invoices that were
-        // read before; without it only new ones come back.
-        var yanit = await OturumluGonderAsync(b, oturum => new XElement(Ns + "GetInvoiceRequest",
-            Baslik(oturum),
-            new XElement("INVOICE_SEARCH_KEY",
-                new XElement("LIMIT", Soap.EnCokBelge + 1),
-                new XElement("START_DATE", baslangic.ToString("yyyy-MM-dd")),
-                new XElement("END_DATE", bitis.ToString("yyyy-MM-dd")),
-                new XElement("READ_INCLUDED", "true"),
-                new XElement("DIRECTION", Yon(yon))),
-            new XElement("HEADER_ONLY", "Y")), ct).ConfigureAwait(false);
-
-        var sonuc = new List<EntegratorBelgesi>();
-        var gorulen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Each INVOICE carries its ETTN and number as attributes and a HEADER with the rest.
-        foreach (var satir in yanit.Descendants().Where(e => e.Name.LocalName == "INVOICE"))
-        {
-            var id = (string?)satir.Attribute("UUID");
-            if (string.IsNullOrWhiteSpace(id) || !gorulen.Add(id)) continue;
-
-            var baslik = satir.Elements().FirstOrDefault(e => e.Name.LocalName == "HEADER");
-            var tarih = baslik is null ? null : Soap.Alan(baslik, "ISSUE_DATE");
-            // The counterparty is the supplier for incoming invoices and the customer for
-            // outgoing ones.
-            sonuc.Add(new EntegratorBelgesi(
-                id,
-                (string?)satir.Attribute("ID"),
-                tarih?.Length > 10 ? tarih[..10] : tarih,
-                baslik is null ? null : Soap.Alan(baslik, yon == BelgeYonu.Gelen ? "SUPPLIER" : "CUSTOMER"),
-                null));
-            if (sonuc.Count > Soap.EnCokBelge)
-                throw new EntegratorHatasi(
-                    $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
-        }
-
-        return sonuc;
-    }
-
-    public async Task<byte[]> XmlAlAsync(
-        EntegratorBaglantisi b, EntegratorBelgesi belge, BelgeYonu yon,
-        CancellationToken ct)
-    {
-        var yanit = await OturumluGonderAsync(b, oturum => new XElement(Ns + "GetInvoiceRequest",
-            Baslik(oturum),
-            new XElement("INVOICE_SEARCH_KEY",
-                new XElement("UUID", belge.Ettn),
-                new XElement("READ_INCLUDED", "true"),
-                new XElement("DIRECTION", Yon(yon))),
-            new XElement("HEADER_ONLY", "N"),
-            new XElement("INVOICE_CONTENT_TYPE", "XML")), ct).ConfigureAwait(false);
-
-        var icerik = yanit.Descendants().FirstOrDefault(e => e.Name.LocalName == "CONTENT")?.Value;
-        if (string.IsNullOrWhiteSpace(icerik))
-            throw new EntegratorHatasi(Ad + ": " + (belge.FaturaNo ?? belge.Ettn) + " faturasının XML'i alınamadı.");
-
-        return Soap.XmlCikar(Convert.FromBase64String(icerik.Trim()), Ad);
-    }
-
-    private static string Yon(BelgeYonu yon) => yon == BelgeYonu.Gelen ? "IN" : "OUT";
-
-    /// <summary>
-    /// REQUEST_HEADER with the session; COMPRESSED=N asks for the content as plain XML.
-    /// </summary>
-    private static XElement Baslik(string oturum) => new("REQUEST_HEADER",
-        new XElement("SESSION_ID", oturum),
-        new XElement("CLIENT_TXN_ID", Guid.NewGuid()),
-        new XElement("APPLICATION_NAME", Uygulama),
-        new XElement("COMPRESSED", "N"));
-
-    private async Task<XElement> OturumluGonderAsync(
-        EntegratorBaglantisi b, Func<string, XElement> istek, CancellationToken ct)
-    {
-        var anahtar = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(b.KullaniciAdi + "\n" + b.Sifre)));
-        for (var deneme = 0; ; deneme++)
-        {
-            var (oturum, yeni) = await OturumAsync(b, anahtar, ct).ConfigureAwait(false);
-            var yanit = await GonderAsync(b, istek(oturum), ct).ConfigureAwait(false);
-            if (Soap.Hata(yanit) is not { } hata) return yanit;
-
-            // A kept session the portal has dropped is replaced once by a fresh login; a fault on
-            // a fresh session is the portal's answer and is shown as it is.
-            if (deneme == 0 && !yeni)
-            {
-                oturumlar.TryRemove(anahtar, out _);
-                continue;
-            }
-
-            throw new EntegratorHatasi(Ad + ": " + hata.Mesaj);
-        }
-    }
-
-    private async Task<(string Oturum, bool Yeni)> OturumAsync(
-        EntegratorBaglantisi b, string anahtar, CancellationToken ct)
-    {
-        var simdi = zaman.GetUtcNow();
-        if (oturumlar.TryGetValue(anahtar, out var mevcut) && mevcut.Gecerli > simdi)
-            return (mevcut.Oturum, false);
-
-        // The login request carries a header without a session (SESSION_ID 0).
-        var yanit = await GonderAsync(b, new XElement(Ns + "LoginRequest",
-            Baslik("0"),
-            new XElement("USER_NAME", b.KullaniciAdi),
-            new XElement("PASSWORD", b.Sifre)), ct).ConfigureAwait(false);
-
-        // A wrong user or password comes back as a fault ("Kullanıcı Bulunamadı!").
-        if (Soap.Hata(yanit) is { } hata)
-            throw new EntegratorHatasi(Ad + ": " + hata.Mesaj);
-
-        var oturum = yanit.Descendants().FirstOrDefault(e => e.Name.LocalName == "SESSION_ID")?.Value;
-        if (string.IsNullOrWhiteSpace(oturum))
-            throw new EntegratorHatasi(Ad + ": giriş yapılamadı.");
-
-        oturumlar[anahtar] = (oturum, simdi + OturumSuresi);
-        return (oturum, true);
-    }
-
-    private async Task<XElement> GonderAsync(EntegratorBaglantisi b, XElement istek, CancellationToken ct)
-    {
-        // The service's SOAPAction is the request element's name, e.g. "GetInvoiceRequest".
-        var (yanit, _) = await Soap.GonderAsync(
-            istemciler.CreateClient(Soap.IstemciAdi),
-            b.TestOrtami ? TestAdresi : CanliAdresi,
-            istek.Name.LocalName,
-            Soap.Govde(istek),
-            _ => { },
-            Ad,
-            ct).ConfigureAwait(false);
-        return yanit!;
-    }
+    public Task<byte[]> XmlAlAsync(EntegratorBaglantisi b, EntegratorBelgesi belge, BelgeYonu yon, CancellationToken ct)
+        => servis.XmlAlAsync(b, belge, yon, ct);
 }

@@ -3,31 +3,17 @@
  * DevExtreme widgets: direction box, status filter, invoice grid, option boxes and the integrator
  * button. Uploads files one at a time to /aktarim/yukle, edits account codes in place, selects,
  * deletes, matches codes, starts vouchers and follows background jobs through /isler/{id}.
- * Requests go through the layout's XmlAktar.istek; errors show the server's "hata".
+ * Requests go through the layout's XmlAktar.cagir; errors show the server's "hata".
  */
 (function () {
     'use strict';
 
     function $(id) { return document.getElementById(id); }
 
-    // Through the layout's XmlAktar.istek (token and X-Requested-With); rejects with the server's "hata".
-    function istek(yontem, adres, govde) {
-        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
-            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            if (!y.ok) throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-            return y.veri;
-        });
-    }
-
     // ---------- Messages ----------
 
-    function goster(id, metin) {
-        var el = $(id);
-        el.textContent = metin || '';
-        el.hidden = !metin;
-    }
-    function hataGoster(h) { goster('hata-alani', h && h.message ? h.message : String(h)); }
-    function hataTemizle() { goster('hata-alani', ''); }
+    var istek = XmlAktar.cagir, goster = XmlAktar.goster, alan = XmlAktar.mesajAlani('hata-alani');
+    var hataGoster = alan.hata, hataTemizle = alan.temizle;
     function onayla(metin) { return Promise.resolve(DevExpress.ui.dialog.confirm(metin, 'Onay')); }
 
     // ---------- State ----------
@@ -316,29 +302,25 @@
 
     // ---------- Background jobs ----------
 
-    function isIzle(isId, sonra) {
+    function isIzle(isId) {
         izlenenIs = isId;
         var kutu = $('aktarim-izleme'), cubuk = $('aktarim-ilerleme');
         kutu.hidden = false;
         cubuk.value = 0;
-        function bak() {
-            istek('GET', '/isler/' + encodeURIComponent(isId)).then(function (d) {
-                $('aktarim-ilerleme-metni').textContent = (d.tur === 'EntegratorCek' ? 'İndiriliyor' : 'Aktarılıyor') + ' (' + d.islenen + ' / ' + d.toplam + ')';
-                cubuk.value = d.toplam ? d.islenen / d.toplam : 0;
-                if (d.durum === 'Suruyor') { setTimeout(bak, 1000); return; }
-                izlenenIs = null;
-                kutu.hidden = true;
-                if (d.durum === 'Hata') goster('hata-alani', d.mesaj);
-                else goster('aktarim-ozeti', d.mesaj);
-                yenile();
-                if (sonra) sonra(d);
-            }, function (h) {
-                izlenenIs = null;
-                kutu.hidden = true;
-                hataGoster(h);
-            });
-        }
-        bak();
+        XmlAktar.isBekle(isId, function (d) {
+            $('aktarim-ilerleme-metni').textContent = (d.tur === 'EntegratorCek' ? 'İndiriliyor' : 'Aktarılıyor') + ' (' + d.islenen + ' / ' + d.toplam + ')';
+            cubuk.value = d.toplam ? d.islenen / d.toplam : 0;
+        }).then(function (d) {
+            izlenenIs = null;
+            kutu.hidden = true;
+            if (d.durum === 'Hata') goster('hata-alani', d.mesaj);
+            else goster('aktarim-ozeti', d.mesaj);
+            yenile();
+        }, function (h) {
+            izlenenIs = null;
+            kutu.hidden = true;
+            hataGoster(h);
+        });
     }
 
     function fisOlustur() {

@@ -7,18 +7,8 @@
 
     function $(id) { return document.getElementById(id); }
 
-    // Through the layout's XmlAktar.istek (token and X-Requested-With); rejects with the server's "hata".
-    function istek(yontem, adres, govde) {
-        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
-            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            if (!y.ok) throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-            return y.veri;
-        });
-    }
-
-    function goster(id, metin) { var el = $(id); el.textContent = metin || ''; el.hidden = !metin; }
-    function hataGoster(h) { goster('fis-hata', h && h.message ? h.message : String(h)); }
-    function temizle() { goster('fis-hata', ''); goster('fis-mesaj', ''); }
+    var istek = XmlAktar.cagir, goster = XmlAktar.goster, alan = XmlAktar.mesajAlani('fis-hata', 'fis-mesaj');
+    var hataGoster = alan.hata, temizle = alan.temizle;
 
     var para = { type: 'fixedPoint', precision: 2 };
     var izgara = new DevExpress.ui.dxDataGrid($('fis-izgarasi'), {

@@ -9,21 +9,7 @@
 
     function $(id) { return document.getElementById(id); }
 
-    // Through the layout's XmlAktar.istek; rejects with an Error carrying the server's "hata" and,
-    // when given, the refused field "alan".
-    function istek(yontem, adres, govde) {
-        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
-            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            if (!y.ok) {
-                var h = new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-                h.alan = y.veri && y.veri.alan;
-                throw h;
-            }
-            return y.veri;
-        });
-    }
-
-    function goster(id, metin) { var el = $(id); el.textContent = metin || ''; el.hidden = !metin; }
+    var istek = XmlAktar.cagir, goster = XmlAktar.goster;
 
     var alanlar = [
         ['matrah20', '%20 Matrah'], ['kdv20', '%20 KDV'], ['matrah10', '%10 Matrah'], ['kdv10', '%10 KDV'],

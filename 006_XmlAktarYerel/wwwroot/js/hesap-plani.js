@@ -8,14 +8,7 @@
 (function () {
     'use strict';
 
-    // Through the layout's XmlAktar.istek; rejects with the server's "hata".
-    function istek(yontem, adres, govde) {
-        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
-            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            if (!y.ok) throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-            return y.veri;
-        });
-    }
+    var istek = XmlAktar.cagir;
 
     // The popup's HTML; an error answer is JSON with "hata".
     function html(adres) {

@@ -1,7 +1,8 @@
 /*
  * Shared by every page: XmlAktar.istek sends a request with the antiforgery token from the layout's
  * meta tag and the X-Requested-With header (without it 401/403/409 come back as redirects), and
- * reads the JSON answer. It also runs the display-preferences dialog (GET/POST /gorunum).
+ * reads the JSON answer. XmlAktar.cagir, goster, mesajAlani and isBekle are the page scripts'
+ * shorthands on top of it. It also runs the display-preferences dialog (GET/POST /gorunum).
  */
 (function () {
     "use strict";
@@ -34,7 +35,45 @@
             });
     }
 
-    window.XmlAktar = { belirtec: belirtec, istek: istek };
+    // Resolves to the JSON answer; a 401 goes to /giris, another error rejects with an Error
+    // carrying the server's "hata" and, when given, the refused field "alan".
+    function cagir(yontem, adres, govde) {
+        return istek(adres, { method: yontem, body: govde }).then(function (y) {
+            if (y.status === 401) { location.href = "/giris"; throw new Error("Oturum kapandı, yeniden giriş yapın."); }
+            if (!y.ok) {
+                var h = new Error((y.veri && y.veri.hata) || ("İstek yapılamadı (" + y.status + ")."));
+                h.alan = y.veri && y.veri.alan;
+                throw h;
+            }
+            return y.veri;
+        });
+    }
+
+    // Shows the text in the element (hidden when the text is empty).
+    function goster(id, metin) { var el = document.getElementById(id); el.textContent = metin || ""; el.hidden = !metin; }
+
+    // A page's error box and, if given, its message box: hata(h) shows an error, temizle() empties both.
+    function mesajAlani(hataId, mesajId) {
+        return {
+            hata: function (h) { goster(hataId, h && h.message ? h.message : String(h)); },
+            temizle: function () { goster(hataId, ""); if (mesajId) goster(mesajId, ""); }
+        };
+    }
+
+    // Follows a background job: asks /isler/{id} every second while it runs, hands each answer to
+    // adim (if given) and resolves with the last one.
+    function isBekle(isId, adim) {
+        return new Promise(function (tamam, red) {
+            (function bak() {
+                cagir("GET", "/isler/" + encodeURIComponent(isId)).then(function (d) {
+                    if (adim) adim(d);
+                    if (d.durum === "Suruyor") setTimeout(bak, 1000); else tamam(d);
+                }, red);
+            })();
+        });
+    }
+
+    window.XmlAktar = { belirtec: belirtec, istek: istek, cagir: cagir, goster: goster, mesajAlani: mesajAlani, isBekle: isBekle };
 
     var pencere = document.getElementById("gorunum-penceresi");
     var ac = document.getElementById("gorunum-ac");

@@ -9,18 +9,8 @@
 
     function $(id) { return document.getElementById(id); }
 
-    // Through the layout's XmlAktar.istek (token and X-Requested-With); rejects with the server's "hata".
-    function istek(yontem, adres, govde) {
-        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
-            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            if (!y.ok) throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-            return y.veri;
-        });
-    }
-
-    function goster(id, metin) { var el = $(id); el.textContent = metin || ''; el.hidden = !metin; }
-    function hataGoster(h) { goster('stok-hata', h && h.message ? h.message : String(h)); }
-    function temizle() { goster('stok-hata', ''); goster('stok-mesaj', ''); }
+    var istek = XmlAktar.cagir, goster = XmlAktar.goster, alan = XmlAktar.mesajAlani('stok-hata', 'stok-mesaj');
+    var hataGoster = alan.hata, temizle = alan.temizle;
 
     var izgara, satirlar = [], miktarHane = 2, fiyatHane = 2, izlenenIs = null;
 
@@ -130,17 +120,12 @@
         izlenenIs = isId;
         var kutu = $('stok-izleme'), cubuk = $('stok-ilerleme');
         kutu.hidden = false;
-        function bak() {
-            istek('GET', '/isler/' + encodeURIComponent(isId)).then(function (d) {
-                cubuk.value = d.toplam ? d.islenen / d.toplam : 0;
-                if (d.durum === 'Suruyor') { setTimeout(bak, 1000); return; }
-                izlenenIs = null;
-                kutu.hidden = true;
-                if (d.durum === 'Hata') goster('stok-hata', d.mesaj); else goster('stok-mesaj', d.mesaj);
-                izgara.refresh();
-            }, function (h) { izlenenIs = null; kutu.hidden = true; hataGoster(h); });
-        }
-        bak();
+        XmlAktar.isBekle(isId, function (d) { cubuk.value = d.toplam ? d.islenen / d.toplam : 0; }).then(function (d) {
+            izlenenIs = null;
+            kutu.hidden = true;
+            if (d.durum === 'Hata') goster('stok-hata', d.mesaj); else goster('stok-mesaj', d.mesaj);
+            izgara.refresh();
+        }, function (h) { izlenenIs = null; kutu.hidden = true; hataGoster(h); });
     }
 
     function kaydet(tek) {

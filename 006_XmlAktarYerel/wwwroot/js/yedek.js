@@ -7,16 +7,7 @@
 
     function $(id) { return document.getElementById(id); }
 
-    // Through the layout's XmlAktar.istek (token and X-Requested-With); rejects with the server's "hata".
-    function istek(yontem, adres, govde) {
-        return XmlAktar.istek(adres, { method: yontem, body: govde }).then(function (y) {
-            if (y.status === 401) { location.href = '/giris'; throw new Error('Oturum kapandı, yeniden giriş yapın.'); }
-            if (!y.ok) throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-            return y.veri;
-        });
-    }
-
-    function goster(id, metin) { var el = $(id); el.textContent = metin || ''; el.hidden = !metin; }
+    var istek = XmlAktar.cagir, goster = XmlAktar.goster;
 
     var dugme = $('yedek-al');
     function bitir() { dugme.disabled = false; $('yedek-izleme').hidden = true; }
@@ -25,16 +16,11 @@
         goster('yedek-mesaj', ''); goster('yedek-hata', '');
         dugme.disabled = true;
         $('yedek-izleme').hidden = false;
-        istek('POST', '/yedek/al').then(function (c) {
-            (function bak() {
-                istek('GET', '/isler/' + encodeURIComponent(c.isId)).then(function (d) {
-                    if (d.durum === 'Suruyor') { setTimeout(bak, 1000); return; }
-                    bitir();
-                    var sonuc = d.sonuc || {};
-                    if (d.durum === 'Bitti' && sonuc.basarili) goster('yedek-mesaj', d.mesaj + (sonuc.yol ? ' ' + sonuc.yol : ''));
-                    else goster('yedek-hata', d.mesaj);
-                }, function (h) { bitir(); goster('yedek-hata', h.message); });
-            })();
+        istek('POST', '/yedek/al').then(function (c) { return XmlAktar.isBekle(c.isId); }).then(function (d) {
+            bitir();
+            var sonuc = d.sonuc || {};
+            if (d.durum === 'Bitti' && sonuc.basarili) goster('yedek-mesaj', d.mesaj + (sonuc.yol ? ' ' + sonuc.yol : ''));
+            else goster('yedek-hata', d.mesaj);
         }, function (h) { bitir(); goster('yedek-hata', h.message); });
     });
 })();
