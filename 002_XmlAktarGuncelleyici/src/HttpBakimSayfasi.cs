@@ -104,7 +104,7 @@ public sealed class HttpBakimSayfasi : IBakimSayfasi
                 baglam.Response.Close();
             }
             catch (Exception ex) when (ex is HttpListenerException or IOException or ObjectDisposedException)
-            { /* tek istemci hatası döngüyü indirmesin */ }
+            { baglam.Response.Abort(); /* tek istemci hatası döngüyü indirmesin */ }
         }
     }
 

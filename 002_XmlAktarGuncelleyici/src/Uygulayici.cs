@@ -128,9 +128,10 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
         await yerel.DurdurAsync(ct);
         await GeriDonAsync(Ayar.ProgramKlasoru(), ct);
 
+        // GeriDonAsync deletes the trace only when the restore worked, so a failed restore is
+        // retried at the next start.
         if (islem is null)
         {
-            File.Delete(iz);
             SilIlerleme();
             return null;
         }

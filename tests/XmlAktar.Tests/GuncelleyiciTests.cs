@@ -142,6 +142,26 @@ public sealed class GuncelleyiciTests : IDisposable
 	}
 
 	[Fact]
+	public async Task BozukIz_GeriKonamazsa_KalirVeSonrakiAcilistaTekrarDenenir()
+	{
+		// A corrupt trace, and a restore that fails because a file stands where the program folder goes.
+		Directory.CreateDirectory(Path.Combine(Klasor, "yedek", "veri"));
+		Directory.Move(Program, Path.Combine(Klasor, "yedek", "program"));
+		File.Copy(Path.Combine(Veri, "yerel.db"), Path.Combine(Klasor, "yedek", "veri", "yerel.db"));
+		File.WriteAllText(Program, "engel");
+		string iz = Path.Combine(Klasor, "uygulaniyor.json");
+		File.WriteAllText(iz, "{bozuk");
+
+		Assert.Null(await Yap().YaridaKalaniToparlaAsync(default));
+		Assert.True(File.Exists(iz));
+
+		File.Delete(Program);
+		Assert.Null(await Yap().YaridaKalaniToparlaAsync(default));
+		Assert.False(File.Exists(iz));
+		Assert.Equal("1.0.0", Icerik("program", Uygulayici.AnaProgram));
+	}
+
+	[Fact]
 	public async Task BakimSayfasi_PortuTutar_IlerlemeyiVerir_KapaninaBirakir()
 	{
 		TcpListener bos = new(IPAddress.Loopback, 0);
