@@ -214,10 +214,10 @@ public static class CariKodu
             kalip = Kalip(yon, CariKoduAyari.Varsayilan);
         }
 
-        // Sequential templates always show "0001" whatever their Hane, so a 3-digit format
-        // previews with four digits.
+        // Sequential templates show the first number padded to their Hane, as Ornek does, so a
+        // 3-digit format previews "001".
         return kalip.Sirali
-            ? kalip.Onek + "0001"
+            ? Sirali(kalip, 1)!
             : kalip.Onek + kimlikNo.Trim();
     }
 
