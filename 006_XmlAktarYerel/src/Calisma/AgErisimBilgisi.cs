@@ -19,6 +19,7 @@ public sealed record AgErisimBilgisi(bool AgdanErisim, int Port, string Bilgisay
     public static AgErisimBilgisi Olustur(IEnumerable<string> adresler, string bilgisayarAdi, IReadOnlyList<string> yerelIpler)
     {
         var port = 5200;
+        var sema = Uri.UriSchemeHttp;
         var agdan = false;
 
         foreach (var a in adresler)
@@ -26,7 +27,13 @@ public sealed record AgErisimBilgisi(bool AgdanErisim, int Port, string Bilgisay
             // "+:5200" gibi bir adres Uri'da geçerli olmadığı için önce 0.0.0.0'a çevrilir.
             if (!Uri.TryCreate(a.Replace("://+", "://0.0.0.0").Replace("://*", "://0.0.0.0"), UriKind.Absolute, out var uri))
                 continue;
-            port = uri.Port > 0 ? uri.Port : port;
+            // Once a network-reachable address is found, its port and scheme are kept, so a later
+            // loopback-only address does not replace them.
+            if (!agdan)
+            {
+                port = uri.Port > 0 ? uri.Port : port;
+                sema = uri.Scheme;
+            }
             // A "+" or "*" host is judged by the raw text, because the rewritten URL now holds
             // 0.0.0.0.
             var konak = a.Contains("://+") || a.Contains("://*") ? "+" : uri.Host;
@@ -37,16 +44,16 @@ public sealed record AgErisimBilgisi(bool AgdanErisim, int Port, string Bilgisay
         }
 
         var liste = new List<string>();
-        // If reachable, the list holds the machine name and then each local IP on the same port;
-        // otherwise only localhost.
+        // If reachable, the list holds the machine name and then each local IP on the same port and
+        // scheme; otherwise only localhost.
         if (agdan)
         {
-            liste.Add($"http://{bilgisayarAdi}:{port}");
-            foreach (var ip in yerelIpler) liste.Add($"http://{ip}:{port}");
+            liste.Add($"{sema}://{bilgisayarAdi}:{port}");
+            foreach (var ip in yerelIpler) liste.Add($"{sema}://{ip}:{port}");
         }
         else
         {
-            liste.Add($"http://localhost:{port}");
+            liste.Add($"{sema}://localhost:{port}");
         }
 
         return new AgErisimBilgisi(agdan, port, bilgisayarAdi, liste);

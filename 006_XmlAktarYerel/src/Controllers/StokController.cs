@@ -630,10 +630,9 @@ public sealed class StokController : AlanKontrolcusu
             {
                 continue;
             }
-            // A line matches when its MalHizmet equals the source's exactly, or when its tr-TR
-            // upper-case form equals the source's text. For example, source "KALEM" matches
-            // "kalem", but source "kalem" does not match "KALEM".
-            if (s.MalHizmet != kaynak.MalHizmet && s.MalHizmet.ToUpper(kultur) != kaynak.MalHizmet)
+            // A line matches when its MalHizmet equals the source's exactly, or when both tr-TR
+            // upper-case forms are equal. For example, source "Kalem" matches "kalem" and "KALEM".
+            if (s.MalHizmet != kaynak.MalHizmet && s.MalHizmet.ToUpper(kultur) != kaynak.MalHizmet.ToUpper(kultur))
             {
                 continue;
             }
