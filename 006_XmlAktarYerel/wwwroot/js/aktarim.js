@@ -161,7 +161,7 @@
                 if (sinif) (e.rowElement.get ? e.rowElement.get(0) : e.rowElement).classList.add(sinif);
             },
             errorRowEnabled: false,
-        onDataErrorOccurred: function (e) { hataGoster(e.error); }
+            onDataErrorOccurred: function (e) { hataGoster(e.error); }
         });
     }
 

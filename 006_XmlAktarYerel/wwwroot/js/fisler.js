@@ -11,17 +11,11 @@
     var hataGoster = alan.hata, temizle = alan.temizle;
 
     var para = { type: 'fixedPoint', precision: 2 };
-    var izgara = new DevExpress.ui.dxDataGrid($('fis-izgarasi'), {
+    var izgara = XmlAktar.listeIzgarasi($('fis-izgarasi'), hataGoster, {
         dataSource: new DevExpress.data.CustomStore({
             key: 'refno',
             load: function () { return istek('GET', '/fisler/liste?ay=' + encodeURIComponent($('fis-ay').value)); }
         }),
-        showBorders: true,
-        columnAutoWidth: true,
-        allowColumnResizing: true,
-        paging: { pageSize: 50 },
-        filterRow: { visible: true },
-        searchPanel: { visible: true, placeholder: 'Ara' },
         selection: { mode: 'multiple', showCheckBoxesMode: 'always' },
         noDataText: 'Bu ayda fiş yok.',
         columns: [
@@ -33,9 +27,7 @@
             { dataField: 'alacak', caption: 'Alacak', dataType: 'number', format: para },
             { dataField: 'kullanici', caption: 'Kullanıcı' },
             { dataField: 'kayitTarihi', caption: 'Kayıt Tarihi', dataType: 'datetime', format: 'dd.MM.yyyy HH:mm' }
-        ],
-        errorRowEnabled: false,
-        onDataErrorOccurred: function (e) { hataGoster(e.error); }
+        ]
     });
 
     function listele() { temizle(); izgara.clearSelection(); return izgara.refresh(); }

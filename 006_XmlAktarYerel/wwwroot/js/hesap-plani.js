@@ -12,15 +12,10 @@
 
     // The popup's HTML; an error answer is JSON with "hata".
     function html(adres) {
-        return fetch(adres, { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest', 'RequestVerificationToken': XmlAktar.belirtec() } })
-            .then(function (y) {
-                return y.text().then(function (metin) {
-                    if (y.ok) return metin;
-                    var veri = null;
-                    try { veri = JSON.parse(metin); } catch (e) { veri = null; }
-                    throw new Error((veri && veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
-                });
-            });
+        return XmlAktar.istek(adres, { headers: { 'Accept': 'text/html' } }).then(function (y) {
+            if (y.ok) return y.metin;
+            throw new Error((y.veri && y.veri.hata) || ('İstek yapılamadı (' + y.status + ').'));
+        });
     }
 
     // "120.01.005" -> "120.01"; "120" -> "" (the top level).

@@ -10,14 +10,8 @@
     var istek = XmlAktar.cagir, goster = XmlAktar.goster, alan = XmlAktar.mesajAlani('log-hata', 'log-mesaj');
     var hataGoster = alan.hata, temizle = alan.temizle;
 
-    var izgara = new DevExpress.ui.dxDataGrid($('log-izgarasi'), {
+    var izgara = XmlAktar.listeIzgarasi($('log-izgarasi'), hataGoster, {
         dataSource: new DevExpress.data.CustomStore({ key: 'id', load: function () { return istek('GET', '/log/liste'); } }),
-        showBorders: true,
-        columnAutoWidth: true,
-        allowColumnResizing: true,
-        paging: { pageSize: 50 },
-        filterRow: { visible: true },
-        searchPanel: { visible: true, placeholder: 'Ara' },
         noDataText: 'Log kaydı yok.',
         columns: [
             { dataField: 'tarih', caption: 'Tarih' },
@@ -25,9 +19,7 @@
             { dataField: 'aciklama', caption: 'Açıklama' },
             { dataField: 'faturaTuru', caption: 'Fatura Türü' },
             { dataField: 'dosyaAdi', caption: 'Dosya' }
-        ],
-        errorRowEnabled: false,
-        onDataErrorOccurred: function (e) { hataGoster(e.error); }
+        ]
     });
 
     $('log-yenile').addEventListener('click', function () { temizle(); izgara.refresh(); });

@@ -1,8 +1,8 @@
 /*
  * Shared by every page: XmlAktar.istek sends a request with the antiforgery token from the layout's
  * meta tag and the X-Requested-With header (without it 401/403/409 come back as redirects), and
- * reads the JSON answer. XmlAktar.cagir, goster, mesajAlani and isBekle are the page scripts'
- * shorthands on top of it. It also runs the display-preferences dialog (GET/POST /gorunum).
+ * reads the JSON answer. XmlAktar.cagir, goster, mesajAlani, isBekle and listeIzgarasi are the page
+ * scripts' shorthands on top of it. It also runs the display-preferences dialog (GET/POST /gorunum).
  */
 (function () {
     "use strict";
@@ -12,7 +12,7 @@
         return m ? m.content : "";
     }
 
-    // Resolves to { ok, status, veri }; veri is the parsed JSON body or null.
+    // Resolves to { ok, status, veri, metin }; veri is the parsed JSON body or null, metin the raw body.
     function istek(adres, secenek) {
         secenek = secenek || {};
         var basliklar = Object.assign({
@@ -30,7 +30,7 @@
                 return yanit.text().then(function (metin) {
                     var veri = null;
                     try { veri = metin ? JSON.parse(metin) : null; } catch (e) { veri = null; }
-                    return { ok: yanit.ok, status: yanit.status, veri: veri };
+                    return { ok: yanit.ok, status: yanit.status, veri: veri, metin: metin };
                 });
             });
     }
@@ -73,7 +73,22 @@
         });
     }
 
-    window.XmlAktar = { belirtec: belirtec, istek: istek, cagir: cagir, goster: goster, mesajAlani: mesajAlani, isBekle: isBekle };
+    // The list pages' grid: borders, resizable auto-width columns, 50 rows a page, a filter row and a
+    // search panel; load errors go to hataGoster instead of the grid's error row.
+    function listeIzgarasi(kutu, hataGoster, ayarlar) {
+        return new DevExpress.ui.dxDataGrid(kutu, Object.assign({
+            showBorders: true,
+            columnAutoWidth: true,
+            allowColumnResizing: true,
+            paging: { pageSize: 50 },
+            filterRow: { visible: true },
+            searchPanel: { visible: true, placeholder: "Ara" },
+            errorRowEnabled: false,
+            onDataErrorOccurred: function (e) { hataGoster(e.error); }
+        }, ayarlar));
+    }
+
+    window.XmlAktar = { belirtec: belirtec, istek: istek, cagir: cagir, goster: goster, mesajAlani: mesajAlani, isBekle: isBekle, listeIzgarasi: listeIzgarasi };
 
     var pencere = document.getElementById("gorunum-penceresi");
     var ac = document.getElementById("gorunum-ac");

@@ -11,7 +11,7 @@
     var istek = XmlAktar.cagir, goster = XmlAktar.goster, alan = XmlAktar.mesajAlani('eslesme-hata', 'eslesme-mesaj');
     var hataGoster = alan.hata, temizle = alan.temizle;
 
-    var izgara = new DevExpress.ui.dxDataGrid($('eslesme-izgarasi'), {
+    var izgara = XmlAktar.listeIzgarasi($('eslesme-izgarasi'), hataGoster, {
         dataSource: new DevExpress.data.CustomStore({
             key: 'id',
             load: function () { return istek('GET', '/stok-eslesmeleri/liste'); },
@@ -23,12 +23,6 @@
                 return istek('PUT', '/stok-eslesmeleri/' + id, govde).catch(function (h) { hataGoster(h); throw h; });
             }
         }),
-        showBorders: true,
-        columnAutoWidth: true,
-        allowColumnResizing: true,
-        paging: { pageSize: 50 },
-        filterRow: { visible: true },
-        searchPanel: { visible: true, placeholder: 'Ara' },
         selection: { mode: 'multiple', showCheckBoxesMode: 'always' },
         editing: { mode: 'cell', allowUpdating: true },
         noDataText: 'Kayıtlı eşleştirme yok.',
@@ -47,9 +41,7 @@
             { dataField: 'kullanimSayisi', caption: 'Kullanım', dataType: 'number', allowEditing: false },
             { dataField: 'sonKullanim', caption: 'Son Kullanım', allowEditing: false },
             { dataField: 'kaydeden', caption: 'Kaydeden', allowEditing: false }
-        ],
-        errorRowEnabled: false,
-        onDataErrorOccurred: function (e) { hataGoster(e.error); }
+        ]
     });
 
     $('eslesme-yenile').addEventListener('click', function () { temizle(); izgara.refresh(); });
