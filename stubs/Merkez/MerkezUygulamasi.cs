@@ -1,5 +1,5 @@
 /*
- * Stand-in for the central server (Merkezi Sunucu) that 006's MerkezIstemcisi and LisansBirakici
+ * Stand-in for the central server (Merkezi Sunucu) that XmlAktar.Yerel's MerkezIstemcisi and LisansBirakici
  * call under /api/v1. It holds no office and no licence key, so every licence call (activate,
  * renew, release) is refused with 401 and GecersizAnahtar. The other paths take the device-key
  * header as given: the version offer and package come from PaketKlasoru (see PaketKlasoru), and

@@ -1,6 +1,6 @@
 /*
  * Stand-in for System.ServiceProcess.ServiceController (Windows service manager) on non-Windows
- * builds, with only the members 002 calls. A service is a local process: Start runs the command
+ * builds, with only the members XmlAktar.Guncelleyici calls. A service is a local process: Start runs the command
  * line in the environment variable SERVIS_<name> through /bin/sh -c (use "exec" so the signal
  * reaches the program itself) and writes its process id to <name>.pid in SERVIS_KLASORU (default:
  * the temp folder). The service is Running while that id names a live process, Stopped otherwise;

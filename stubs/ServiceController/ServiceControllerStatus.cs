@@ -1,6 +1,6 @@
 /*
  * Stand-in for System.ServiceProcess.ServiceControllerStatus (Windows service manager) on
- * non-Windows builds: only the states that 002 and the stand-in ServiceController use, with the
+ * non-Windows builds: only the states that XmlAktar.Guncelleyici and the stand-in ServiceController use, with the
  * Windows values.
  */
 namespace System.ServiceProcess;

@@ -1,4 +1,4 @@
-// Tests for the core (005): reading UBL-TR, acceptance, checks, voucher drafts, customer codes,
+// Tests for the core (XmlAktar.Cekirdek): reading UBL-TR, acceptance, checks, voucher drafts, customer codes,
 // stock lines and the transfer service against a test double of the target program.
 using System.Text;
 using XmlAktar.Cekirdek;

@@ -1,4 +1,4 @@
-// Tests for the invoice view (005's FaturaGorunumu) and the view process (003) run on standard input.
+// Tests for the invoice view (XmlAktar.Cekirdek's FaturaGorunumu) and the view process (XmlAktar.GorunumSureci) run on standard input.
 using System.Diagnostics;
 using System.Text;
 using XmlAktar.Cekirdek.Gorunum;
@@ -52,10 +52,10 @@ public class GorunumTests
 	[InlineData(false, "Gib")]
 	public async Task GorunumSureci_StandartGirdidekiFaturayiYazar(bool sablonlu, string tur)
 	{
-		// The built 003 program sits beside this test assembly's tree: <root>/003_part/bin/<cfg>/<tfm>/.
+		// The built XmlAktar.GorunumSureci program sits beside this test assembly's tree: <root>/XmlAktar.GorunumSureci/bin/<cfg>/<tfm>/.
 		var tfm = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
 		string kok = tfm.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-		string dll = Path.Combine(kok, "003_part", "bin", tfm.Parent.Name, tfm.Name, "XmlAktar.GorunumSureci.dll");
+		string dll = Path.Combine(kok, "XmlAktar.GorunumSureci", "bin", tfm.Parent.Name, tfm.Name, "XmlAktar.GorunumSureci.dll");
 		var bilgi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
 		bilgi.ArgumentList.Add(dll);
 

@@ -1,4 +1,4 @@
-// Tests for the updater (002): applying an approved package through Uygulayici, refusing a bad one,
+// Tests for the updater (XmlAktar.Guncelleyici): applying an approved package through Uygulayici, refusing a bad one,
 // rolling back a failed start, recovering an interrupted apply, and the maintenance page.
 using System.IO.Compression;
 using System.Net;
@@ -40,7 +40,7 @@ public sealed class GuncelleyiciTests : IDisposable
 		Options.Create(new GuncelleyiciAyarlari { VeriKlasoru = Veri, UygulamaKlasoru = Program, SaglikSuresiSn = saglikSn }),
 		TimeProvider.System, NullLogger<Uygulayici>.Instance);
 
-	/// <summary>Writes 1.1.0.zip (main program holding <paramref name="ana"/>, or none) and has 006 offer it with its hash.</summary>
+	/// <summary>Writes 1.1.0.zip (main program holding <paramref name="ana"/>, or none) and has XmlAktar.Yerel offer it with its hash.</summary>
 	private void Paket(string? ana, string? sha256 = null)
 	{
 		string kaynak = Directory.CreateDirectory(Path.Combine(_kok, "paket")).FullName;

@@ -1,4 +1,4 @@
-// Tests for the transfer screen and the list pages of the web app (006) through the app as
+// Tests for the transfer screen and the list pages of the web app (XmlAktar.Yerel) through the app as
 // Program.cs joins it: each page sits behind the firm and year choice and renders with its script
 // for a user who holds them; an invoice of the list renders its view page and its F1 popup.
 // The user is signed in with a cookie made by the app's own cookie options and key ring.

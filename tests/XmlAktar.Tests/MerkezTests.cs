@@ -1,5 +1,5 @@
 /*
- * The central-server jobs of 006 (licence, password recovery, updates, support requests, error
+ * The central-server jobs of XmlAktar.Yerel (licence, password recovery, updates, support requests, error
  * reports) run through the app's own services and controllers as its host joins them, against the
  * stand-in stubs/Merkez started in-process on a free loopback port. A few refusals that the
  * stand-in never gives (it knows no key) come from a double in front of the "Merkez" client.

@@ -1,4 +1,4 @@
-// The browser pages of the web app (006) through its own pipeline: the forms with their antiforgery
+// The browser pages of the web app (XmlAktar.Yerel) through its own pipeline: the forms with their antiforgery
 // token, the forced password change, the login limit, users, settings, display preferences and
 // the admin pages rendered in the shared layout. Requests come from loopback, as on the office PC.
 using System.Net;

@@ -1,4 +1,4 @@
-// Tests for the contracts (001): licence key text, signatures, version numbers and Istanbul time.
+// Tests for the contracts (XmlAktar.Sozlesme): licence key text, signatures, version numbers and Istanbul time.
 using System.Security.Cryptography;
 using System.Text;
 using XmlAktar.Sozlesme;

@@ -1,4 +1,4 @@
-// Tests for the web app (006): its start, the password-reset command and the sign-in redirect
+// Tests for the web app (XmlAktar.Yerel): its start, the password-reset command and the sign-in redirect
 // through the app as Program.cs joins it, then the rules those jobs rest on, each on a database of
 // its own in memory.
 using System.Net;

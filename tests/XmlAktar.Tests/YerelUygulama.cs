@@ -1,4 +1,4 @@
-// The web app (006) as Program.cs joins it, on a temp data folder of its own, with the licence
+// The web app (XmlAktar.Yerel) as Program.cs joins it, on a temp data folder of its own, with the licence
 // renewal and version check off and the central server pointed at a closed local port.
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;

@@ -1,4 +1,4 @@
-// Tests for Zirve access (004): only the rules that run before any server is reached.
+// Tests for Zirve access (XmlAktar.Zirve): only the rules that run before any server is reached.
 using System.Data;
 using System.Globalization;
 using Microsoft.Data.SqlClient;
