@@ -11,10 +11,10 @@ namespace XmlAktar.Sozlesme.Api
 
         static JsonSerializerOptions Olustur()
         {
-            var Cop = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+            var ayar = new JsonSerializerOptions(JsonSerializerDefaults.Web);
             // True adds the default resolver; later setters then throw.
-            Cop.MakeReadOnly(true);
-            return Cop;
+            ayar.MakeReadOnly(true);
+            return ayar;
         }
     }
 }
