@@ -96,7 +96,7 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
             return null;
         }
 
-        return await UygulaAsync(eski, yeni, durum.Sha256!, ct);
+        return await UygulaAsync(eski, yeni, durum.Sha256, ct);
     }
 
     /// <summary>
