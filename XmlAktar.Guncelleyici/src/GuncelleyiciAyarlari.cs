@@ -5,6 +5,8 @@
  * resolves to the folder above it. DenetimAraligiSn is not clamped here; the loop applies the
  * 10-second floor.
  */
+using XmlAktar.Sozlesme.Guncelleme;
+
 namespace XmlAktar.Guncelleyici;
 
 /// <summary>Güncelleyici hizmeti ayarları (appsettings.json → "Guncelleyici").</summary>
@@ -25,7 +27,7 @@ public sealed class GuncelleyiciAyarlari
     public string? YerelAdres { get; set; }
 
     /// <summary>Güncelleme yönergesinin bulunduğu yer (gelen kutusu).</summary>
-    public string GuncellemeKlasoru => Path.Combine(VeriKlasoru, "guncelleme");
+    public string GuncellemeKlasoru => Path.Combine(VeriKlasoru, GuncelleyiciSozlesmesi.Klasor);
 
     /// <summary>Uygulamanın kurulu olduğu klasörün tam yolu.</summary>
     public string ProgramKlasoru()

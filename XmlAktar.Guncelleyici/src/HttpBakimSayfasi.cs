@@ -89,7 +89,7 @@ public sealed class HttpBakimSayfasi : IBakimSayfasi
             {
                 // Only this exact path, compared case-insensitively, gets progress JSON; every
                 // other path, including the root, gets the maintenance page.
-                var ilerlemeSorgusu = string.Equals(baglam.Request.Url?.AbsolutePath, "/guncelleme/ilerleme/durum", StringComparison.OrdinalIgnoreCase);
+                var ilerlemeSorgusu = string.Equals(baglam.Request.Url?.AbsolutePath, GuncelleyiciSozlesmesi.IlerlemeYolu, StringComparison.OrdinalIgnoreCase);
                 // The volatile field is read once, so the length and the bytes written come from
                 // one snapshot even if Ilerleme replaces it mid-request.
                 var govde = ilerlemeSorgusu ? _ilerleme : Govde;

@@ -43,8 +43,8 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
     private GuncelleyiciAyarlari Ayar => ayarlar.Value;
 
     private string Klasor => Ayar.GuncellemeKlasoru;
-    private string YedekProgram => Path.Combine(Klasor, "yedek", "program");
-    private string YedekVeri => Path.Combine(Klasor, "yedek", "veri");
+    private string YedekProgram => Path.Combine(Klasor, GuncelleyiciSozlesmesi.YedekKlasoru, "program");
+    private string YedekVeri => Path.Combine(Klasor, GuncelleyiciSozlesmesi.YedekKlasoru, "veri");
     private string Acilan => Path.Combine(Klasor, "acilan");
 
     /// <summary>
@@ -54,7 +54,7 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
     {
         // A missing file, invalid JSON or a JSON null all give the empty state; other read errors
         // still propagate.
-        string dosya = Path.Combine(Klasor, "guncelleyici.json");
+        string dosya = Path.Combine(Klasor, GuncelleyiciSozlesmesi.DurumDosyasi);
         try
         {
             return File.Exists(dosya)
@@ -307,9 +307,9 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
         }
 
         GuncellemeSonucu sonuc = new(eski, yeni, basarili, hata, zaman.GetUtcNow());
-        YazJson(Path.Combine(Klasor, "sonuc.json"), sonuc);
+        YazJson(Path.Combine(Klasor, GuncelleyiciSozlesmesi.SonucDosyasi), sonuc);
 
-        YazJson(Path.Combine(Klasor, "guncelleyici.json"),
+        YazJson(Path.Combine(Klasor, GuncelleyiciSozlesmesi.DurumDosyasi),
             new GuncelleyiciDurumu(basarili ? null : yeni, zaman.GetUtcNow()));
         SilIlerleme();
 
@@ -333,7 +333,7 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
         bakim.Ilerleme(ilerleme);
         try
         {
-            YazJson(Path.Combine(Klasor, "ilerleme.json"), ilerleme);
+            YazJson(Path.Combine(Klasor, GuncelleyiciSozlesmesi.IlerlemeDosyasi), ilerleme);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -345,7 +345,7 @@ public sealed partial class Uygulayici(IYerelServis yerel, IBakimSayfasi bakim, 
     {
         try
         {
-            File.Delete(Path.Combine(Klasor, "ilerleme.json"));
+            File.Delete(Path.Combine(Klasor, GuncelleyiciSozlesmesi.IlerlemeDosyasi));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
