@@ -113,7 +113,7 @@ public sealed partial class AktarimServisi
     {
         try
         {
-            return await ih.FisYazAsync(fis).ConfigureAwait(false);
+            return await _hedef.FisYazAsync(fis).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

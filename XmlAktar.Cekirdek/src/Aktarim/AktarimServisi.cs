@@ -33,17 +33,17 @@ public sealed partial class AktarimServisi
     /// </summary>
     private const string KayitVarYazmaHatasi = "kayıt zaten var";
 
-    private readonly IHedefProgram ih;
+    private readonly IHedefProgram _hedef;
 
     /// <summary>
     /// Year passed to FaturaKontrolu.Kontrol on every check.
     /// </summary>
-    private readonly int ii;
+    private readonly int _yil;
 
     public AktarimServisi(IHedefProgram hedef, int yil)
     {
-        ih = hedef ?? throw new ArgumentNullException(nameof(hedef));
-        ii = yil;
+        _hedef = hedef ?? throw new ArgumentNullException(nameof(hedef));
+        _yil = yil;
     }
 
     /// <summary>
@@ -96,7 +96,7 @@ public sealed partial class AktarimServisi
             {
                 try
                 {
-                    var eslenen = await ih.CariBulAsync(yon, kimlik).ConfigureAwait(false);
+                    var eslenen = await _hedef.CariBulAsync(yon, kimlik).ConfigureAwait(false);
                     if (!string.IsNullOrWhiteSpace(eslenen.Kod))
                     {
                         cariKodu = eslenen.Kod;
@@ -128,7 +128,7 @@ public sealed partial class AktarimServisi
             }
 
             var hesap = new HesapAtamasi(KullanilanHesaplar(fatura, ayarlar, taslakYuv), cariKodu);
-            var durum = FaturaKontrolu.Kontrol(fatura, yon, hesap, ii, s.HesapPlaniOlustur);
+            var durum = FaturaKontrolu.Kontrol(fatura, yon, hesap, _yil, s.HesapPlaniOlustur);
             sonuclar.Add(
                 new EslestirmeSonucu(
                     fatura,
@@ -156,7 +156,7 @@ public sealed partial class AktarimServisi
             (HesapKoduAyari Ayar, string Hata) okunan;
             try
             {
-                var ayar = await ih.HesapKodlariniOkuAsync(hangi).ConfigureAwait(false);
+                var ayar = await _hedef.HesapKodlariniOkuAsync(hangi).ConfigureAwait(false);
                 okunan = (ayar, null);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -215,7 +215,7 @@ public sealed partial class AktarimServisi
                 var taraf = TarafSec(fatura, yon);
                 // The check is repeated because the account assignment may have been changed since
                 // matching.
-                var ret = FaturaKontrolu.Kontrol(fatura, yon, hesap, ii, s.HesapPlaniOlustur);
+                var ret = FaturaKontrolu.Kontrol(fatura, yon, hesap, _yil, s.HesapPlaniOlustur);
                 if (ret != "")
                 {
                     sonuclar[i] = new FaturaAktarimSonucu(fatura.DosyaYolu, "", ret, null);
@@ -226,7 +226,7 @@ public sealed partial class AktarimServisi
                 // batch counts as a duplicate before the target is asked; a missing identity is
                 // keyed as an empty string in both places.
                 var mukerrerMi = s.TekFis && tekKurulacak.Contains((fatura.FaturaNo, taraf.KimlikNo is not null ? taraf.KimlikNo : ""));
-                if (!mukerrerMi && await ih.MukerrerMiAsync(fatura.FaturaNo, taraf.KimlikNo is not null ? taraf.KimlikNo : "").ConfigureAwait(false))
+                if (!mukerrerMi && await _hedef.MukerrerMiAsync(fatura.FaturaNo, taraf.KimlikNo is not null ? taraf.KimlikNo : "").ConfigureAwait(false))
                 {
                     mukerrerMi = true;
                 }
@@ -296,7 +296,7 @@ public sealed partial class AktarimServisi
                 return HataSonucu(fatura.DosyaYolu, uretimHata);
             }
 
-            var yaz = await ih.FisYazAsync(fis).ConfigureAwait(false);
+            var yaz = await _hedef.FisYazAsync(fis).ConfigureAwait(false);
             if (!yaz.Basarili)
             {
                 return YazmaHatasiSonucu(fatura.DosyaYolu, YazmaHatasiNotu(yaz));
@@ -340,7 +340,7 @@ public sealed partial class AktarimServisi
             return (null, "cari olarak yazılacak kimlik numarası (TC/vergi) yok");
         }
 
-        var bul = await ih.CariAcAsync(yon, taraf.KimlikNo, CariKodu.Ad(taraf.Unvan)).ConfigureAwait(false);
+        var bul = await _hedef.CariAcAsync(yon, taraf.KimlikNo, CariKodu.Ad(taraf.Unvan)).ConfigureAwait(false);
         // Success needs both the success flag and a non-empty code; a failure without an error
         // message yields an empty error text.
         return bul.Basarili && !string.IsNullOrEmpty(bul.Kod) ? (bul.Kod, "") : (null, bul.Hata ?? "");
@@ -371,7 +371,7 @@ public sealed partial class AktarimServisi
         var tamam = 0;
         for (var i = 0; i < gruplar.Count; i++)
         {
-            var (kimlik, satirlar2) = gruplar[i];
+            var (kimlik, grupSatirlari) = gruplar[i];
             var (fatura, yon) = faturalar[kimlik];
             var tasindi = false;
             FaturaAktarimSonucu sonuc;
@@ -379,26 +379,26 @@ public sealed partial class AktarimServisi
             {
                 var taraf = TarafSec(fatura, yon);
                 var mukerrerMi = s.TekFis && tekKurulacak.Contains((fatura.FaturaNo, taraf.KimlikNo is not null ? taraf.KimlikNo : ""));
-                if (!mukerrerMi && await ih.MukerrerMiAsync(fatura.FaturaNo, taraf.KimlikNo is not null ? taraf.KimlikNo : "").ConfigureAwait(false))
+                if (!mukerrerMi && await _hedef.MukerrerMiAsync(fatura.FaturaNo, taraf.KimlikNo is not null ? taraf.KimlikNo : "").ConfigureAwait(false))
                 {
                     mukerrerMi = true;
                 }
 
                 if (mukerrerMi)
                 {
-                    sonuc = StokSatirlariniReddet(satirlar2, kimlik, "RED-Fiş kaydı var.", null);
+                    sonuc = StokSatirlariniReddet(grupSatirlari, kimlik, "RED-Fiş kaydı var.", null);
                 }
                 else
                 {
-                    var satirSepeti = StokFisOlusturucu.Birlestir(satirlar2);
+                    var satirSepeti = StokFisOlusturucu.Birlestir(grupSatirlari);
                     // Indeks is sonuclar.Count before this iteration adds its result, so it equals
                     // the position where this invoice's result will sit.
-                    var baglam = new StokFisBaglami(sonuclar.Count, kimlik, satirlar2, satirSepeti, fatura, yon);
+                    var baglam = new StokFisBaglami(sonuclar.Count, kimlik, grupSatirlari, satirSepeti, fatura, yon);
                     if (!StokFisOlusturucu.KaydedilebilirMi(satirSepeti))
                     {
                         // Unsaveable rows get an empty result in normal mode and are left
                         // unmarked; in TekFis mode they are marked with the conflict message.
-                        sonuc = StokSatirlariniReddet(satirlar2, kimlik, s);
+                        sonuc = StokSatirlariniReddet(grupSatirlari, kimlik, s);
                     }
                     else if (s.TekFis)
                     {
@@ -417,7 +417,7 @@ public sealed partial class AktarimServisi
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                sonuc = StokSatirlariniReddet(satirlar2, kimlik, "Fiş kaydı başarısız: " + Ozetler(ex), Ozetler(ex));
+                sonuc = StokSatirlariniReddet(grupSatirlari, kimlik, "Fiş kaydı başarısız: " + Ozetler(ex), Ozetler(ex));
             }
 
             sonuclar.Add(sonuc);
@@ -446,48 +446,48 @@ public sealed partial class AktarimServisi
         return sonuclar;
     }
 
-    private async Task<FaturaAktarimSonucu> StokFisiKaydedAsync(StokFisBaglami i)
+    private async Task<FaturaAktarimSonucu> StokFisiKaydedAsync(StokFisBaglami baglam)
     {
         using (var islem = Islem())
         {
-            var (fis, carikodu, bildirim, hata) = await StokFisiUretAsync(i).ConfigureAwait(false);
+            var (fis, carikodu, bildirim, hata) = await StokFisiUretAsync(baglam).ConfigureAwait(false);
             if (fis == null)
             {
-                return StokSatirlariniReddet(i.Ham, i.FaturaKimligi, "Fiş kaydı başarısız: " + hata, hata);
+                return StokSatirlariniReddet(baglam.Ham, baglam.FaturaKimligi, "Fiş kaydı başarısız: " + hata, hata);
             }
 
-            var yaz = await ih.FisYazAsync(fis).ConfigureAwait(false);
+            var yaz = await _hedef.FisYazAsync(fis).ConfigureAwait(false);
             if (!yaz.Basarili)
             {
-                return YazmaHatasiSonucu(i, YazmaHatasiNotu(yaz));
+                return YazmaHatasiSonucu(baglam, YazmaHatasiNotu(yaz));
             }
 
             islem.Complete();
             // Account codes are copied onto the original rows only after the transaction
             // completes, so a rolled-back account is never recorded on them and the rows stop
             // asking for a new account.
-            CarkodlariniYaz(i.Ham, carikodu);
-            return StokSatirlariniReddet(i.Ham, i.FaturaKimligi, "OK", bildirim);
+            CarkodlariniYaz(baglam.Ham, carikodu);
+            return StokSatirlariniReddet(baglam.Ham, baglam.FaturaKimligi, "OK", bildirim);
         }
     }
 
-    private async Task<(FisTaslagi Fis, string Carikodu, string Bildirim, string Hata)> StokFisiUretAsync(StokFisBaglami i)
+    private async Task<(FisTaslagi Fis, string Carikodu, string Bildirim, string Hata)> StokFisiUretAsync(StokFisBaglami baglam)
     {
-        var taraf = TarafSec(i.Fatura, i.Yon);
+        var taraf = TarafSec(baglam.Fatura, baglam.Yon);
         string carikodu = null;
         string bildirim = null;
         // One account is opened per invoice and its code written onto every merged row that asked
         // for it, before the voucher is built from those rows.
-        if (i.Satirlar.Any(k => k.AcilacakCari))
+        if (baglam.Satirlar.Any(k => k.AcilacakCari))
         {
-            var ek = await CariOlusturAsync(i.Yon, taraf).ConfigureAwait(false);
+            var ek = await CariOlusturAsync(baglam.Yon, taraf).ConfigureAwait(false);
             if (ek.Kod == null)
             {
                 return (null, null, null, ek.Hata);
             }
 
             carikodu = ek.Kod;
-            foreach (var satir in i.Satirlar.Where(k => k.AcilacakCari))
+            foreach (var satir in baglam.Satirlar.Where(k => k.AcilacakCari))
             {
                 satir.HesapKodu = carikodu;
             }
@@ -496,7 +496,7 @@ public sealed partial class AktarimServisi
         }
 
         // An unnamed party is passed as an empty string, and the voucher takes the invoice date.
-        var fis = StokFisOlusturucu.Olustur(i.Satirlar, taraf.Unvan ?? "", i.Fatura.Tarih);
+        var fis = StokFisOlusturucu.Olustur(baglam.Satirlar, taraf.Unvan ?? "", baglam.Fatura.Tarih);
         return (fis, carikodu, bildirim, null);
     }
 
@@ -595,9 +595,9 @@ public sealed partial class AktarimServisi
             TransactionScopeAsyncFlowOption.Enabled);
     }
 
-    private static string YazmaHatasiNotu(FisYazmaSonucu i)
+    private static string YazmaHatasiNotu(FisYazmaSonucu yazma)
     {
-        return i.Hata ?? "";
+        return yazma.Hata ?? "";
     }
 
     private static Taraf TarafSec(Fatura fatura, Yon yon)
