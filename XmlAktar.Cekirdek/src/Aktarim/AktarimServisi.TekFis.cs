@@ -103,7 +103,7 @@ public sealed partial class AktarimServisi
                 continue;
             }
 
-            CarkodlariniYaz(b.Ham, carikodu);
+            CariKodlariniYaz(b.Ham, carikodu);
             sonuclar[b.Indeks] = StokSatirlariniReddet(b.Ham, b.FaturaKimligi, "OK", bildirim);
         }
     }

@@ -256,7 +256,7 @@ public sealed partial class AktarimServisi
                     continue;
                 }
 
-                sonuclar[i] = await AnaFisiKaydedAsync(fatura, yon, hesap, s).ConfigureAwait(false);
+                sonuclar[i] = await AnaFisiKaydetAsync(fatura, yon, hesap, s).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -284,7 +284,7 @@ public sealed partial class AktarimServisi
         return sonuclar;
     }
 
-    private async Task<FaturaAktarimSonucu> AnaFisiKaydedAsync(Fatura fatura, Yon yon, HesapAtamasi hesap, AktarimSecenekleri s)
+    private async Task<FaturaAktarimSonucu> AnaFisiKaydetAsync(Fatura fatura, Yon yon, HesapAtamasi hesap, AktarimSecenekleri s)
     {
         // Returning without Complete disposes the scope uncompleted, so an account opened in
         // AnaFisiUretAsync is not committed when the voucher write fails.
@@ -411,7 +411,7 @@ public sealed partial class AktarimServisi
                     }
                     else
                     {
-                        sonuc = await StokFisiKaydedAsync(baglam).ConfigureAwait(false);
+                        sonuc = await StokFisiKaydetAsync(baglam).ConfigureAwait(false);
                     }
                 }
             }
@@ -446,7 +446,7 @@ public sealed partial class AktarimServisi
         return sonuclar;
     }
 
-    private async Task<FaturaAktarimSonucu> StokFisiKaydedAsync(StokFisBaglami baglam)
+    private async Task<FaturaAktarimSonucu> StokFisiKaydetAsync(StokFisBaglami baglam)
     {
         using (var islem = Islem())
         {
@@ -466,7 +466,7 @@ public sealed partial class AktarimServisi
             // Account codes are copied onto the original rows only after the transaction
             // completes, so a rolled-back account is never recorded on them and the rows stop
             // asking for a new account.
-            CarkodlariniYaz(baglam.Ham, carikodu);
+            CariKodlariniYaz(baglam.Ham, carikodu);
             return StokSatirlariniReddet(baglam.Ham, baglam.FaturaKimligi, "OK", bildirim);
         }
     }
@@ -521,7 +521,7 @@ public sealed partial class AktarimServisi
         return new FaturaAktarimSonucu(kimlik, sonuc, null, log);
     }
 
-    private static void CarkodlariniYaz(List<StokSatiri> satirlar, string kod)
+    private static void CariKodlariniYaz(List<StokSatiri> satirlar, string kod)
     {
         if (kod == null)
         {
