@@ -71,7 +71,7 @@ public sealed partial class AktarimServisi
                 var (fis, carikodu, bildirim, hata) = await StokFisiUretAsync(b).ConfigureAwait(false);
                 if (fis == null)
                 {
-                    sonuclar[b.Indeks] = StokSatirlariniReddet(b.Ham, b.FaturaKimligi, StokFisOlusturucu.TekFiseAlinmadi, hata);
+                    sonuclar[b.Indeks] = SonucuSatirlaraYaz(b.Ham, b.FaturaKimligi, StokFisOlusturucu.TekFiseAlinmadi, hata);
                     continue;
                 }
 
@@ -80,7 +80,7 @@ public sealed partial class AktarimServisi
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                sonuclar[b.Indeks] = StokSatirlariniReddet(b.Ham, b.FaturaKimligi, "Fiş kaydı başarısız: " + Ozetler(ex), Ozetler(ex));
+                sonuclar[b.Indeks] = SonucuSatirlaraYaz(b.Ham, b.FaturaKimligi, "Fiş kaydı başarısız: " + Ozetler(ex), Ozetler(ex));
             }
         }
 
@@ -89,7 +89,7 @@ public sealed partial class AktarimServisi
         if (!AnaFisOlusturucu.DengeliMi(tek))
         {
             foreach (var (b, _, _) in alinanlar)
-                sonuclar[b.Indeks] = StokSatirlariniReddet(b.Ham, b.FaturaKimligi, StokFisOlusturucu.TekFiseAlinmadi, FaturaKontrolu.DengesizFisMesaji);
+                sonuclar[b.Indeks] = SonucuSatirlaraYaz(b.Ham, b.FaturaKimligi, StokFisOlusturucu.TekFiseAlinmadi, FaturaKontrolu.DengesizFisMesaji);
             return;
         }
 
@@ -104,7 +104,7 @@ public sealed partial class AktarimServisi
             }
 
             CariKodlariniYaz(b.Ham, carikodu);
-            sonuclar[b.Indeks] = StokSatirlariniReddet(b.Ham, b.FaturaKimligi, "OK", bildirim);
+            sonuclar[b.Indeks] = SonucuSatirlaraYaz(b.Ham, b.FaturaKimligi, "OK", bildirim);
         }
     }
 

@@ -340,10 +340,10 @@ public sealed partial class AktarimServisi
             return (null, "cari olarak yazılacak kimlik numarası (TC/vergi) yok");
         }
 
-        var bul = await _hedef.CariAcAsync(yon, taraf.KimlikNo, CariKodu.Ad(taraf.Unvan)).ConfigureAwait(false);
+        var acilan = await _hedef.CariAcAsync(yon, taraf.KimlikNo, CariKodu.Ad(taraf.Unvan)).ConfigureAwait(false);
         // Success needs both the success flag and a non-empty code; a failure without an error
         // message yields an empty error text.
-        return bul.Basarili && !string.IsNullOrEmpty(bul.Kod) ? (bul.Kod, "") : (null, bul.Hata ?? "");
+        return acilan.Basarili && !string.IsNullOrEmpty(acilan.Kod) ? (acilan.Kod, "") : (null, acilan.Hata ?? "");
     }
 
     public async Task<IReadOnlyList<FaturaAktarimSonucu>> StokAktarAsync(IReadOnlyList<StokSatiri> satirlar, IReadOnlyDictionary<string, (Fatura Fatura, Yon Yon)> faturalar, AktarimSecenekleri s, IProgress<int> ilerleme = null)
@@ -386,7 +386,7 @@ public sealed partial class AktarimServisi
 
                 if (mukerrerMi)
                 {
-                    sonuc = StokSatirlariniReddet(grupSatirlari, kimlik, "RED-Fiş kaydı var.", null);
+                    sonuc = SonucuSatirlaraYaz(grupSatirlari, kimlik, "RED-Fiş kaydı var.", null);
                 }
                 else
                 {
@@ -417,7 +417,7 @@ public sealed partial class AktarimServisi
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                sonuc = StokSatirlariniReddet(grupSatirlari, kimlik, "Fiş kaydı başarısız: " + Ozetler(ex), Ozetler(ex));
+                sonuc = SonucuSatirlaraYaz(grupSatirlari, kimlik, "Fiş kaydı başarısız: " + Ozetler(ex), Ozetler(ex));
             }
 
             sonuclar.Add(sonuc);
@@ -453,7 +453,7 @@ public sealed partial class AktarimServisi
             var (fis, carikodu, bildirim, hata) = await StokFisiUretAsync(baglam).ConfigureAwait(false);
             if (fis == null)
             {
-                return StokSatirlariniReddet(baglam.Ham, baglam.FaturaKimligi, "Fiş kaydı başarısız: " + hata, hata);
+                return SonucuSatirlaraYaz(baglam.Ham, baglam.FaturaKimligi, "Fiş kaydı başarısız: " + hata, hata);
             }
 
             var yaz = await _hedef.FisYazAsync(fis).ConfigureAwait(false);
@@ -467,7 +467,7 @@ public sealed partial class AktarimServisi
             // completes, so a rolled-back account is never recorded on them and the rows stop
             // asking for a new account.
             CariKodlariniYaz(baglam.Ham, carikodu);
-            return StokSatirlariniReddet(baglam.Ham, baglam.FaturaKimligi, "OK", bildirim);
+            return SonucuSatirlaraYaz(baglam.Ham, baglam.FaturaKimligi, "OK", bildirim);
         }
     }
 
@@ -504,14 +504,14 @@ public sealed partial class AktarimServisi
     {
         return !s.TekFis
             ? new FaturaAktarimSonucu(kimlik, "", null, null)
-            : StokSatirlariniReddet(satirlar, kimlik, "Fiş stok ana fişiyle çakıştığı için aktarılmadı", null);
+            : SonucuSatirlaraYaz(satirlar, kimlik, "Fiş stok ana fişiyle çakıştığı için aktarılmadı", null);
     }
 
     /// <summary>
     /// Writes the same status onto every row, which also keeps those rows out of later runs; it is
     /// used for successful transfers too, with "OK".
     /// </summary>
-    private static FaturaAktarimSonucu StokSatirlariniReddet(List<StokSatiri> satirlar, string kimlik, string sonuc, string log)
+    private static FaturaAktarimSonucu SonucuSatirlaraYaz(List<StokSatiri> satirlar, string kimlik, string sonuc, string log)
     {
         foreach (var k in satirlar)
         {
@@ -570,10 +570,10 @@ public sealed partial class AktarimServisi
     {
         if (hata != KayitVarYazmaHatasi)
         {
-            return StokSatirlariniReddet(baglam.Ham, baglam.FaturaKimligi, "Fiş kaydı başarısız: " + hata, hata);
+            return SonucuSatirlaraYaz(baglam.Ham, baglam.FaturaKimligi, "Fiş kaydı başarısız: " + hata, hata);
         }
 
-        return StokSatirlariniReddet(baglam.Ham, baglam.FaturaKimligi, MukerrerStok, null);
+        return SonucuSatirlaraYaz(baglam.Ham, baglam.FaturaKimligi, MukerrerStok, null);
     }
 
     private static string Ozetler(Exception ex)
