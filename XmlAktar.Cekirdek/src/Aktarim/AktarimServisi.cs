@@ -233,7 +233,7 @@ public sealed partial class AktarimServisi
 
                 if (mukerrerMi)
                 {
-                    sonuclar[i] = new FaturaAktarimSonucu(fatura.DosyaYolu, "RED-Fiş kaydı var", null, null);
+                    sonuclar[i] = new FaturaAktarimSonucu(fatura.DosyaYolu, MukerrerAna, null, null);
                     continue;
                 }
 
@@ -386,7 +386,7 @@ public sealed partial class AktarimServisi
 
                 if (mukerrerMi)
                 {
-                    sonuc = SonucuSatirlaraYaz(grupSatirlari, kimlik, "RED-Fiş kaydı var.", null);
+                    sonuc = SonucuSatirlaraYaz(grupSatirlari, kimlik, MukerrerStok, null);
                 }
                 else
                 {
@@ -543,7 +543,7 @@ public sealed partial class AktarimServisi
         // refused.
         if (Transaction.Current != null)
         {
-            throw new InvalidOperationException("Aktarım bir dış transaction içinde çağrılamaz.");
+            throw new InvalidOperationException(DisTransactionHatasi);
         }
     }
 
