@@ -23,8 +23,8 @@ public static class FaturaKabul
 
 		// One matcher serves both parties. The invoice passes this check if the company is the
 		// buyer, the seller or both.
-		var aliciUyeli = AliciUyeliKontrolu(fatura.Alici.KimlikNo, firma);
-		var saticiUyeli = AliciUyeliKontrolu(fatura.Satici.KimlikNo, firma);
+		var aliciUyeli = FirmayaAitMi(fatura.Alici.KimlikNo, firma);
+		var saticiUyeli = FirmayaAitMi(fatura.Satici.KimlikNo, firma);
 		if (!aliciUyeli && !saticiUyeli)
 			return Red(fatura, FirmaRed);
 
@@ -67,7 +67,7 @@ public static class FaturaKabul
 	/// A match needs exact ordinal equality with a tax or VAT number that is not blank, so a blank
 	/// company number never matches.
 	/// </summary>
-	private static bool AliciUyeliKontrolu(string? kimlikNo, FirmaKimligi firma) =>
+	private static bool FirmayaAitMi(string? kimlikNo, FirmaKimligi firma) =>
 		kimlikNo is not null &&
 		((!string.IsNullOrWhiteSpace(firma.VergiNo) && string.Equals(kimlikNo, firma.VergiNo, StringComparison.Ordinal)) ||
 		 (!string.IsNullOrWhiteSpace(firma.VatNo) && string.Equals(kimlikNo, firma.VatNo, StringComparison.Ordinal)));
