@@ -45,7 +45,7 @@ public static class FaturaKabul
 		// becomes 118.
 		if (fatura.ToplamOdenecek == fatura.ToplamTutar)
 		{
-			var duzeltilmis = fatura with
+			fatura = fatura with
 			{
 				Kdv1Tutar = 0m,
 				Kdv10Tutar = 0m,
@@ -55,7 +55,6 @@ public static class FaturaKabul
 				ToplamVergi = 0m,
 				KdvsizMatrah = fatura.ToplamOdenecek
 			};
-			fatura = duzeltilmis;
 		}
 
 		return new KabulSonucu(true, null, yonler, fatura);
