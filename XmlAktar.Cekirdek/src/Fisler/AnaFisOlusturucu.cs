@@ -7,7 +7,7 @@ namespace XmlAktar.Cekirdek.Fisler;
 
 public static class AnaFisOlusturucu
 {
-    public static FisTaslagi Olustur(Fatura f, Yon yon, HesapAtamasi a)
+    public static FisTaslagi Olustur(Fatura f, Yon yon, HesapAtamasi atama)
     {
         var karsiTaraf = yon == Yon.Alis ? FisTarafi.Borc : FisTarafi.Alacak;
         var anaTaraf = yon == Yon.Alis ? FisTarafi.Alacak : FisTarafi.Borc;
@@ -16,7 +16,7 @@ public static class AnaFisOlusturucu
         if (aciklama.Length > 45) aciklama = aciklama[..45];
 
         var satirlar = new List<FisSatiri>();
-        var kodlar = a.Kodlar;
+        var kodlar = atama.Kodlar;
 
         if (f.Kdv20Tutar > 0)
         {
@@ -58,7 +58,7 @@ public static class AnaFisOlusturucu
             Ekle(anaTaraf, kodlar.Tevkifat, tevkifat);
         }
 
-        Ekle(anaTaraf, a.CariKodu, f.ToplamOdenecek);
+        Ekle(anaTaraf, atama.CariKodu, f.ToplamOdenecek);
 
         return Insa(f.Tarih, aciklama, satirlar);
 
@@ -71,11 +71,11 @@ public static class AnaFisOlusturucu
 
     public static bool DengeliMi(FisTaslagi t) => t.BorcToplami == t.AlacakToplami;
 
-    public static FisTaslagi TekFis(IReadOnlyList<FisTaslagi> faturalar)
+    public static FisTaslagi TekFis(IReadOnlyList<FisTaslagi> fisler)
     {
-        if (faturalar.Count == 0) throw new ArgumentException("Kaynaklı oluşturmak için en az bir fatura gerekir.", nameof(faturalar));
-        var ilk = faturalar[0];
-        var satirlar = faturalar.SelectMany(c => c.Satirlar).ToList();
+        if (fisler.Count == 0) throw new ArgumentException("Kaynaklı oluşturmak için en az bir fatura gerekir.", nameof(fisler));
+        var ilk = fisler[0];
+        var satirlar = fisler.SelectMany(c => c.Satirlar).ToList();
         return Insa(ilk.Tarih, ilk.Aciklama, satirlar, ilk.Tur);
     }
 

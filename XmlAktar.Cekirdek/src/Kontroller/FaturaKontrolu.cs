@@ -15,19 +15,19 @@ public static class FaturaKontrolu
     public const string DengesizFisMesaji = "Fiş borç ve alacak toplamı eşit değil.";
 
     //  Faturanın aktarılmasına engel olan eksikleri tek bir metinde toplar.
-    public static string? Kontrol(Fatura f, Yon yon, HesapAtamasi a, int yil, bool hesapPlaniOlustur)
+    public static string? Kontrol(Fatura f, Yon yon, HesapAtamasi atama, int yil, bool hesapPlaniOlustur)
     {
-        HesapKoduAyari b = a.Kodlar;
+        HesapKoduAyari kodlar = atama.Kodlar;
         // The result is never null; when nothing fails, it equals Uyarilar.EksikDeger.
         string hatalar = Uyarilar.EksikDeger;
 
         //  Toplam vergi, KDV ve ÖİV tutarlarından tevkifat düşülerek bulunan
         //  tutarla ±1 içinde tutmalı.
-        if (f.ToplamVergi is { } kStandart)
+        if (f.ToplamVergi is { } toplamVergi)
         {
             // For example, ToplamVergi 200.50 with 220 of 20% VAT and 20 of withholding gives a
             // difference of 0.50, which passes.
-            decimal fark = kStandart -
+            decimal fark = toplamVergi -
                 (f.Kdv20Tutar + f.Kdv10Tutar + f.Kdv1Tutar + f.OivTutar -
                  (f.TevkifatTutar ?? 0));
             if (fark is > 1 or < (-1)) hatalar += Uyarilar.DengesizKdviki();
@@ -37,39 +37,39 @@ public static class FaturaKontrolu
         {
             // An account counts as missing only when it equals Uyarilar.EksikDeger exactly, and
             // each rate needs both its tax account and its base account.
-            if (b.Kdv20 == Uyarilar.EksikDeger || b.Matrah20 == Uyarilar.EksikDeger)
+            if (kodlar.Kdv20 == Uyarilar.EksikDeger || kodlar.Matrah20 == Uyarilar.EksikDeger)
                 hatalar += Uyarilar.Kdv20HesapYok();
         }
 
         if (f.Kdv10Tutar > 0)
         {
-            if (b.Kdv10 == Uyarilar.EksikDeger || b.Matrah10 == Uyarilar.EksikDeger)
+            if (kodlar.Kdv10 == Uyarilar.EksikDeger || kodlar.Matrah10 == Uyarilar.EksikDeger)
                 hatalar += Uyarilar.Kdv10HesapYok();
         }
 
         if (f.Kdv1Tutar > 0)
         {
-            if (b.Kdv1 == Uyarilar.EksikDeger || b.Matrah1 == Uyarilar.EksikDeger)
+            if (kodlar.Kdv1 == Uyarilar.EksikDeger || kodlar.Matrah1 == Uyarilar.EksikDeger)
                 hatalar += Uyarilar.Kdv1HesapYok();
         }
 
-        if (f.OivTutar > 0 && b.Oiv == Uyarilar.EksikDeger)
+        if (f.OivTutar > 0 && kodlar.Oiv == Uyarilar.EksikDeger)
             hatalar += Uyarilar.OivHesapYok();
 
-        if ((f.TevkifatTutar ?? 0) > 0 && b.Tevkifat == Uyarilar.EksikDeger)
+        if ((f.TevkifatTutar ?? 0) > 0 && kodlar.Tevkifat == Uyarilar.EksikDeger)
             hatalar += Uyarilar.TevkifatHesapYok();
 
-        if (f.KdvsizMatrah > 0 && b.KdvsizMatrah == Uyarilar.EksikDeger)
+        if (f.KdvsizMatrah > 0 && kodlar.KdvsizMatrah == Uyarilar.EksikDeger)
             hatalar += Uyarilar.KdvsizMatrahHesapYok();
 
         // A negative rounding amount also requires the rounding account.
-        if ((f.Yuvarlama ?? 0) != 0 && b.Yuvarlama == Uyarilar.EksikDeger)
+        if ((f.Yuvarlama ?? 0) != 0 && kodlar.Yuvarlama == Uyarilar.EksikDeger)
             hatalar += Uyarilar.YuvarlamaHesapYok();
 
         //  Hesap planı oluşturulmuyorsa cari hesap kodu zorunlu.
         if (!hesapPlaniOlustur)
         {
-            if (string.IsNullOrEmpty(a.CariKodu))
+            if (string.IsNullOrEmpty(atama.CariKodu))
                 hatalar += Uyarilar.CariHesapYok();
         }
 
