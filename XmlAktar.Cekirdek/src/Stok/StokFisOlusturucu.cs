@@ -41,12 +41,12 @@ public static class StokFisOlusturucu
     /// </summary>
     public static IReadOnlyList<StokSatiri> Birlestir(IEnumerable<StokSatiri> faturaSatirlari)
     {
-        var birleştirilmis = new List<StokSatiri>();
+        var birlestirilmis = new List<StokSatiri>();
         // Blank and null stock fields are normalized so they merge together. Side is debit when
         // Borc is non-zero, and the validation text is part of the key, so valid and invalid rows
         // never merge. Example: two rows with the same account and stock, Borc 100 and 50, become
         // one row with Borc 150.
-        foreach (IGrouping<(string? HesapKodu, string? StokKodu, string? StokAdi, bool Taraf, string Uyari), StokSatiri> gruba
+        foreach (IGrouping<(string? HesapKodu, string? StokKodu, string? StokAdi, bool Taraf, string Uyari), StokSatiri> grup
                  in faturaSatirlari.GroupBy(e => (e.HesapKodu, StokKodu: BosIseNull(e.StokKodu),
                                        StokAdi:  BosIseNull(e.StokAdi),
                                        Taraf: e.Borc.GetValueOrDefault() != 0m,
@@ -54,8 +54,8 @@ public static class StokFisOlusturucu
         {
             // Fields that are not summed come from the group's first row, so differing invoice
             // numbers or descriptions in later rows are not carried.
-            StokSatiri ilk = gruba.First();
-            birleştirilmis.Add(new StokSatiri
+            StokSatiri ilk = grup.First();
+            birlestirilmis.Add(new StokSatiri
             {
                 FaturaKimligi      = ilk.FaturaKimligi,
                 SiraNo             = ilk.SiraNo,
@@ -73,12 +73,12 @@ public static class StokFisOlusturucu
                 AcilacakCari       = ilk.AcilacakCari,
                 Sonuc              = ilk.Sonuc,
                 Uyari              = ilk.Uyari,
-                Miktar             = Topla(gruba.Select(e => e.Miktar)),
-                Borc               = Topla(gruba.Select(e => e.Borc)),
-                Alacak             = Topla(gruba.Select(e => e.Alacak))
+                Miktar             = Topla(grup.Select(e => e.Miktar)),
+                Borc               = Topla(grup.Select(e => e.Borc)),
+                Alacak             = Topla(grup.Select(e => e.Alacak))
             });
         }
-        return birleştirilmis;
+        return birlestirilmis;
     }
 
     /// <summary>Fiş kaydedilebilir mi: satır var, tüm satırlar geçerli ve borç alacağa eşit.</summary>
@@ -123,14 +123,14 @@ public static class StokFisOlusturucu
             if (aciklama.Length > 45) aciklama = aciklama[..45];
             // Quantity and stock code are carried together or not at all: both need a non-empty
             // code and a non-zero quantity.
-            bool sıkı = !string.IsNullOrEmpty(s.StokKodu) && (s.Miktar ?? 0m) != 0m;
+            bool stokBilgisiVar = !string.IsNullOrEmpty(s.StokKodu) && (s.Miktar ?? 0m) != 0m;
 
             kalemler.Add(new FisSatiri(
                 taraf ? FisTarafi.Borc : FisTarafi.Alacak,
                 s.HesapKodu, tutar, aciklama,
                 s.FaturaNo, s.FaturaTarihi,
                 s.KarsiTarafKimlikNo,
-                sıkı ? s.Miktar : null, sıkı ? s.StokKodu : null));
+                stokBilgisiVar ? s.Miktar : null, stokBilgisiVar ? s.StokKodu : null));
         }
         // Totals are recomputed from the lines actually kept, so skipped rows count on neither
         // side.

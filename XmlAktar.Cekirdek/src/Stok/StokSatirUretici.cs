@@ -21,7 +21,7 @@ public static class StokSatirUretici
         bool alis = yon == Yon.Alis;
 
         //  Alış: karşı taraf SATICI; Satış: karşı taraf ALICI.
-        Taraf kSig = alis ? f.Satici : f.Alici;
+        Taraf karsiTaraf = alis ? f.Satici : f.Alici;
 
         var satirlar  = new List<StokSatiri>();
         int  siraNo   = 0;
@@ -49,7 +49,7 @@ public static class StokSatirUretici
 
         // This runs after balancing, since the added difference can turn the amount negative; for
         // example, Alacak -0.02 becomes Borc 0.02.
-        if (yuvarlama is not null) DengeleKapatmayi(yuvarlama);
+        if (yuvarlama is not null) TersTarafaTasi(yuvarlama);
 
         // Zero lines, including a rounding line balanced to zero, are removed, and SiraNo is not
         // renumbered.
@@ -78,8 +78,8 @@ public static class StokSatirUretici
                 SiraNo        = ++siraNo,
                 FaturaNo      = f.FaturaNo,
                 FaturaTarihi  = f.Tarih,
-                Aciklama      = kSig.Unvan ?? Uyarilar.EksikDeger,
-                KarsiTarafKimlikNo = kSig.KimlikNo,
+                Aciklama      = karsiTaraf.Unvan ?? Uyarilar.EksikDeger,
+                KarsiTarafKimlikNo = karsiTaraf.KimlikNo,
 
                 Tur           = tur,
                 MalHizmet     = malHizmet,
@@ -117,17 +117,17 @@ public static class StokSatirUretici
     }
 
     //  Negatif tutar ters tarafa pozitif olarak taşınır.
-    private static void DengeleKapatmayi(StokSatiri kapatma)
+    private static void TersTarafaTasi(StokSatiri yuvarlama)
     {
-        if (kapatma.Borc is < 0)
+        if (yuvarlama.Borc is < 0)
         {
-            kapatma.Alacak = -kapatma.Borc;
-            kapatma.Borc   = null;
+            yuvarlama.Alacak = -yuvarlama.Borc;
+            yuvarlama.Borc   = null;
         }
-        else if (kapatma.Alacak is < 0)
+        else if (yuvarlama.Alacak is < 0)
         {
-            kapatma.Borc     = -kapatma.Alacak;
-            kapatma.Alacak   = null;
+            yuvarlama.Borc     = -yuvarlama.Alacak;
+            yuvarlama.Alacak   = null;
         }
     }
 }
