@@ -3,7 +3,7 @@
  * processing off, and the root must be the invoice element. Header fields and monetary totals are
  * then read from the root's direct children. Taxes, withholdings, parties and lines are read
  * through XPath expressions. Element names, XPath strings and prefixes all come from I18n.Cevir
- * lookups and share one XmlNamespaceManager. Every amount goes through Convertime, so one
+ * lookups and share one XmlNamespaceManager. Every amount goes through SayiOku, so one
  * unparsable number aborts the whole read with FaturaOkumaHatasi, and no partial invoice is
  * returned.
  */
@@ -134,19 +134,19 @@ public static class UblOkuyucu
 
         // An absent LineExtensionAmount becomes 0, but one that is present and unparsable still
         // throws.
-        decimal toplamTutar    = toplamTutarMetni is null ? 0m : Convertime(toplamTutarMetni);
-        decimal toplamOdenecek = Convertime(toplamOdenecekMetni);
+        decimal toplamTutar    = toplamTutarMetni is null ? 0m : SayiOku(toplamTutarMetni);
+        decimal toplamOdenecek = SayiOku(toplamOdenecekMetni);
 
         // Vergiler
-        decimal? toplamVergi   = ConvertimeVergi(NodeSecimTut(belge, I18n.Cevir("ubl.xp.ustTaxTotal.taxAmount"), nsYoneticisi));
-        // ConvertimeVergi keeps null for an absent node, so "no discount element" stays
+        decimal? toplamVergi   = VarsaSayiOku(DugumMetni(belge, I18n.Cevir("ubl.xp.ustTaxTotal.taxAmount"), nsYoneticisi));
+        // VarsaSayiOku keeps null for an absent node, so "no discount element" stays
         // distinguishable from a zero discount.
-        decimal? iskonto       = ConvertimeVergi(NodeSecimTut(belge, I18n.Cevir("ubl.xp.allowanceTotal"), nsYoneticisi));
-        string? yuvarlamaMetni = NodeSecimTut(belge, I18n.Cevir("ubl.xp.payableRounding"), nsYoneticisi);
+        decimal? iskonto       = VarsaSayiOku(DugumMetni(belge, I18n.Cevir("ubl.xp.allowanceTotal"), nsYoneticisi));
+        string? yuvarlamaMetni = DugumMetni(belge, I18n.Cevir("ubl.xp.payableRounding"), nsYoneticisi);
         // Rounding has three states: null when the node is absent, 0 when it is present but empty,
-        // and the parsed value otherwise. The length test is needed because Convertime throws on
+        // and the parsed value otherwise. The length test is needed because SayiOku throws on
         // empty text.
-        decimal? yuvarlama    = yuvarlamaMetni is null ? null : (yuvarlamaMetni.Length == 0 ? 0m : Convertime(yuvarlamaMetni));
+        decimal? yuvarlama    = yuvarlamaMetni is null ? null : (yuvarlamaMetni.Length == 0 ? 0m : SayiOku(yuvarlamaMetni));
 
         // Vergi altkırılımları: yalnız üst TaxTotal (satırdakiler alına girmez)
         var altToplamlar = new List<VergiAltToplami>();
@@ -164,38 +164,38 @@ public static class UblOkuyucu
                 kdv20Tutar = 0m, kdv20Matrah = 0m,
                 oivTutar = 0m, oivMatrah = 0m;
 
-        foreach (VergiAltToplami altt in altToplamlar)
+        foreach (VergiAltToplami altToplam in altToplamlar)
         {
             // These are independent ifs. A subtotal enters a KDV bucket only if its code matches
             // and its percent is exactly 0, 1, 10 or 20. The zero bucket also needs a zero amount,
             // and the others a positive one. Example: percent 20, amount 200, base 1000 adds 200
             // to kdv20Tutar and 1000 to kdv20Matrah. A rate of 18, or a non-positive amount at 20,
             // lands in no bucket but stays in VergiAltToplamlari.
-            if (altt.Yuzde == 0m && altt.Tutar == 0m && altt.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 0m && altToplam.Tutar == 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
             {
-                kdvsizMatrah += altt.Matrah;
+                kdvsizMatrah += altToplam.Matrah;
             }
-            if (altt.Yuzde == 1m && altt.Tutar > 0m && altt.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 1m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
             {
-                kdv1Tutar += altt.Tutar;
-                kdv1Matrah += altt.Matrah;
+                kdv1Tutar += altToplam.Tutar;
+                kdv1Matrah += altToplam.Matrah;
             }
-            if (altt.Yuzde == 10m && altt.Tutar > 0m && altt.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 10m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
             {
-                kdv10Tutar += altt.Tutar;
-                kdv10Matrah += altt.Matrah;
+                kdv10Tutar += altToplam.Tutar;
+                kdv10Matrah += altToplam.Matrah;
             }
-            if (altt.Yuzde == 20m && altt.Tutar > 0m && altt.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 20m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
             {
-                kdv20Tutar += altt.Tutar;
-                kdv20Matrah += altt.Matrah;
+                kdv20Tutar += altToplam.Tutar;
+                kdv20Matrah += altToplam.Matrah;
             }
             // ÖİV is matched on either code alone, with no percent or amount test, so zero-amount
             // ÖİV subtotals are still added.
-            if (altt.Kod == I18n.Cevir("ubl.kodlar.oiv8017") || altt.Kod == I18n.Cevir("ubl.kodlar.oiv9015"))
+            if (altToplam.Kod == I18n.Cevir("ubl.kodlar.oiv8017") || altToplam.Kod == I18n.Cevir("ubl.kodlar.oiv9015"))
             {
-                oivTutar += altt.Tutar;
-                oivMatrah += altt.Matrah;
+                oivTutar += altToplam.Tutar;
+                oivMatrah += altToplam.Matrah;
             }
         }
 
@@ -212,9 +212,9 @@ public static class UblOkuyucu
             {
                 if (whtCocuk.NamespaceURI != CbcAdUzayi) continue;
                 if (whtCocuk.LocalName == I18n.Cevir("ubl.whtTutar"))
-                    tevkifatTutari = Convertime(whtCocuk.InnerText);
+                    tevkifatTutari = SayiOku(whtCocuk.InnerText);
                 else if (whtCocuk.LocalName == I18n.Cevir("ubl.whtYuzde"))
-                    tevkifatYuzdesi = Convertime(whtCocuk.InnerText);
+                    tevkifatYuzdesi = SayiOku(whtCocuk.InnerText);
             }
         }
 
@@ -235,11 +235,11 @@ public static class UblOkuyucu
             if (FaturaKokuMu(whtDugum.ParentNode?.ParentNode))
             {
                 satirTevkifatlari.Add(new VergiAltToplami(
-                    NodeSecimTut(whtDugum, I18n.Cevir("ubl.xp.satirWht.taxCategoryID"), nsYoneticisi) ?? string.Empty,
-                    NodeSecimTut(whtDugum, I18n.Cevir("ubl.xp.satirWht.percent"), nsYoneticisi),
-                    Convertime(NodeSecimTut(whtDugum, I18n.Cevir("ubl.xp.satirWht.taxAmount"), nsYoneticisi) ?? I18n.Cevir("ubl.sifirMetin")),
-                    Convertime(NodeSecimTut(whtDugum, I18n.Cevir("ubl.xp.satirWht.taxableAmount"), nsYoneticisi) ?? I18n.Cevir("ubl.sifirMetin")),
-                    Convertime(NodeSecimTut(whtDugum, I18n.Cevir("ubl.xp.satirWht.rateCalculationRate"), nsYoneticisi) ?? I18n.Cevir("ubl.sifirMetin"))));
+                    DugumMetni(whtDugum, I18n.Cevir("ubl.xp.satirWht.taxCategoryID"), nsYoneticisi) ?? string.Empty,
+                    DugumMetni(whtDugum, I18n.Cevir("ubl.xp.satirWht.percent"), nsYoneticisi),
+                    SayiOku(DugumMetni(whtDugum, I18n.Cevir("ubl.xp.satirWht.taxAmount"), nsYoneticisi) ?? I18n.Cevir("ubl.sifirMetin")),
+                    SayiOku(DugumMetni(whtDugum, I18n.Cevir("ubl.xp.satirWht.taxableAmount"), nsYoneticisi) ?? I18n.Cevir("ubl.sifirMetin")),
+                    SayiOku(DugumMetni(whtDugum, I18n.Cevir("ubl.xp.satirWht.rateCalculationRate"), nsYoneticisi) ?? I18n.Cevir("ubl.sifirMetin"))));
             }
         }
 
@@ -255,21 +255,21 @@ public static class UblOkuyucu
         // missing quantity or price parses the ubl.sifirMetin fallback text.
         foreach (XmlNode satirDugum in belge.SelectNodes(I18n.Cevir("ubl.xp.invoiceLines"), nsYoneticisi)!)
         {
-            string stokKodu  = NodeSecimTut(satirDugum, I18n.Cevir("ubl.xp.sellersItemID"), nsYoneticisi)
+            string stokKodu  = DugumMetni(satirDugum, I18n.Cevir("ubl.xp.sellersItemID"), nsYoneticisi)
                                ?? string.Empty;
-            string stokAdi   = NodeSecimTut(satirDugum, I18n.Cevir("ubl.xp.itemName"), nsYoneticisi)
+            string stokAdi   = DugumMetni(satirDugum, I18n.Cevir("ubl.xp.itemName"), nsYoneticisi)
                                ?? string.Empty;
-            decimal miktar   = Convertime(NodeSecimTut(satirDugum, I18n.Cevir("ubl.xp.invoicedQuantity"), nsYoneticisi)
+            decimal miktar   = SayiOku(DugumMetni(satirDugum, I18n.Cevir("ubl.xp.invoicedQuantity"), nsYoneticisi)
                                ?? I18n.Cevir("ubl.sifirMetin"));
-            decimal birimFy  = Convertime(NodeSecimTut(satirDugum, I18n.Cevir("ubl.xp.priceAmount"), nsYoneticisi)
+            decimal birimFiyat  = SayiOku(DugumMetni(satirDugum, I18n.Cevir("ubl.xp.priceAmount"), nsYoneticisi)
                                ?? I18n.Cevir("ubl.sifirMetin"));
             // The note is trimmed, and a blank or absent note is stored as null rather than empty.
-            string? aciklama = NodeSecimTut(satirDugum, I18n.Cevir("ubl.xp.noteNode"), nsYoneticisi)?.Trim();
+            string? aciklama = DugumMetni(satirDugum, I18n.Cevir("ubl.xp.noteNode"), nsYoneticisi)?.Trim();
 
             // The line's name joins the stock code, a looked-up separator and the stock name. A
             // line without a code therefore still starts with the separator.
             satirlar.Add(new FaturaSatiri(
-                stokKodu + I18n.Cevir("ubl.stokAdTutqu") + stokAdi, miktar, birimFy,
+                stokKodu + I18n.Cevir("ubl.stokAdTutqu") + stokAdi, miktar, birimFiyat,
                 string.IsNullOrEmpty(aciklama) ? null : aciklama));
         }
 
@@ -344,7 +344,7 @@ public static class UblOkuyucu
         node is not null && node.LocalName == I18n.Cevir("ubl.invoiceRoot");
 
     /// <summary>XPath ile tek düğümün metnini okur; düğüm yoksa null döner.</summary>
-    private static string? NodeSecimTut(XmlNode node, string xpath, XmlNamespaceManager ns) =>
+    private static string? DugumMetni(XmlNode node, string xpath, XmlNamespaceManager ns) =>
         node.SelectSingleNode(xpath, ns)?.InnerText;
 
     /// <summary>
@@ -353,7 +353,7 @@ public static class UblOkuyucu
     /// exponents and empty text throw. For example, "12.50-" gives -12.50, while "1,234.50" and
     /// "1e3" throw.
     /// </summary>
-    private static decimal Convertime(string deger)
+    private static decimal SayiOku(string deger)
     {
         if (decimal.TryParse(deger, XmlSayiBicimi, CultureInfo.InvariantCulture, out decimal sonuc)) return sonuc;
         throw new FaturaOkumaHatasi(I18n.Cevir("hata.sayisalAyrismaHata") + deger + I18n.Cevir("hata.sayisalAyrismaSon"));
@@ -361,11 +361,11 @@ public static class UblOkuyucu
 
     /// <summary>
     /// A null input returns null without parsing; any non-null text, including empty, goes to
-    /// Convertime.
+    /// SayiOku.
     /// </summary>
-    private static decimal? ConvertimeVergi(string? deger)
+    private static decimal? VarsaSayiOku(string? deger)
     {
-        return deger is null ? null : Convertime(deger);
+        return deger is null ? null : SayiOku(deger);
     }
 
     /// <summary>
@@ -374,11 +374,11 @@ public static class UblOkuyucu
     /// </summary>
     private static VergiAltToplami OkuVergiAlt(XmlNode altDugum, XmlNamespaceManager ns) =>
         new(
-            NodeSecimTut(altDugum, I18n.Cevir("ubl.xp.taxCategoryID"), ns) ?? string.Empty,
-            NodeSecimTut(altDugum, I18n.Cevir("ubl.xp.percent"), ns),
-            Convertime(NodeSecimTut(altDugum, I18n.Cevir("ubl.xp.taxAmount"), ns) ?? I18n.Cevir("ubl.sifirMetin")),
-            Convertime(NodeSecimTut(altDugum, I18n.Cevir("ubl.xp.taxableAmount"), ns) ?? I18n.Cevir("ubl.sifirMetin")),
-            Convertime(NodeSecimTut(altDugum, I18n.Cevir("ubl.xp.rateCalculationRate"), ns) ?? I18n.Cevir("ubl.sifirMetin")));
+            DugumMetni(altDugum, I18n.Cevir("ubl.xp.taxCategoryID"), ns) ?? string.Empty,
+            DugumMetni(altDugum, I18n.Cevir("ubl.xp.percent"), ns),
+            SayiOku(DugumMetni(altDugum, I18n.Cevir("ubl.xp.taxAmount"), ns) ?? I18n.Cevir("ubl.sifirMetin")),
+            SayiOku(DugumMetni(altDugum, I18n.Cevir("ubl.xp.taxableAmount"), ns) ?? I18n.Cevir("ubl.sifirMetin")),
+            SayiOku(DugumMetni(altDugum, I18n.Cevir("ubl.xp.rateCalculationRate"), ns) ?? I18n.Cevir("ubl.sifirMetin")));
 
     /// <summary>
     /// Builds the party's XPath prefix by wrapping the role name in looked-up start and end parts;
@@ -388,16 +388,16 @@ public static class UblOkuyucu
     {
         string on = I18n.Cevir("ubl.xp.party.onEk") + taraf + I18n.Cevir("ubl.xp.party.sonEk");
 
-        string? kimlikNo = NodeSecimTut(node,
+        string? kimlikNo = DugumMetni(node,
             on + I18n.Cevir("ubl.xp.party.partyIdentityId") + on + I18n.Cevir("ubl.xp.party.partyIdentityIdSon"), ns);
 
         // A person's family-name path is tried first. Only when it is absent is the firm name
         // used, with a surname appended when one exists.
-        string? unvan = NodeSecimTut(node, on + I18n.Cevir("ubl.xp.party.personFamily"), ns);
+        string? unvan = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.personFamily"), ns);
         if (unvan is null)
         {
-            string? firmaAdi = NodeSecimTut(node, on + I18n.Cevir("ubl.xp.party.partyName"), ns);
-            string? soyad    = NodeSecimTut(node, on + I18n.Cevir("ubl.xp.party.firmPersonFamily"), ns);
+            string? firmaAdi = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.partyName"), ns);
+            string? soyad    = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.firmPersonFamily"), ns);
             unvan = firmaAdi;
             // C# concatenation treats a null firmaAdi as empty, so a surname without a firm name
             // yields the separator followed by the surname. If both are absent, unvan stays null.
