@@ -9,7 +9,7 @@ public static class Uyarilar
 {
     public const string EksikDeger = "";
 
-    public static string DengesizKdviki() => "Toplam vergi tutarı KDV, ÖİV ve tevkifat tutarlarıyla tutmuyor. ";
+    public static string ToplamVergiTutmuyor() => "Toplam vergi tutarı KDV, ÖİV ve tevkifat tutarlarıyla tutmuyor. ";
     public static string Kdv20HesapYok() => "%20 KDV veya matrah hesap kodu tanımlı değil. ";
     public static string Kdv10HesapYok() => "%10 KDV veya matrah hesap kodu tanımlı değil. ";
     public static string Kdv1HesapYok() => "%1 KDV veya matrah hesap kodu tanımlı değil. ";
@@ -21,5 +21,5 @@ public static class Uyarilar
     public static string ToplamTutarSifir() => "Fatura toplam tutarı sıfır. ";
     public static string YilDisiTarih() => "Fatura tarihi çalışılan yılın dışında. ";
     public static string FaturaNoUzun() => "Fatura numarası 16 karakterden uzun. ";
-    public static string HesapPlaniCozulmedi() => "Kapatma hesabı kullanımı ile hesap planı oluşturma birlikte seçilemez.";
+    public static string SecenekCakismasi() => "Kapatma hesabı kullanımı ile hesap planı oluşturma birlikte seçilemez.";
 }

@@ -9,6 +9,6 @@ public sealed record AktarimSecenekleri(bool KapatmaHesabiKullan = false, bool H
     public void Dogrula()
     {
         if (KapatmaHesabiKullan && HesapPlaniOlustur)
-            throw new ArgumentException(Uyarilar.HesapPlaniCozulmedi());
+            throw new ArgumentException(Uyarilar.SecenekCakismasi());
     }
 }

@@ -30,7 +30,7 @@ public static class FaturaKontrolu
             decimal fark = toplamVergi -
                 (f.Kdv20Tutar + f.Kdv10Tutar + f.Kdv1Tutar + f.OivTutar -
                  (f.TevkifatTutar ?? 0));
-            if (fark is > 1 or < (-1)) hatalar += Uyarilar.DengesizKdviki();
+            if (fark is > 1 or < (-1)) hatalar += Uyarilar.ToplamVergiTutmuyor();
         }
 
         if (f.Kdv20Tutar > 0)

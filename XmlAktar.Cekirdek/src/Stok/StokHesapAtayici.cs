@@ -28,7 +28,7 @@ public static class StokHesapAtayici
     {
         //  Kapatma hesabı ile hesap planı oluşturma birlikte seçilemez.
         if (kapatmaKullan && hesapPlaniOlustur)
-            throw new ArgumentException(Uyarilar.HesapPlaniCozulmedi());
+            throw new ArgumentException(Uyarilar.SecenekCakismasi());
 
         bool alis = yon == Yon.Alis;
         // Tax and closing accounts come only from this set: gelen for a purchase, giden for a
