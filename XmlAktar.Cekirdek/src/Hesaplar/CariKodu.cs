@@ -10,7 +10,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using XmlAktar.Cekirdek.Faturalar;
-using Il = XmlAktar.Cekirdek.Guvenlik.Il;
+using XmlAktar.Cekirdek.Guvenlik;
 
 namespace XmlAktar.Cekirdek.Hesaplar;
 
@@ -190,7 +190,7 @@ public static class CariKodu
     {
         var kalip = Kalip(yon, ayar);
         // Sirali cannot return null here, because "1" fits any template whose Hane is at least 1.
-        return kalip.Sirali ? Sirali(kalip, 1)! : kalip.Onek + Il.Ornek;
+        return kalip.Sirali ? Sirali(kalip, 1)! : kalip.Onek + KimlikNo.Ornek;
     }
 
     /// <summary>

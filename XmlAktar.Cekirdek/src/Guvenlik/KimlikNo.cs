@@ -3,7 +3,7 @@
  */
 namespace XmlAktar.Cekirdek.Guvenlik;
 
-public static class Il
+public static class KimlikNo
 {
     public const string Ornek = "1234567890";
 }
