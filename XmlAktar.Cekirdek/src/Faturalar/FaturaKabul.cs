@@ -23,8 +23,8 @@ public static class FaturaKabul
 
 		// One matcher serves both parties. The invoice passes this check if the company is the
 		// buyer, the seller or both.
-		var aliciUyeli = AliciUyeliKontrolu(fatura.Alici.KimlikNo, firma);
-		var saticiUyeli = AliciUyeliKontrolu(fatura.Satici.KimlikNo, firma);
+		var aliciUyeli = FirmayaAitMi(fatura.Alici.KimlikNo, firma);
+		var saticiUyeli = FirmayaAitMi(fatura.Satici.KimlikNo, firma);
 		if (!aliciUyeli && !saticiUyeli)
 			return Red(fatura, FirmaRed);
 
@@ -45,7 +45,7 @@ public static class FaturaKabul
 		// becomes 118.
 		if (fatura.ToplamOdenecek == fatura.ToplamTutar)
 		{
-			var duzeltilmis = fatura with
+			fatura = fatura with
 			{
 				Kdv1Tutar = 0m,
 				Kdv10Tutar = 0m,
@@ -55,7 +55,6 @@ public static class FaturaKabul
 				ToplamVergi = 0m,
 				KdvsizMatrah = fatura.ToplamOdenecek
 			};
-			fatura = duzeltilmis;
 		}
 
 		return new KabulSonucu(true, null, yonler, fatura);
@@ -67,7 +66,7 @@ public static class FaturaKabul
 	/// A match needs exact ordinal equality with a tax or VAT number that is not blank, so a blank
 	/// company number never matches.
 	/// </summary>
-	private static bool AliciUyeliKontrolu(string? kimlikNo, FirmaKimligi firma) =>
+	private static bool FirmayaAitMi(string? kimlikNo, FirmaKimligi firma) =>
 		kimlikNo is not null &&
 		((!string.IsNullOrWhiteSpace(firma.VergiNo) && string.Equals(kimlikNo, firma.VergiNo, StringComparison.Ordinal)) ||
 		 (!string.IsNullOrWhiteSpace(firma.VatNo) && string.Equals(kimlikNo, firma.VatNo, StringComparison.Ordinal)));
