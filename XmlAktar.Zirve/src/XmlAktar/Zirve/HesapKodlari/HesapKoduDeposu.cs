@@ -178,9 +178,7 @@ public sealed class HesapKoduDeposu
             while (await reader.ReadAsync().ConfigureAwait(false))
                 sonuclar.Add((ConnectionCache.ReadNullableString(reader, 0),
                               ConnectionCache.ReadNullableString(reader, 1)));
-            // The cast only changes the static type of the list to the declared IReadOnlyList
-            // return type.
-            return (IReadOnlyList<(string, string)>)sonuclar;
+            return sonuclar;
         });
     }
 }
