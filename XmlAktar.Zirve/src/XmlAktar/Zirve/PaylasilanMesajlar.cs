@@ -5,6 +5,6 @@ namespace XmlAktar.Zirve;
 
 public static class PaylasilanMesajlar
 {
-    public const string AySalSunucuGerekli = "Yedek klasörü boş olamaz. SQL Server'ın çalıştığı bilgisayarda bir klasör belirtin.";
+    public const string YedekKlasoruGerekli = "Yedek klasörü boş olamaz. SQL Server'ın çalıştığı bilgisayarda bir klasör belirtin.";
     public const string SqlTanimlayiciGecersiz = "Veritabanı adı geçerli bir SQL tanımlayıcısı değil.";
 }

@@ -40,7 +40,7 @@ public sealed class ZirveYedek
         VeritabaniAdiniDogrula(veritabani);
         if (string.IsNullOrWhiteSpace(yedekKlasoru))
         {
-            throw new ArgumentException(PaylasilanMesajlar.AySalSunucuGerekli, nameof(yedekKlasoru));
+            throw new ArgumentException(PaylasilanMesajlar.YedekKlasoruGerekli, nameof(yedekKlasoru));
         }
 
         var hedef = Path.Combine(yedekKlasoru, DosyaAdi(veritabani, DateTime.Now));
