@@ -21,20 +21,20 @@ public static class IniOkuyucu
 
         var yol = Path.GetFullPath(dosya);
 
-        var alici = 4096;
+        var boyut = 4096;
         for (; ; )
         {
-            var tampon = new char[alici];
-            var uzunluk = ProfilDizesiAl(bolum, anahtar, StringTable.GetString0(), tampon, alici, yol);
+            var tampon = new char[boyut];
+            var uzunluk = ProfilDizesiAl(bolum, anahtar, StringTable.GetString0(), tampon, boyut, yol);
 
             // The API returns buffer size minus one when the value was cut off, so each retry
             // quadruples the buffer: 4096, 16384, 65536, 262144, then 1048576, where the result is
             // returned at whatever length it has.
-            if (uzunluk < alici - 1 || alici >= 1 << 20)
+            if (uzunluk < boyut - 1 || boyut >= 1 << 20)
             {
                 return new string(tampon, 0, uzunluk);
             }
-            alici *= 4;
+            boyut *= 4;
         }
     }
 }
