@@ -2,7 +2,7 @@
  * Derives everything about an installation's companies from its root folder: company folders under
  * a subfolder, each company's identity from its own INI, the SQL Server name from the main INI,
  * and per-year database names. Every public entry that takes a company name or year validates it
- * first and throws ArgumentException on bad input. BaglanmaZaman is the single place the
+ * first and throws ArgumentException on bad input. BaglantiAyarlari is the single place the
  * connection string is assembled; the connection test and the year lookup both open through it,
  * turning any other failure into a failed result or an empty list while cancellation still
  * propagates.
@@ -67,7 +67,7 @@ public sealed class ZirveOrtami(string zirveKlasoru)
     public string VeritabaniAdi(string firma, int yil)
     {
         YilDogrula(firma, yil);
-        // Builds the same name BaglanmaZaman sets as InitialCatalog, so the two formats must
+        // Builds the same name BaglantiAyarlari sets as InitialCatalog, so the two formats must
         // change together.
         return $"{firma}{StringTable.GetString13()}{yil}";
     }
@@ -81,7 +81,7 @@ public sealed class ZirveOrtami(string zirveKlasoru)
     /// <summary>
     /// Passes no timeout override, so the builder's default connect timeout applies.
     /// </summary>
-    public string BaglantiDizesi(string firma, int yil, string sifre) => BaglanmaZaman(firma, yil, sifre).ConnectionString;
+    public string BaglantiDizesi(string firma, int yil, string sifre) => BaglantiAyarlari(firma, yil, sifre).ConnectionString;
 
     /// <summary>
     /// Goes through VeritabaniAdi, so an invalid company or year throws before any path is built.
@@ -92,14 +92,14 @@ public sealed class ZirveOrtami(string zirveKlasoru)
         => ConnectionTestCore(firma, yil, sifre, null, ct);
 
     /// <summary>
-    /// ayakTimeout, when given, overrides the connect timeout in seconds; the public wrapper passes
+    /// zamanAsimiSn, when given, overrides the connect timeout in seconds; the public wrapper passes
     /// null.
     /// </summary>
-    internal async Task<ZirveBaglantiSonucu> ConnectionTestCore(string firma, int yil, string sifre, int? ayakTimeout, CancellationToken ct)
+    internal async Task<ZirveBaglantiSonucu> ConnectionTestCore(string firma, int yil, string sifre, int? zamanAsimiSn, CancellationToken ct)
     {
         try
         {
-            var dizi = BaglanmaZaman(firma, yil, sifre, ayakTimeout).ConnectionString;
+            var dizi = BaglantiAyarlari(firma, yil, sifre, zamanAsimiSn).ConnectionString;
             await using var bag = new SqlConnection(dizi);
             await bag.OpenAsync(ct).ConfigureAwait(false);
             return ZirveBaglantiSonucu.Tamam;
@@ -124,14 +124,14 @@ public sealed class ZirveOrtami(string zirveKlasoru)
     /// Runs a query with one bound parameter and keeps the year captured from each returned name
     /// that matches a pattern built around the company name.
     /// </summary>
-    internal async Task<IReadOnlyList<int>> ReadYears(string firma, string sifre, int? ayakTimeout, CancellationToken ct)
+    internal async Task<IReadOnlyList<int>> ReadYears(string firma, string sifre, int? zamanAsimiSn, CancellationToken ct)
     {
         try
         {
             AdDogrula(firma);
             // 2000 only satisfies YilDogrula's range check; the catalog is replaced on the next
             // line, so no yearly database has to exist.
-            var baglanti = BaglanmaZaman(firma, 2000, sifre, ayakTimeout);
+            var baglanti = BaglantiAyarlari(firma, 2000, sifre, zamanAsimiSn);
             baglanti.InitialCatalog = StringTable.GetString139();
             await using var bag = new SqlConnection(baglanti.ConnectionString);
             await bag.OpenAsync(ct).ConfigureAwait(false);
@@ -175,7 +175,7 @@ public sealed class ZirveOrtami(string zirveKlasoru)
     /// Validates first; DataSource rereads the main INI on each call, the user ID comes from the
     /// string table and the password from the caller.
     /// </summary>
-    private SqlConnectionStringBuilder BaglanmaZaman(string firma, int yil, string sifre, int? ayakTimeout = null)
+    private SqlConnectionStringBuilder BaglantiAyarlari(string firma, int yil, string sifre, int? zamanAsimiSn = null)
     {
         YilDogrula(firma, yil);
         var baglanti = new SqlConnectionStringBuilder
@@ -188,7 +188,7 @@ public sealed class ZirveOrtami(string zirveKlasoru)
             TrustServerCertificate = true,
             ApplicationName = StringTable.GetString61(),
         };
-        if (ayakTimeout is { } sinir)
+        if (zamanAsimiSn is { } sinir)
         {
             baglanti.ConnectTimeout = sinir;
         }
