@@ -41,9 +41,9 @@ internal sealed class ReceiptWriter
     /// <summary>
     /// Supplies the open connection to each database callback through RunWithConnectionAsync.
     /// </summary>
-    private readonly ConnectionCache _ana;
+    private readonly ConnectionCache _baglantiSaglayici;
 
-    public ReceiptWriter(ConnectionCache ana) => _ana = ana;
+    public ReceiptWriter(ConnectionCache baglantiSaglayici) => _baglantiSaglayici = baglantiSaglayici;
 
     public async Task<bool> VoucherExistsAsync(string belgeNo, string vergiNo)
     {
@@ -55,9 +55,9 @@ internal sealed class ReceiptWriter
         if (belgeNo.Length > DocumentRefMaxLength || vergiNo.Length > TaxNoMaxLength)
             return false;
 
-        return await _ana.RunWithConnectionAsync(async sorgu =>
+        return await _baglantiSaglayici.RunWithConnectionAsync(async baglanti =>
         {
-            await using var komut = ConnectionCache.CreateCommand(sorgu,
+            await using var komut = ConnectionCache.CreateCommand(baglanti,
                 StringTable.GetString154(),
                 ConnectionCache.CreateNVarCharParameter(StringTable.GetString155(), belgeNo, DocumentRefMaxLength),
                 ConnectionCache.CreateNVarCharParameter(StringTable.GetString156(), vergiNo, TaxNoMaxLength));
@@ -92,8 +92,8 @@ internal sealed class ReceiptWriter
         try
         {
             // Every command in FisYazmaIcAsync runs on this one connection inside the scope.
-            sonuc = await _ana.RunWithConnectionAsync(sorgu =>
-                FisYazmaIcAsync(sorgu, fis)).ConfigureAwait(false);
+            sonuc = await _baglantiSaglayici.RunWithConnectionAsync(baglanti =>
+                FisYazmaIcAsync(baglanti, fis)).ConfigureAwait(false);
         }
         catch (SqlException sqlHatasi)
         {
@@ -110,11 +110,11 @@ internal sealed class ReceiptWriter
         return sonuc;
     }
 
-    private async Task<FisYazmaSonucu> FisYazmaIcAsync(SqlConnection sorgu, FisTaslagi fis)
+    private async Task<FisYazmaSonucu> FisYazmaIcAsync(SqlConnection baglanti, FisTaslagi fis)
     {
         // The lock comes first so that the duplicate check and number fetch that follow run only
         // after the lock is granted.
-        await using (var kilitKomutu = ConnectionCache.CreateCommand(sorgu,
+        await using (var kilitKomutu = ConnectionCache.CreateCommand(baglanti,
                          StringTable.GetString148(),
                          ConnectionCache.CreateNVarCharParameter(StringTable.GetString149(), StringTable.GetString150(), 255),
                          new SqlParameter(StringTable.GetString151(), System.Data.SqlDbType.Int) { Value = FisNoKilitZamanAsimiMs },
@@ -133,7 +133,7 @@ internal sealed class ReceiptWriter
 
         // Both parameters are created empty once and refilled for each key, so one command serves
         // every check.
-        await using (var mukerrerKomutu = ConnectionCache.CreateCommand(sorgu,
+        await using (var mukerrerKomutu = ConnectionCache.CreateCommand(baglanti,
                          StringTable.GetString154(),
                          ConnectionCache.CreateNVarCharParameter(StringTable.GetString155(), null, DocumentRefMaxLength),
                          ConnectionCache.CreateNVarCharParameter(StringTable.GetString156(), null, TaxNoMaxLength)))
@@ -161,7 +161,7 @@ internal sealed class ReceiptWriter
         }
 
         string? fisNo;
-        await using (var numaraKomutu = ConnectionCache.CreateCommand(sorgu, StringTable.GetString158()))
+        await using (var numaraKomutu = ConnectionCache.CreateCommand(baglanti, StringTable.GetString158()))
         {
             // The receipt number is fetched after the duplicate check, so a rejected receipt
             // consumes no number.
@@ -172,7 +172,7 @@ internal sealed class ReceiptWriter
         // its 36 characters fit the 50 character parameter.
         var guid = Guid.NewGuid();
         int fisSiraNo;
-        await using (var fisKomutu = ConnectionCache.CreateCommand(sorgu,
+        await using (var fisKomutu = ConnectionCache.CreateCommand(baglanti,
                          StringTable.GetString159(),
                          new SqlParameter(StringTable.GetString160(), System.Data.SqlDbType.SmallDateTime) { Value = TarihSaat(fis.Tarih) },
                          ConnectionCache.CreateNVarCharParameter(StringTable.GetString161(), fisNo, DocumentNoMaxLength),
@@ -189,7 +189,7 @@ internal sealed class ReceiptWriter
 
         // Parameters are declared once with types and sizes; the loop overwrites every per-line
         // value each pass, so nothing carries over from the previous line.
-        await using (var satirKomutu = ConnectionCache.CreateCommand(sorgu,
+        await using (var satirKomutu = ConnectionCache.CreateCommand(baglanti,
                          StringTable.GetString167(),
                          new SqlParameter(StringTable.GetString168(), System.Data.SqlDbType.Int) { Value = fisSiraNo },
                          new SqlParameter(StringTable.GetString169(), System.Data.SqlDbType.Int),
