@@ -31,8 +31,8 @@ public sealed class HesapKoduDeposu
     /// Wraps the connection factory in a new ConnectionCache so both constructors share one code
     /// path.
     /// </summary>
-    internal HesapKoduDeposu(Func<SqlConnection> openSqlGoruntu)
-        : this(new ConnectionCache(openSqlGoruntu))
+    internal HesapKoduDeposu(Func<SqlConnection> baglantiAc)
+        : this(new ConnectionCache(baglantiAc))
     {
     }
 
