@@ -4,7 +4,7 @@
  * database. Every database operation first calls VarlikDurumuAsync on the same connection to check
  * that the database and table exist. Reads, updates and deletes then return an empty result, false
  * or zero when either is missing. KaydetAsync instead fails when the database is missing and
- * creates the table when it is missing. All object names are built by Tablo_, and every written
+ * creates the table when it is missing. All object names are built by TabloTamAdi, and every written
  * text is trimmed and cut by AlKisalt to the same lengths that TabloyuOlusturAsync uses for the
  * columns.
  */
@@ -74,7 +74,7 @@ public sealed class StokEslesmeDeposu
     /// bracket doubled. For example, a database named a]b gives
     /// [a]]b].[dbo].[XMLAKTAR_STOK_HESAP_ESLESME].
     /// </summary>
-    private string Tablo_()
+    private string TabloTamAdi()
     {
         return $"[{_genelVt!.Replace("]", "]]")}].[dbo].[{Tablo}]";
     }
@@ -110,7 +110,7 @@ public sealed class StokEslesmeDeposu
     {
         return _db.RunWithConnectionAsync<IReadOnlyList<StokEslesmeKaydi>>(async baglanti =>
         {
-            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, Tablo_()).ConfigureAwait(false);
+            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, TabloTamAdi()).ConfigureAwait(false);
             if (!vtVar || !tabloVar)
             {
                 // A missing database or table is treated as having no mappings, so callers need no
@@ -123,7 +123,7 @@ public sealed class StokEslesmeDeposu
             const string sql = "SELECT gelen_giden, karsi_vkn, anahtar_turu, anahtar, orijinal_ad, "
                 + "[hesap_kodu], [stok_kodu], [stok_adi] "
                 + "FROM *TABLO* WHERE [gelen_giden] = @gg ORDER BY [anahtar_turu], [anahtar], [id]";
-            await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti, sql.Replace("*TABLO*", Tablo_()), new[]
+            await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti, sql.Replace("*TABLO*", TabloTamAdi()), new[]
             {
                 ConnectionCache.CreateNVarCharParameter("@gg", gelenGiden, 10),
             });
@@ -164,7 +164,7 @@ public sealed class StokEslesmeDeposu
 
         return _db.RunWithConnectionAsync(async baglanti =>
         {
-            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, Tablo_()).ConfigureAwait(false);
+            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, TabloTamAdi()).ConfigureAwait(false);
             // Unlike the read methods, saving refuses to run against a missing database, because
             // the table cannot be created there.
             if (!vtVar)
@@ -188,7 +188,7 @@ public sealed class StokEslesmeDeposu
                 // creation time and kdv_orani stay unchanged. A new row takes both dates and
                 // kdv_orani from the column defaults.
                 await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti,
-                    $"MERGE {Tablo_()} AS h "
+                    $"MERGE {TabloTamAdi()} AS h "
                     + "USING (VALUES (@gg, @karsi, @tur, @anahtar, @orijinal, @hk, @sk, @sa, @kaydeden)) "
                     + "AS k (gelen_giden, karsi_vkn, anahtar_turu, anahtar, orijinal_ad, hesap_kodu, stok_kodu, stok_adi, kaydeden) "
                     + "ON h.[gelen_giden] = k.[gelen_giden] AND h.[karsi_vkn] = k.[karsi_vkn] AND h.[anahtar_turu] = k.[anahtar_turu] "
@@ -222,7 +222,7 @@ public sealed class StokEslesmeDeposu
         // kdv_orani and the audit columns that OkuAsync leaves out.
         return _db.RunWithConnectionAsync<IReadOnlyList<StokEslesmeSatiri>>(async baglanti =>
         {
-            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, Tablo_()).ConfigureAwait(false);
+            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, TabloTamAdi()).ConfigureAwait(false);
             if (!vtVar || !tabloVar)
             {
                 return Array.Empty<StokEslesmeSatiri>();
@@ -231,7 +231,7 @@ public sealed class StokEslesmeDeposu
             const string sql = "SELECT id, gelen_giden, karsi_vkn, anahtar_turu, anahtar, orijinal_ad, "
                 + "[hesap_kodu], [stok_kodu], [stok_adi], [kdv_orani], yaratilma_tarihi, kaydeden, guncellenme_tarihi "
                 + "FROM *TABLO* ORDER BY [gelen_giden], [karsi_vkn], [anahtar]";
-            await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti, sql.Replace("*TABLO*", Tablo_()), Array.Empty<SqlParameter>());
+            await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti, sql.Replace("*TABLO*", TabloTamAdi()), Array.Empty<SqlParameter>());
             await using SqlDataReader okuyucu = await komut.ExecuteReaderAsync().ConfigureAwait(false);
             var liste = new List<StokEslesmeSatiri>();
             while (await okuyucu.ReadAsync().ConfigureAwait(false))
@@ -270,7 +270,7 @@ public sealed class StokEslesmeDeposu
         // the same.
         return _db.RunWithConnectionAsync<bool>(async baglanti =>
         {
-            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, Tablo_()).ConfigureAwait(false);
+            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, TabloTamAdi()).ConfigureAwait(false);
             if (!vtVar || !tabloVar)
             {
                 return false;
@@ -278,7 +278,7 @@ public sealed class StokEslesmeDeposu
 
             const string sql = "UPDATE *TABLO* SET [hesap_kodu] = @hk, [stok_kodu] = @sk, [stok_adi] = @sa, "
                 + "[kaydeden] = @kaydeden, [guncellenme_tarihi] = SYSDATETIME() WHERE [id] = @id";
-            await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti, sql.Replace("*TABLO*", Tablo_()), new[]
+            await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti, sql.Replace("*TABLO*", TabloTamAdi()), new[]
             {
                 ConnectionCache.CreateNVarCharParameter("@hk", AlKisalt(hesapKodu, AccountCodeMaxLength), AccountCodeMaxLength),
                 ConnectionCache.CreateNVarCharParameter("@sk", AlKisalt(stokKodu, AccountCodeMaxLength), AccountCodeMaxLength),
@@ -304,7 +304,7 @@ public sealed class StokEslesmeDeposu
 
         return _db.RunWithConnectionAsync<int>(async baglanti =>
         {
-            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, Tablo_()).ConfigureAwait(false);
+            (bool vtVar, bool tabloVar) = await VarlikDurumuAsync(baglanti, _genelVt!, TabloTamAdi()).ConfigureAwait(false);
             if (!vtVar || !tabloVar)
             {
                 return 0;
@@ -315,7 +315,7 @@ public sealed class StokEslesmeDeposu
             foreach (int id in idler.Distinct())
             {
                 const string sql = "DELETE FROM *TABLO* WHERE [id] = @id";
-                await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti, sql.Replace("*TABLO*", Tablo_()), new[]
+                await using SqlCommand komut = ConnectionCache.CreateCommand(baglanti, sql.Replace("*TABLO*", TabloTamAdi()), new[]
                 {
                     new SqlParameter("@id", SqlDbType.Int) { Value = id },
                 });
