@@ -132,17 +132,17 @@ public sealed class StokEslesmeDeposu
             while (await okuyucu.ReadAsync().ConfigureAwait(false))
             {
                 // Columns 4, 6 and 7 (original name, stock code, stock name) pass through
-                // AlGosterilenHesap, so empty stored text reaches the record as null, while the
+                // BosIseNull, so empty stored text reaches the record as null, while the
                 // account code in column 5 stays as read.
                 liste.Add(new StokEslesmeKaydi(
                     ConnectionCache.ReadNullableString(okuyucu, 0),
                     ConnectionCache.ReadNullableString(okuyucu, 1),
                     ConnectionCache.ReadNullableString(okuyucu, 2),
                     ConnectionCache.ReadNullableString(okuyucu, 3),
-                    AlGosterilenHesap(ConnectionCache.ReadNullableString(okuyucu, 4)),
+                    BosIseNull(ConnectionCache.ReadNullableString(okuyucu, 4)),
                     ConnectionCache.ReadNullableString(okuyucu, 5),
-                    AlGosterilenHesap(ConnectionCache.ReadNullableString(okuyucu, 6)),
-                    AlGosterilenHesap(ConnectionCache.ReadNullableString(okuyucu, 7))));
+                    BosIseNull(ConnectionCache.ReadNullableString(okuyucu, 6)),
+                    BosIseNull(ConnectionCache.ReadNullableString(okuyucu, 7))));
             }
 
             return liste;
@@ -238,20 +238,20 @@ public sealed class StokEslesmeDeposu
             {
                 // The id, kdv_orani and both date columns are declared NOT NULL in the table, so
                 // they are read directly without null handling. The text columns 5, 7, 8 and 11 go
-                // through AlGosterilenHesap.
+                // through BosIseNull.
                 liste.Add(new StokEslesmeSatiri(
                     okuyucu.GetInt32(0),
                     ConnectionCache.ReadNullableString(okuyucu, 1),
                     ConnectionCache.ReadNullableString(okuyucu, 2),
                     ConnectionCache.ReadNullableString(okuyucu, 3),
                     ConnectionCache.ReadNullableString(okuyucu, 4),
-                    AlGosterilenHesap(ConnectionCache.ReadNullableString(okuyucu, 5)),
+                    BosIseNull(ConnectionCache.ReadNullableString(okuyucu, 5)),
                     ConnectionCache.ReadNullableString(okuyucu, 6),
-                    AlGosterilenHesap(ConnectionCache.ReadNullableString(okuyucu, 7)),
-                    AlGosterilenHesap(ConnectionCache.ReadNullableString(okuyucu, 8)),
+                    BosIseNull(ConnectionCache.ReadNullableString(okuyucu, 7)),
+                    BosIseNull(ConnectionCache.ReadNullableString(okuyucu, 8)),
                     okuyucu.GetInt32(9),
                     okuyucu.GetDateTime(10),
-                    AlGosterilenHesap(ConnectionCache.ReadNullableString(okuyucu, 11)),
+                    BosIseNull(ConnectionCache.ReadNullableString(okuyucu, 11)),
                     okuyucu.GetDateTime(12)));
             }
 
@@ -355,9 +355,9 @@ public sealed class StokEslesmeDeposu
     /// Trims the value, then cuts it to the first kisaltilacak characters. A null value becomes an
     /// empty string, never null. For example, "  ABCDE  " with a limit of 3 gives "ABC".
     /// </summary>
-    private static string? AlKisalt(string? d, int kisaltilacak)
+    private static string? AlKisalt(string? deger, int kisaltilacak)
     {
-        var s = (d ?? "").Trim();
+        var s = (deger ?? "").Trim();
         return s.Length <= kisaltilacak ? s : s[..kisaltilacak];
     }
 
@@ -365,8 +365,8 @@ public sealed class StokEslesmeDeposu
     /// Maps empty text to null and returns any other text unchanged. The argument must not be null,
     /// since its Length is read directly.
     /// </summary>
-    private static string? AlGosterilenHesap(string d)
+    private static string? BosIseNull(string deger)
     {
-        return d.Length == 0 ? null : d;
+        return deger.Length == 0 ? null : deger;
     }
 }
