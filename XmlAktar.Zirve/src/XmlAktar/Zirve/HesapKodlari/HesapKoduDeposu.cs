@@ -31,8 +31,8 @@ public sealed class HesapKoduDeposu
     /// Wraps the connection factory in a new ConnectionCache so both constructors share one code
     /// path.
     /// </summary>
-    internal HesapKoduDeposu(Func<SqlConnection> openSqlGoruntu)
-        : this(new ConnectionCache(openSqlGoruntu))
+    internal HesapKoduDeposu(Func<SqlConnection> baglantiAc)
+        : this(new ConnectionCache(baglantiAc))
     {
     }
 
@@ -178,9 +178,7 @@ public sealed class HesapKoduDeposu
             while (await reader.ReadAsync().ConfigureAwait(false))
                 sonuclar.Add((ConnectionCache.ReadNullableString(reader, 0),
                               ConnectionCache.ReadNullableString(reader, 1)));
-            // The cast only changes the static type of the list to the declared IReadOnlyList
-            // return type.
-            return (IReadOnlyList<(string, string)>)sonuclar;
+            return sonuclar;
         });
     }
 }
