@@ -45,10 +45,10 @@ public sealed class HesapKodlariController : AlanKontrolcusu
     [HttpGet("/hesap-kodlari/veri")]
     public async Task<IActionResult> Veri()
     {
-        (CalismaAlani _, string kod, int yil) = Alan();
+        (CalismaAlani _, string firma, int yil) = Alan();
         try
         {
-            IHedefOturum oturum = _hedef.Ac(kod, yil);
+            IHedefOturum oturum = _hedef.Ac(firma, yil);
             HesapKoduAyari alis = await oturum.HesapKodlariniOkuAsync(Yon.Alis);
             HesapKoduAyari satis = await oturum.HesapKodlariniOkuAsync(Yon.Satis);
             IEnumerable<(string Kod, string Ad)> detaylar = await oturum.DetayHesaplarAsync();
@@ -74,11 +74,11 @@ public sealed class HesapKodlariController : AlanKontrolcusu
         // Codes are trimmed before validation and saving, so a value of " 600 " is checked and
         // stored as "600".
         HesapKoduAyari ayar = Temiz(istek.Ayar);
-        (_, string kod, int yil) = Alan();
+        (_, string firma, int yil) = Alan();
         try
         {
             // Boş kod serbesttir; yalnız dolu kodlar hesap planında aranır.
-            IHedefOturum oturum = _hedef.Ac(kod, yil);
+            IHedefOturum oturum = _hedef.Ac(firma, yil);
             IEnumerable<(string Kod, string Ad)> detaylar = await oturum.DetayHesaplarAsync();
             // Ordinal comparison means a code must match a plan code exactly, including letter
             // case.

@@ -1,7 +1,7 @@
 /*
  * Serves the chart-of-accounts screen. Index renders the page, Liste returns one level of child
  * rows as JSON for the tree, Ac creates an account, and Popup prefills a new-account form from a
- * listed invoice's counterparty. Liste and Ac open the target through _hedef with the ay and firma
+ * listed invoice's counterparty. Liste and Ac open the target through _hedef with the firma and yil
  * values from Alan(), while Popup reads the shared invoice list of the workspace under its lock.
  */
 using System.Text.Encodings.Web;
@@ -39,14 +39,14 @@ public sealed class HesapPlaniController : AlanKontrolcusu
     [HttpGet("/hesap-plani/liste")]
     public async Task<IActionResult> Liste(string? ust)
     {
-        var (_, ay, firma) = Alan();
+        var (_, firma, yil) = Alan();
         // Cancellation is left out of the catch filter and propagates, while any other failure
         // from opening the target or querying it goes to HedefHatasiYaniti.
         try
         {
             // A blank or whitespace-only ust is passed as null; otherwise it is trimmed, so " 120
             // " and "120" give the same query.
-            var satirlar = await _hedef.Ac(ay, firma).HesapPlaniAsync(string.IsNullOrWhiteSpace(ust) ? null : ust.Trim());
+            var satirlar = await _hedef.Ac(firma, yil).HesapPlaniAsync(string.IsNullOrWhiteSpace(ust) ? null : ust.Trim());
             // Only these four fields are sent, whatever else the row carries.
             return Json(satirlar.Select(s => new { s.Kod, s.Ad, s.VergiNo, s.Detay }));
         }
@@ -61,12 +61,12 @@ public sealed class HesapPlaniController : AlanKontrolcusu
     public async Task<IActionResult> Ac([FromBody] HesapAcIstegi? istek)
     {
         if (istek is null) return Hata("Hesap bilgileri gönderilmedi.");
-        var (_, ay, firma) = Alan();
+        var (_, firma, yil) = Alan();
         try
         {
             // Missing Kod and Ad become empty strings and VergiNo stays nullable; checking the
             // values is left to HesapAcAsync.
-            var sonuc = await _hedef.Ac(ay, firma).HesapAcAsync(istek.Kod ?? "", istek.Ad ?? "", istek.VergiNo);
+            var sonuc = await _hedef.Ac(firma, yil).HesapAcAsync(istek.Kod ?? "", istek.Ad ?? "", istek.VergiNo);
             // Hata can be null on failure, so a fixed message stands in.
             if (!sonuc.Basarili) return Hata(sonuc.Hata ?? "Hesap planı kaydı yapılamadı");
             return Json(new { mesaj = "Hesap planı kaydı yapıldı.", kod = sonuc.Kod });

@@ -1,7 +1,7 @@
 /*
  * Lists and clears the signed-in user's operation history for the currently selected company. Both
- * JSON actions key the log by the numeric user id claim plus the tax number and petition number
- * read from the user's company selection. Index only returns the page view.
+ * JSON actions key the log by the numeric user id claim plus the firm and year read from the
+ * user's company selection. Index only returns the page view.
  */
 using System.Security.Claims;
 using Microsoft.AspNetCore.Mvc;
@@ -35,8 +35,8 @@ public sealed class LogController : Controller
     {
         // Taking .Value of the nullable selection throws when no company selection can be read
         // from the user.
-        var (tcVkn, dilekceNo) = FirmaSecimi.Oku(User)!.Value;
-        var istek = await log.ListeleAsync(KullaniciId, tcVkn, dilekceNo);
+        var (firma, yil) = FirmaSecimi.Oku(User)!.Value;
+        var istek = await log.ListeleAsync(KullaniciId, firma, yil);
         // Each entry's time is formatted with IstanbulSaati.Goster before serialization, and the
         // JSON property names are set here explicitly.
         return Json(istek.Select(l => new
@@ -54,10 +54,10 @@ public sealed class LogController : Controller
     [HttpPost("/log/temizle")]
     public async Task<IActionResult> Temizle()
     {
-        var (tcVkn, dilekceNo) = FirmaSecimi.Oku(User)!.Value;
+        var (firma, yil) = FirmaSecimi.Oku(User)!.Value;
         // Only the entries for this user and this company are passed for clearing; the response is
         // a fixed success object.
-        await log.TemizleAsync(KullaniciId, tcVkn, dilekceNo);
+        await log.TemizleAsync(KullaniciId, firma, yil);
         return Json(new { tamam = true });
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Serves a page and its JSON endpoints for the stock-mapping records of the current workspace's
- * database and firm. Each action takes the database and firm from Alan(), opens a session with
+ * firm and year. Each action takes the firm and year from Alan(), opens a session with
  * _hedef.Ac, and turns any exception except cancellation into HedefHatasiYaniti. Listing and
  * updating both build a Durumlar lookup from the account plan and the stock cards, so every
  * returned row carries a validity status. An update reads the current record, checks the new
@@ -34,10 +34,10 @@ public sealed class StokEslesmeController(CalismaAlanlari alanlar, Hedef.IHedefO
     public async Task<IActionResult> Liste()
     {
         // The first element of the workspace tuple is not used here.
-        var (_, veritabani, firma) = Alan();
+        var (_, firma, yil) = Alan();
         try
         {
-            var oturum = _hedef.Ac(veritabani, firma);
+            var oturum = _hedef.Ac(firma, yil);
             var kayitlar = await oturum.StokEslesmeListesiAsync();
             var durumlar = await DurumlarAsync(oturum);
             // The Durumlar lookup is built once per request and shared by all rows, so each row's
@@ -57,10 +57,10 @@ public sealed class StokEslesmeController(CalismaAlanlari alanlar, Hedef.IHedefO
     {
         // A missing body or a JSON null body binds g as null.
         if (g is null) return Hata("Değişiklik gönderilmedi.");
-        var (_, veritabani, firma) = Alan();
+        var (_, firma, yil) = Alan();
         try
         {
-            var oturum = _hedef.Ac(veritabani, firma);
+            var oturum = _hedef.Ac(firma, yil);
 
             // Mevcut kaydı bul.
             var liste = await oturum.StokEslesmeListesiAsync();
@@ -133,11 +133,11 @@ public sealed class StokEslesmeController(CalismaAlanlari alanlar, Hedef.IHedefO
         var idler = istek?.Idler;
         if (idler is null || idler.Count <= 0) return Hata(SecimYok);
 
-        var (_, veritabani, firma) = Alan();
+        var (_, firma, yil) = Alan();
         try
         {
             // Whatever count the session returns is sent back as silinen.
-            var silinen = await _hedef.Ac(veritabani, firma)
+            var silinen = await _hedef.Ac(firma, yil)
                 .StokEslesmeSilAsync(idler);
             return Json(new { silinen });
         }
