@@ -51,8 +51,8 @@ public sealed class AyarlarController : Controller
     {
         // The shortcut file's URL line uses the same preferred address that PaylasilacakAdres
         // gives the page.
-        var dosya = PaylasilacakAdres(AgBilgisi());
-        var icerik = $"[InternetShortcut]\r\nURL={dosya}\r\n";
+        var adres = PaylasilacakAdres(AgBilgisi());
+        var icerik = $"[InternetShortcut]\r\nURL={adres}\r\n";
         return File(System.Text.Encoding.UTF8.GetBytes(icerik), "application/internet-shortcut", "XmlAktar.url");
     }
 

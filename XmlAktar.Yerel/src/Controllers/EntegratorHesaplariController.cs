@@ -132,8 +132,8 @@ public sealed class EntegratorHesaplariController(
 
             // Single throws InvalidOperationException when zero or several registered clients
             // share this Tur, and the catch below does not handle it.
-            var busuru = _istemciler.Single(i => i.Tur == tur);
-            var belgeler = await busuru.ListeleAsync(baglanti,
+            var istemci = _istemciler.Single(i => i.Tur == tur);
+            var belgeler = await istemci.ListeleAsync(baglanti,
                 bugun.AddDays(-1), bugun, BelgeYonu.Gelen, ct);
 
             return Json(new { mesaj = $"Bağlantı başarılı. Son iki günde {belgeler.Count} gelen fatura var." });

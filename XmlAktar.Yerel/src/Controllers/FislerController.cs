@@ -47,17 +47,17 @@ namespace XmlAktar.Yerel.Controllers
         [HttpGet("/fisler/liste")]
         public async Task<IActionResult> Liste(string? ay)
         {
-            int? s;
+            int? secilenAy;
             // "tumu" in any letter case means all months and is passed on as a null month; a
             // missing ay fails both tests and gets AyHatasi.
             if (string.Equals(ay, "tumu", StringComparison.OrdinalIgnoreCase))
             {
-                s = null;
+                secilenAy = null;
             }
-            else if (int.TryParse(ay, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var ds)
-                     && ds >= 1 && ds <= 12)
+            else if (int.TryParse(ay, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var sayi)
+                     && sayi >= 1 && sayi <= 12)
             {
-                s = ds;
+                secilenAy = sayi;
             }
             else
             {
@@ -67,7 +67,7 @@ namespace XmlAktar.Yerel.Controllers
             var (firma, sezon) = FirmaSecimi.Oku(User)!.Value;
             try
             {
-                var fisler = await hedef.Ac(firma, sezon).FisListeleAsync(sezon, s);
+                var fisler = await hedef.Ac(firma, sezon).FisListeleAsync(sezon, secilenAy);
                 return Json(fisler.Select(f => new
                 {
                     refno = f.Refno,

@@ -68,25 +68,25 @@ public sealed class GuncellemeIlerlemesiController : ControllerBase
             return Ok(Yanit(kurulu, no, "basarisiz", "Güncelleme kurulamadı; önceki sürüm çalışmaya devam ediyor."));
         }
 
-        GuncelleyiciIlerlemesi? yardimci = Oku<GuncelleyiciIlerlemesi>(Path.Combine(klasor, "ilerleme.json"));
-        if (yardimci is not null && yardimci.YeniSurum == no)
+        GuncelleyiciIlerlemesi? guncelleyici = Oku<GuncelleyiciIlerlemesi>(Path.Combine(klasor, "ilerleme.json"));
+        if (guncelleyici is not null && guncelleyici.YeniSurum == no)
         {
-            return Ok(Yanit(kurulu, no, "kuruluyor", yardimci.Mesaj));
+            return Ok(Yanit(kurulu, no, "kuruluyor", guncelleyici.Mesaj));
         }
 
-        IndirmeIlerlemesi? denetleyici = _denetleyici.Ilerleme;
+        IndirmeIlerlemesi? indirme = _denetleyici.Ilerleme;
         // The Hazir stage is left out, so a finished download falls through to the approval check
         // further down.
-        if (denetleyici is not null && denetleyici.SurumNo == no && denetleyici.Asama != IndirmeAsamasi.Hazir)
+        if (indirme is not null && indirme.SurumNo == no && indirme.Asama != IndirmeAsamasi.Hazir)
         {
             // While verifying, Toplam is sent as both the downloaded and the total count, so
             // progress reads as complete, for example 5000 of 5000. Any stage other than
             // Indiriliyor or Dogrulaniyor is reported as "hata" with the checker's error text.
-            return Ok(denetleyici.Asama switch
+            return Ok(indirme.Asama switch
             {
-                IndirmeAsamasi.Indiriliyor => Yanit(kurulu, no, "indiriliyor", null, denetleyici.Inen, denetleyici.Toplam),
-                IndirmeAsamasi.Dogrulaniyor => Yanit(kurulu, no, "dogrulaniyor", "İndirme tamamlandı. Paket doğrulanıyor.", denetleyici.Toplam, denetleyici.Toplam),
-                _ => Yanit(kurulu, no, "hata", denetleyici.Hata),
+                IndirmeAsamasi.Indiriliyor => Yanit(kurulu, no, "indiriliyor", null, indirme.Inen, indirme.Toplam),
+                IndirmeAsamasi.Dogrulaniyor => Yanit(kurulu, no, "dogrulaniyor", "İndirme tamamlandı. Paket doğrulanıyor.", indirme.Toplam, indirme.Toplam),
+                _ => Yanit(kurulu, no, "hata", indirme.Hata),
             });
         }
 

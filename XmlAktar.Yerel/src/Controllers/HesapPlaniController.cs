@@ -84,7 +84,7 @@ public sealed class HesapPlaniController : AlanKontrolcusu
         var (alan, _, _) = Alan();
         // Kayitlar is shared workspace state, so it is read only while the lock is held.
         await alan.Kilit.WaitAsync();
-        HesapPlaniModeli p;
+        HesapPlaniModeli model;
         try
         {
             var kayit = alan.Kayitlar.FirstOrDefault(x => x.Id == id);
@@ -93,16 +93,16 @@ public sealed class HesapPlaniController : AlanKontrolcusu
             // ElleCari with Atama.CariKodu set still counts as filled and is rejected.
             if (!string.IsNullOrWhiteSpace(!string.IsNullOrWhiteSpace(kayit.ElleCari) ? kayit.ElleCari : kayit.Atama?.CariKodu)) return Hata(CariDolu);
             // For a sent invoice the counterparty is the buyer; otherwise it is the seller.
-            var d = kayit.Yon == Cekirdek.Faturalar.Yon.Satis ? kayit.Fatura.Alici : kayit.Fatura.Satici;
+            var karsi = kayit.Yon == Cekirdek.Faturalar.Yon.Satis ? kayit.Fatura.Alici : kayit.Fatura.Satici;
             var ust = CariKodu.UstKod(kayit.Yon);
             // Ust and Kod both start as the parent code, so the form opens with the parent
             // prefilled as the code; VergiNo becomes empty when KimlikNo is null.
-            p = new HesapPlaniModeli(ust, ust, CariKodu.Ad(d.Unvan), d.KimlikNo ?? "", true);
+            model = new HesapPlaniModeli(ust, ust, CariKodu.Ad(karsi.Unvan), karsi.KimlikNo ?? "", true);
         }
         finally { alan.Kilit.Release(); }
         // The model is built inside the lock and rendered after it is released, so rendering never
         // holds it; early returns inside try still release through finally.
-        return PartialView("_Popup", p);
+        return PartialView("_Popup", model);
     }
 
 }

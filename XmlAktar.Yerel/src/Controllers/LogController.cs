@@ -36,10 +36,10 @@ public sealed class LogController : Controller
         // Taking .Value of the nullable selection throws when no company selection can be read
         // from the user.
         var (firma, yil) = FirmaSecimi.Oku(User)!.Value;
-        var istek = await log.ListeleAsync(KullaniciId, firma, yil);
+        var kayitlar = await log.ListeleAsync(KullaniciId, firma, yil);
         // Each entry's time is formatted with IstanbulSaati.Goster before serialization, and the
         // JSON property names are set here explicitly.
-        return Json(istek.Select(l => new
+        return Json(kayitlar.Select(l => new
         {
             id = l.Id,
             tarih = XmlAktar.Sozlesme.Zaman.IstanbulSaati.Goster(l.Zaman),

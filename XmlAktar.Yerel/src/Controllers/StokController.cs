@@ -458,7 +458,7 @@ public sealed class StokController : AlanKontrolcusu
                 return engel;
             }
             // Both an empty list and a missing direction return StokListesiYok.
-            if ((alan.StokSatirlari is not { Count: > 0 }) || alan.StokYonu is not { } ys)
+            if ((alan.StokSatirlari is not { Count: > 0 }) || alan.StokYonu is not { } yon)
             {
                 return Hata(StokListesiYok);
             }
@@ -507,7 +507,7 @@ public sealed class StokController : AlanKontrolcusu
             var kapsamFabrikasi = _kapsamlar;
 
             Task<(string Log, object Yanit)> Isi(IProgress<int> ilerleme) => StokIsiAsync(
-                kapsamFabrikasi, alan, kullanici, kullaniciAdi, firma, yil, ys,
+                kapsamFabrikasi, alan, kullanici, kullaniciAdi, firma, yil, yon,
                 adaylar, kopyalar, faturalar, girdiler, secenekler, ilerleme);
 
             // The lock is released in finally right after the start; the job takes it again only

@@ -124,10 +124,10 @@ public sealed class TalepController(MerkezIstemcisi merkez) : Controller
             {
                 // Bilgisayar etkinleştirilmemişse asıl sebebi göster; diğer
                 // durumlarda ulaşılamadı mesajı verilir.
-                var kimlik = sonuc.Mesaj == "Bu bilgisayar etkinleştirilmemiş. Lisans ekranından lisans anahtarını girin.";
+                var etkinDegil = sonuc.Mesaj == "Bu bilgisayar etkinleştirilmemiş. Lisans ekranından lisans anahtarını girin.";
                 // Only this exact activation message is passed through; any other message for an
                 // unreachable server is replaced by UlasilamadiMesaji.
-                return Goster(konu, aciklama, kimlik ? sonuc.Mesaj! : UlasilamadiMesaji);
+                return Goster(konu, aciklama, etkinDegil ? sonuc.Mesaj! : UlasilamadiMesaji);
             }
             // A 400 that carries a HataKodu shows that text as the error; anything else shows the
             // generic message, where a null status prints as empty.
