@@ -152,7 +152,7 @@ public sealed class AktarimController(
     private JsonResult ListeYaniti(CalismaAlani alan, Yon y)
     {
         var satirlar = alan.Kayitlar.Where(k => k.Yon == y).OrderBy(k => k.SiraNo)
-            .Select(k => (object)Satir(k, alan.Secenekler)).ToList();
+            .Select(k => Satir(k, alan.Secenekler)).ToList();
         return Json(new { satirlar, surenIsId = alan.SurenIsId });
     }
 

@@ -64,14 +64,14 @@ public sealed class YedekController : AlanKontrolcusu
                 var hedef = kapsam.ServiceProvider.GetRequiredService<IHedefOrtami>();
                 var oturum = hedef.Ac(firma, yil);
                 var yol = await oturum.YedekAlAsync(hedef.YedekKlasoru(firma, yil)).ConfigureAwait(false);
-                return ("Yedek alma işlemi tamamlandı.", (object)new { basarili = true, yol = yol });
+                return ("Yedek alma işlemi tamamlandı.", new { basarili = true, yol = yol });
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // The exception is logged in full, while the job result carries only the generic
                 // text.
                 _kayit.LogError(ex, "Yedek alınamadı ({Firma}_{Yil}).", firma, yil);
-                return (HataMetni, (object)new { basarili = false, yol = (string?)null });
+                return (HataMetni, new { basarili = false, yol = (string?)null });
             }
         });
         return Json(new { isId = is_ });
