@@ -294,7 +294,7 @@ public sealed class StokController : AlanKontrolcusu
                 if (g.HesapKodu is not null || g.StokKodu is not null)
                 {
                     satir.HesapOgrenildi = false;
-                    if (satir.Uyari?.StartsWith("Öğrenilen stok kodu stok kartlarında yok, kullanılmadı: ",
+                    if (satir.Uyari?.StartsWith(StokHesapHafizasi.StokKartiYokUyarisi,
                             StringComparison.Ordinal) == true)
                     {
                         satir.Uyari = null;
@@ -626,7 +626,7 @@ public sealed class StokController : AlanKontrolcusu
             // Lines that already have an account are skipped, so a repeated run never overwrites a
             // code already set on a line.
             if (ReferenceEquals(s, kaynak) || s.Sonuc == "OK" || !string.IsNullOrEmpty(s.HesapKodu)
-                || s.VergiKodu == "0015" || s.FaturaKimligi == kaynak.FaturaKimligi)
+                || s.VergiKodu == Cekirdek.Oranlar.KDV || s.FaturaKimligi == kaynak.FaturaKimligi)
             {
                 continue;
             }
