@@ -294,7 +294,7 @@ public sealed class StokController : AlanKontrolcusu
                 if (g.HesapKodu is not null || g.StokKodu is not null)
                 {
                     satir.HesapOgrenildi = false;
-                    if (satir.Uyari?.StartsWith("Öğrenilen stok kodu stok kartlarında yok, kullanılmadı: ",
+                    if (satir.Uyari?.StartsWith(StokHesapHafizasi.StokKartiYokUyarisi,
                             StringComparison.Ordinal) == true)
                     {
                         satir.Uyari = null;
@@ -458,7 +458,7 @@ public sealed class StokController : AlanKontrolcusu
                 return engel;
             }
             // Both an empty list and a missing direction return StokListesiYok.
-            if ((alan.StokSatirlari is not { Count: > 0 }) || alan.StokYonu is not { } ys)
+            if ((alan.StokSatirlari is not { Count: > 0 }) || alan.StokYonu is not { } yon)
             {
                 return Hata(StokListesiYok);
             }
@@ -507,7 +507,7 @@ public sealed class StokController : AlanKontrolcusu
             var kapsamFabrikasi = _kapsamlar;
 
             Task<(string Log, object Yanit)> Isi(IProgress<int> ilerleme) => StokIsiAsync(
-                kapsamFabrikasi, alan, kullanici, kullaniciAdi, firma, yil, ys,
+                kapsamFabrikasi, alan, kullanici, kullaniciAdi, firma, yil, yon,
                 adaylar, kopyalar, faturalar, girdiler, secenekler, ilerleme);
 
             // The lock is released in finally right after the start; the job takes it again only
@@ -626,7 +626,7 @@ public sealed class StokController : AlanKontrolcusu
             // Lines that already have an account are skipped, so a repeated run never overwrites a
             // code already set on a line.
             if (ReferenceEquals(s, kaynak) || s.Sonuc == "OK" || !string.IsNullOrEmpty(s.HesapKodu)
-                || s.VergiKodu == "0015" || s.FaturaKimligi == kaynak.FaturaKimligi)
+                || s.VergiKodu == Cekirdek.Oranlar.KDV || s.FaturaKimligi == kaynak.FaturaKimligi)
             {
                 continue;
             }
