@@ -9,7 +9,7 @@ namespace XmlAktar.Yerel.Gorunum;
 
 /// <summary>
 /// DevExpress bileşenlerinin gösterilebilmesi için yapılandırmadaki lisans anahtarından
-/// tarayıcıda çalışan tek satırlık betik üretir (plan §13.8).
+/// tarayıcıda çalışan tek satırlık betik üretir.
 /// </summary>
 public sealed class DevExpressLisansi
 {

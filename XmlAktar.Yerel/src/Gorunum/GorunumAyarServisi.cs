@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 namespace XmlAktar.Yerel.Gorunum;
 
 /// <summary>
-/// Kullanıcının görünüm seçimlerini okur/kaydeder (plan §13.8). Yalnız tanımlı değerler kabul edilir.
+/// Kullanıcının görünüm seçimlerini okur/kaydeder. Yalnız tanımlı değerler kabul edilir.
 /// </summary>
 public sealed class GorunumAyarServisi
 {

@@ -28,7 +28,7 @@ namespace XmlAktar.Yerel.Guncelleme;
 
 /// <summary>
 /// Merkez'de güncelleme var mı diye denetleyen ve "Merkezden güncelle" akışını yöneten arka plan
-/// bekçisi (plan §13.6). Paketi İNDİRİR ve DOĞRULAR; UYGULAMAZ.
+/// bekçisi. Paketi İNDİRİR ve DOĞRULAR; UYGULAMAZ.
 /// </summary>
 /// <remarks>
 /// <c>GET /surum/son</c> başarısız olursa (uç yoksa ya da ağ hatası) teklif değişmez ve sessizce geçilir.
@@ -51,7 +51,7 @@ public sealed class SurumDenetleyici : BackgroundService
     private readonly SemaphoreSlim _sira = new(1, 1);
 
     /// <summary>
-    /// <b>İndirmeler birbirini de sıraya sokar</b> (plan §13.7 tek_indirme): iki ayrı indirme aynı
+    /// <b>İndirmeler birbirini de sıraya sokar</b>: iki ayrı indirme aynı
     /// geçici dosyanın üstüne yazmasın.
     /// </summary>
     private readonly SemaphoreSlim _indirmeSira = new(1, 1);
@@ -281,7 +281,7 @@ public sealed class SurumDenetleyici : BackgroundService
     }
 
     /// <summary>
-    /// Elle "şimdi İNDİR" (plan §13.6). İlerleme sunucu tarafında tutulur.
+    /// Elle "şimdi İNDİR". İlerleme sunucu tarafında tutulur.
     /// </summary>
     /// <remarks>
     /// <paramref name="onaylayan"/> null değilse indirme başarıyla bitince kurulum onayı yazılır.
@@ -323,7 +323,7 @@ public sealed class SurumDenetleyici : BackgroundService
 
     /// <summary>
     /// Paketi indirir, SHA-256 ve imzasını doğrular, paketi kendi klasörüne koyar ve
-    /// durumu yazar. Uygulamaz (plan §13.6).
+    /// durumu yazar. Uygulamaz.
     /// </summary>
     /// <param name="onaylayan">
     /// Null değilse yalnız başarıyla hazırlanan paketten sonra onay yazılır; yazılamazsa ilerleme
@@ -426,7 +426,7 @@ public sealed class SurumDenetleyici : BackgroundService
         {
             var yazilan = await db.GuncellemeDurumlari.SingleOrDefaultAsync(ct);
             eski = yazilan?.PaketYolu;
-            // Yeni paket onaysız başlar; eski onay silinir (plan §13.6).
+            // Yeni paket onaysız başlar; eski onay silinir.
             File.Delete(Path.Combine(_servis.Klasor, "onay.json"));
             // On the first download there is no row yet, so one is added; reads use
             // SingleOrDefault, so at most one row is expected.
@@ -451,7 +451,7 @@ public sealed class SurumDenetleyici : BackgroundService
         return true;
     }
 
-    /// <summary>Uygulama güncellemesinden sonra kalan sonucu Merkez'e iletir (plan §13.6 "Bildir").</summary>
+    /// <summary>Uygulama güncellemesinden sonra kalan sonucu Merkez'e iletir.</summary>
     internal async Task SonucuBildirAsync(MerkezIstemcisi istemci, CancellationToken ct)
     {
         var dosya = Path.Combine(_servis.Klasor, "sonuc.json");
@@ -487,7 +487,7 @@ public sealed class SurumDenetleyici : BackgroundService
 
     /// <summary>
     /// Paketin boyutu ya da SHA-256'sı Merkez'in bildirdiği değerle eşleşmiyorsa ya da imzası
-    /// geçersizse paket kabul edilmez (plan §13.6).
+    /// geçersizse paket kabul edilmez.
     /// </summary>
     private async Task<bool> PaketDogruMuAsync(string dosya, SurumTeklifi s, CancellationToken ct)
     {
