@@ -119,9 +119,9 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
                     null));
                 // The check runs after adding, so exactly 5000 rows are allowed and the 5001st
                 // throws, discarding everything collected so far.
-                if (sonuc.Count > 5000)
+                if (sonuc.Count > Soap.EnCokBelge)
                     throw new EntegratorHatasi(
-                        $"Bu aralıkta {5000} faturadan fazlası var. Tarih aralığını daraltın.");
+                        $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
             }
         }
 
@@ -315,9 +315,9 @@ public sealed class QnbIstemcisi(IHttpClientFactory istemciler) : IEntegratorIst
                 Soap.Alan(satir, "gonderenIsim") ?? Soap.Alan(satir, "aliciUnvan"),
                 Icerik(Soap.Alan(satir, "belgeVerisi"))));
             // The same 5000-row cap as the other clients: the 5001st row throws.
-            if (sonuc.Count > 5000)
+            if (sonuc.Count > Soap.EnCokBelge)
                 throw new EntegratorHatasi(
-                    $"Bu aralıkta {5000} faturadan fazlası var. Tarih aralığını daraltın.");
+                    $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
         }
 
         return sonuc;
@@ -468,9 +468,9 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
                     Soap.Alan(satir, "InsertDateTime"),
                     Soap.Alan(satir, "SENDER") ?? Soap.Alan(satir, "RECEIVER"),
                     null));
-                if (sonuc.Count > 5000)
+                if (sonuc.Count > Soap.EnCokBelge)
                     throw new EntegratorHatasi(
-                        $"Bu aralıkta {5000} faturadan fazlası var. Tarih aralığını daraltın.");
+                        $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
             }
         }
 

@@ -95,10 +95,10 @@ public sealed class UyumsoftIstemcisi(IHttpClientFactory istemciler) : IEntegrat
 
                     // Checked after each added invoice, so the 5001st unique invoice aborts the
                     // whole listing and nothing is returned.
-                    if (sonuc.Count > 5000)
+                    if (sonuc.Count > Soap.EnCokBelge)
                     {
                         throw new EntegratorHatasi(
-                            "Bu aralıkta 5000 faturadan fazlası var. Tarih aralığını daraltın.");
+                            $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
                     }
                 }
 

@@ -139,10 +139,10 @@ public sealed class ZirveDonusumIstemcisi(IHttpClientFactory istemciler) : IEnte
                     xml));
 
                 // The 5001st unique document aborts the listing, and nothing is returned.
-                if (sonuc.Count > 5000)
+                if (sonuc.Count > Soap.EnCokBelge)
                 {
                     throw new EntegratorHatasi(
-                        "Bu aralıkta 5000 faturadan fazlası var. Tarih aralığını daraltın.");
+                        $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
                 }
             }
 

@@ -26,7 +26,7 @@ public static class GirisSiniri
     /// <summary>Reddetme yanıtı: düz "çok fazla istek" yerine giriş ekranının kendisi — kullanıcı ne yapacağını bilir.</summary>
     public static async ValueTask ReddetAsync(HttpContext http)
     {
-        http.Response.StatusCode = 429;
+        http.Response.StatusCode = StatusCodes.Status429TooManyRequests;
         // Sixty seconds matches the "one minute" stated in Mesaj.
         http.Response.Headers.RetryAfter = "60";
 
