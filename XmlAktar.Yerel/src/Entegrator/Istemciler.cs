@@ -85,7 +85,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         {
             // The body is built by a factory that takes the session id, so a retry after a fresh
             // login rebuilds it with the new session.
-            var yanit = await OturumluGonderAsync(b, islem, oturum => (XElement[])
+            var yanit = await OturumluGonderAsync(b, islem, oturum =>
             [
                 new(Ns + "sessionId", oturum),
                 new(Ns + "itemPosition", konum),
@@ -146,7 +146,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         // Uses the same position values as listing, so an id is looked up in the box it was listed
         // from.
         var konum = yon == BelgeYonu.Gelen ? "Incoming" : "Submitted";
-        var yanit = await OturumluGonderAsync(b, "downloadUBLTR", oturum => (XElement[])
+        var yanit = await OturumluGonderAsync(b, "downloadUBLTR", oturum =>
         [
             new(Ns + "sessionId", oturum),
             new(Ns + "dwDataInfo",
@@ -207,7 +207,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         if (oturumlar.TryGetValue(anahtar, out var mevcut) && mevcut.Gecerli > simdi)
             return mevcut.Icerik;
 
-        var yanit = await GonderAsync("login", (XElement[])
+        var yanit = await GonderAsync("login",
         [
             new(Ns + "userName", KullaniciAdi(b.KullaniciAdi)),
             new(Ns + "password", b.Sifre),
