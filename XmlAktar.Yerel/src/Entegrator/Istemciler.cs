@@ -77,11 +77,11 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         // Incoming needs one query, while outgoing queries both the e-invoice and e-archive
         // operations with position "Submitted". Rows from both share one result list and one
         // duplicate set.
-        var fikirler = yon == BelgeYonu.Gelen
+        var sorgular = yon == BelgeYonu.Gelen
             ? [("getInvoiceFromDate", "Incoming")]
             : new[] { ("getInvoiceFromDate", "Submitted"), ("getEArchiveFromDate", "Submitted") };
 
-        foreach (var (islem, konum) in fikirler)
+        foreach (var (islem, konum) in sorgular)
         {
             // The body is built by a factory that takes the session id, so a retry after a fresh
             // login rebuilds it with the new session.

@@ -55,12 +55,12 @@ public static class Soap
         // Runs after the renaming above, so the moved children also take the q prefix; the
         // caller's element is changed as well.
         if (icerik.Name.Namespace != XNamespace.None) icerik.SetAttributeValue(XNamespace.Xmlns + "q", icerik.Name.NamespaceName);
-        var basSifresiz = new XElement(Wsse + "Security",
+        var guvenlik = new XElement(Wsse + "Security",
             new XAttribute(XNamespace.Xmlns + "wsse", Wsse),
             new XElement(Wsse + "UsernameToken",
                 new XElement(Wsse + "Username", kullanici),
                 new XElement(Wsse + "Password", new XAttribute("Type", DuzSifre), sifre)));
-        return GovdeYaz(basSifresiz, icerik);
+        return GovdeYaz(guvenlik, icerik);
     }
 
     /// <summary>
