@@ -115,11 +115,11 @@ public sealed class GorunumCalistirici
         // Math.Max keeps the timeout at least one second even when the setting is zero or
         // negative.
         zaman.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, _ayarlar.Value.GorunumZamanAsimiSn)));
-        var ok = zaman.Token;
+        var iptal = zaman.Token;
         var sinirAsildi = false;
         // Killing the child on timeout or cancellation breaks pending pipe reads and writes, so
         // the awaits below can finish.
-        using var ktr = ok.Register(() => SurecOldur(surec));
+        using var kayit = iptal.Register(() => SurecOldur(surec));
         try
         {
             // Input is written while output is read, so neither side blocks on a full pipe buffer.
@@ -127,8 +127,8 @@ public sealed class GorunumCalistirici
             {
                 try
                 {
-                    await surec.StandardInput.BaseStream.WriteAsync(xml, ok);
-                    await surec.StandardInput.BaseStream.FlushAsync(ok);
+                    await surec.StandardInput.BaseStream.WriteAsync(xml, iptal);
+                    await surec.StandardInput.BaseStream.FlushAsync(iptal);
                 }
                 catch (IOException)
                 {
@@ -148,13 +148,13 @@ public sealed class GorunumCalistirici
             });
             // Stderr is drained and discarded so a chatty child cannot stall on a full stderr
             // pipe.
-            var hata = surec.StandardError.BaseStream.CopyToAsync(Stream.Null, ok);
+            var hata = surec.StandardError.BaseStream.CopyToAsync(Stream.Null, iptal);
             var cikti = new MemoryStream();
             var oku = Task.Run(async () =>
             {
                 var tampon = new byte[81920];
                 int n;
-                while ((n = await surec.StandardOutput.BaseStream.ReadAsync(tampon, ok)) > 0)
+                while ((n = await surec.StandardOutput.BaseStream.ReadAsync(tampon, iptal)) > 0)
                 {
                     // The check runs before writing. For example, with 20,971,500 bytes held, a
                     // 100-byte read stops the run and nothing from that chunk is kept.
@@ -174,7 +174,7 @@ public sealed class GorunumCalistirici
             await Task.WhenAll(gonder, oku, hata);
             // Waiting uses the same token, so a hung child that never exits still hits the
             // timeout.
-            await surec.WaitForExitAsync(ok);
+            await surec.WaitForExitAsync(iptal);
             if (surec.ExitCode != 0)
             {
                 return null;
@@ -228,19 +228,19 @@ public sealed class GorunumCalistirici
         // The reply layout is: first line the view type name, second line an optional note, and
         // the rest the HTML body.
         string yazi = new UTF8Encoding(false).GetString(veri);
-        var sonSatirFark = yazi.IndexOf('\n');
-        if (sonSatirFark < 0)
+        var ilkSatirSonu = yazi.IndexOf('\n');
+        if (ilkSatirSonu < 0)
         {
             return null;
         }
 
-        var bitisFark = yazi.IndexOf('\n', sonSatirFark + 1);
-        if (bitisFark < 0)
+        var ikinciSatirSonu = yazi.IndexOf('\n', ilkSatirSonu + 1);
+        if (ikinciSatirSonu < 0)
         {
             return null;
         }
 
-        string turYazi = yazi[..sonSatirFark].Trim();
+        string turYazi = yazi[..ilkSatirSonu].Trim();
         // IsDefined rejects numeric text such as "7" that TryParse would accept but that names no
         // member.
         if (!Enum.TryParse(turYazi, out GorunumTuru tur) || !Enum.IsDefined(tur))
@@ -249,26 +249,26 @@ public sealed class GorunumCalistirici
         }
 
         // For example, "Gib\n\nabc" gives type Gib, an empty note stored as null, and body "abc".
-        string nota = yazi.Substring(sonSatirFark + 1, bitisFark - sonSatirFark - 1).Trim();
-        string gövde = yazi[(bitisFark + 1)..];
-        return new GorunumSonucu(gövde, tur, nota.Length == 0 ? null : nota);
+        string nota = yazi.Substring(ilkSatirSonu + 1, ikinciSatirSonu - ilkSatirSonu - 1).Trim();
+        string govde = yazi[(ikinciSatirSonu + 1)..];
+        return new GorunumSonucu(govde, tur, nota.Length == 0 ? null : nota);
     }
 
     private static string NotEkle(string html, string not)
     {
-        var şerit = "<div style=\"background:#FFF3CD;border:1px solid #E0B84C;padding:6px;margin:4px;font-family:Tahoma;font-size:12px;\">"
+        var serit = "<div style=\"background:#FFF3CD;border:1px solid #E0B84C;padding:6px;margin:4px;font-family:Tahoma;font-size:12px;\">"
             + WebUtility.HtmlEncode(not) + "</div>";
         // The banner goes right after the '>' of the opening body tag, so "<body class=x>" keeps
         // its attributes.
-        var gövdeBaşı = html.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
-        var kapanış = gövdeBaşı >= 0 ? html.IndexOf('>', gövdeBaşı) : -1;
-        if (kapanış < 0)
+        var govdeBasi = html.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
+        var kapanis = govdeBasi >= 0 ? html.IndexOf('>', govdeBasi) : -1;
+        if (kapanis < 0)
         {
             // Without a body tag, the HTML is wrapped whole in a new document with the banner
             // first.
-            return "<html><head><meta charset=\"utf-8\"></head><body>" + şerit + html + "</body></html>";
+            return "<html><head><meta charset=\"utf-8\"></head><body>" + serit + html + "</body></html>";
         }
 
-        return html.Insert(kapanış + 1, şerit);
+        return html.Insert(kapanis + 1, serit);
     }
 }
