@@ -65,8 +65,8 @@ public sealed class KullaniciServisi(YerelDbContext db)
         // The hash check runs even when no user is found, using SahteHash, so both paths take
         // similar time. Only Failed is rejected, so SuccessRehashNeeded counts as a success;
         // disabled users are refused after verification.
-        var karakter = Hasher.VerifyHashedPassword(kullanici ?? new Kullanici(), kullanici?.ParolaHash ?? SahteHash, parola ?? "");
-        return kullanici is not null && kullanici.Etkin && karakter != PasswordVerificationResult.Failed ? kullanici : null;
+        var sonuc = Hasher.VerifyHashedPassword(kullanici ?? new Kullanici(), kullanici?.ParolaHash ?? SahteHash, parola ?? "");
+        return kullanici is not null && kullanici.Etkin && sonuc != PasswordVerificationResult.Failed ? kullanici : null;
     }
 
     public async Task<Kullanici> EkleAsync(string ad, string parola, string rol)

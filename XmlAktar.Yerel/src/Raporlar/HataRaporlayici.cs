@@ -93,9 +93,9 @@ public sealed class HataRaporlayici
                     yanit.Ulasilamadi ? yanit.Mesaj : "HTTP " + (int?)yanit.Durum);
             }
         }
-        catch (Exception log)
+        catch (Exception hata)
         {
-            _log.LogWarning("Hata raporu gönderilemedi ({Tip}).", log.GetType().Name);
+            _log.LogWarning("Hata raporu gönderilemedi ({Tip}).", hata.GetType().Name);
         }
     }
 
