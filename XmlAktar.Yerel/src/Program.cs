@@ -92,7 +92,7 @@ builder.Services.AddOptions<KeyManagementOptions>()
         .XmlRepository = new FileSystemXmlRepository(
             new DirectoryInfo(Path.Combine(ayar.Value.VeriKlasoru, "anahtar", "dp")), lf));
 
-builder.Services.AddHttpClient("Merkez", (sp, istemci) =>
+builder.Services.AddHttpClient(MerkezIstemcisi.IstemciAdi, (sp, istemci) =>
 {
 	istemci.BaseAddress = new Uri(sp.GetRequiredService<IOptions<YerelAyarlari>>().Value.MerkezAdresi);
 	// This client has no timeout of its own, so a request ends only when its caller cancels or the
@@ -100,7 +100,7 @@ builder.Services.AddHttpClient("Merkez", (sp, istemci) =>
 	istemci.Timeout = Timeout.InfiniteTimeSpan;
 });
 builder.Services.AddScoped<MerkezIstemcisi>();
-builder.Services.AddHttpClient("Entegrator", istemci => istemci.Timeout = TimeSpan.FromSeconds(100));
+builder.Services.AddHttpClient(Soap.IstemciAdi, istemci => istemci.Timeout = TimeSpan.FromSeconds(100));
 builder.Services.AddScoped<EntegratorHesaplari>();
 
 // Resolving IEnumerable<IEntegratorIstemcisi> yields all seven clients in this order, while
@@ -141,7 +141,7 @@ builder.Services.AddRateLimiter(o =>
 {
 	// Each remote IP gets its own window of 10 attempts with no queue; requests without an address
 	// all share the one "bilinmiyor" partition.
-	o.AddPolicy("yerel-giris", http => RateLimitPartition.GetFixedWindowLimiter(
+	o.AddPolicy(GirisSiniri.Politika, http => RateLimitPartition.GetFixedWindowLimiter(
 		http.Connection.RemoteIpAddress?.ToString() ?? "bilinmiyor",
 		_ => new FixedWindowRateLimiterOptions
 		{
@@ -149,7 +149,7 @@ builder.Services.AddRateLimiter(o =>
 			Window = girisPenceresi,
 			QueueLimit = 0
 		}));
-	o.AddPolicy("parola-kurtar", http => RateLimitPartition.GetFixedWindowLimiter(
+	o.AddPolicy(ParolaKurtarSiniri.Politika, http => RateLimitPartition.GetFixedWindowLimiter(
 		http.Connection.RemoteIpAddress?.ToString() ?? "bilinmiyor",
 		_ => new FixedWindowRateLimiterOptions
 		{
@@ -159,22 +159,22 @@ builder.Services.AddRateLimiter(o =>
 		}));
 	// The rejection response is chosen from the endpoint's policy name; any endpoint other than
 	// "parola-kurtar" gets the login rejection.
-	o.OnRejected = static (baglam, _) => baglam.HttpContext.GetEndpoint()?.Metadata.GetMetadata<Microsoft.AspNetCore.RateLimiting.EnableRateLimitingAttribute>()?.PolicyName == "parola-kurtar"
+	o.OnRejected = static (baglam, _) => baglam.HttpContext.GetEndpoint()?.Metadata.GetMetadata<Microsoft.AspNetCore.RateLimiting.EnableRateLimitingAttribute>()?.PolicyName == ParolaKurtarSiniri.Politika
 		? ParolaKurtarSiniri.ReddetAsync(baglam.HttpContext)
 		: GirisSiniri.ReddetAsync(baglam.HttpContext);
 });
 
-builder.Services.AddAuthentication("Yerel")
-	.AddCookie("Yerel", o =>
+builder.Services.AddAuthentication(YerelKimlik.Sema)
+	.AddCookie(YerelKimlik.Sema, o =>
 	{
-		o.Cookie.Name = "XmlAktarYerel";
+		o.Cookie.Name = YerelKimlik.CerezAdi;
 		o.Cookie.HttpOnly = true;
 		o.Cookie.SameSite = SameSiteMode.Strict;
 		// The cookie is marked Secure only when the request itself came over HTTPS.
 		o.Cookie.SecurePolicy = CookieSecurePolicy.SameAsRequest;
 		o.ExpireTimeSpan = TimeSpan.FromHours(10);
 		o.SlidingExpiration = true;
-		o.LoginPath = "/giris";
+		o.LoginPath = YerelKimlik.GirisYolu;
 		o.Events.OnValidatePrincipal = YerelKimlik.DogrulaAsync;
 		o.Events.OnRedirectToLogin = c =>
 		{
@@ -191,7 +191,7 @@ builder.Services.AddAuthentication("Yerel")
 	});
 builder.Services.AddAuthorization(o =>
 {
-	o.AddPolicy("Yonetici", p => p.RequireRole("Yonetici"));
+	o.AddPolicy(YerelKimlik.YoneticiPolitikasi, p => p.RequireRole(YerelRoller.Yonetici));
 	// Every endpoint without its own authorization metadata requires a signed-in user, so public
 	// endpoints must opt out with AllowAnonymous.
 	o.FallbackPolicy = new AuthorizationPolicyBuilder()
@@ -248,12 +248,12 @@ app.MapGet("/saglik", () => "ok").AllowAnonymous();
 app.MapGet("/", async (HttpContext http, YerelDbContext db, LisansDurumServisi lisans) =>
 {
 	if (http.User.Identity?.IsAuthenticated != true)
-		return Results.Redirect("/giris");
-	if (http.Items["XmlAktar.ParolaDegismeli"] is true)
-		return Results.Redirect("/parola-degistir");
-	if (http.User.IsInRole("Yonetici") && await XmlAktar.Yerel.Controllers.KurulumController.EksikMiAsync(db, lisans))
+		return Results.Redirect(YerelKimlik.GirisYolu);
+	if (http.Items[YerelKimlik.ParolaDegismeliAnahtari] is true)
+		return Results.Redirect(YerelKimlik.ParolaDegistirYolu);
+	if (http.User.IsInRole(YerelRoller.Yonetici) && await XmlAktar.Yerel.Controllers.KurulumController.EksikMiAsync(db, lisans))
 		return Results.Redirect("/kurulum");
-	return Results.Redirect("/firma");
+	return Results.Redirect(YerelKimlik.VarsayilanSayfa);
 }).AllowAnonymous();
 
 app.Run();
