@@ -233,7 +233,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         // The SOAPAction value is the operation name wrapped in double quotes, and no extra
         // request headers are added.
         var (yanit, _) = await Soap.GonderAsync(
-            istemciler.CreateClient("Entegrator"),
+            istemciler.CreateClient(Soap.IstemciAdi),
             Adres,
             "\"" + islem + "\"",
             Soap.Govde(parcalar, Ns),
@@ -386,7 +386,7 @@ public sealed class QnbIstemcisi(IHttpClientFactory istemciler) : IEntegratorIst
         // SOAPAction is an empty quoted string. Credentials travel inside the envelope through
         // Soap.GovdeWsse on every call, and no session is kept between calls.
         var (yanit, _) = await Soap.GonderAsync(
-            istemciler.CreateClient("Entegrator"),
+            istemciler.CreateClient(Soap.IstemciAdi),
             Adres,
             "\"\"",
             Soap.GovdeWsse(icerik, b.KullaniciAdi, b.Sifre, false),
@@ -520,7 +520,7 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
         // operation's namespace, as the published SOAP samples write them (ein:Identifier...).
         foreach (var e in icerik.Descendants()) e.Name = Ns + e.Name.LocalName;
         var (yanit, _) = await Soap.GonderAsync(
-            istemciler.CreateClient("Entegrator"),
+            istemciler.CreateClient(Soap.IstemciAdi),
             b.TestOrtami ? TestAdresi : CanliAdresi,
             islem,
             Soap.Govde(icerik),

@@ -146,7 +146,7 @@ public sealed class UyumsoftIstemcisi(IHttpClientFactory istemciler) : IEntegrat
         // The quoted SOAPAction is built from the operation name; no extra headers are needed, so
         // the request callback does nothing.
         var (yanit, _) = await Soap.GonderAsync(
-                istemciler.CreateClient("Entegrator"),
+                istemciler.CreateClient(Soap.IstemciAdi),
                 Adres,
                 $"\"http://tempuri.org/IIntegration/{islem}\"",
                 Soap.GovdeWsse(icerik, b.KullaniciAdi, b.Sifre, true),

@@ -43,7 +43,7 @@ public sealed class ZirveDonusumIstemcisi(IHttpClientFactory istemciler) : IEnte
         EntegratorBaglantisi b, DateOnly baslangic, DateOnly bitis, BelgeYonu yon,
         CancellationToken ct)
     {
-        var istemci = istemciler.CreateClient("Entegrator");
+        var istemci = istemciler.CreateClient(Soap.IstemciAdi);
         var sonuc = new List<EntegratorBelgesi>();
         // Documents are keyed by UUID, ignoring case, so an entry repeated across pages is added
         // once.
@@ -174,7 +174,7 @@ public sealed class ZirveDonusumIstemcisi(IHttpClientFactory istemciler) : IEnte
 
         // Queries a single document by its UUID with XML included.
         var islem = yon == BelgeYonu.Gelen ? "QueryInboxDocument" : "QueryOutboxDocument";
-        var istemci = istemciler.CreateClient("Entegrator");
+        var istemci = istemciler.CreateClient(Soap.IstemciAdi);
         var icerik = new XElement(Ns + islem,
             new XElement("paramType", "UUID"),
             new XElement("parameter", belge.Ettn),

@@ -427,7 +427,7 @@ public sealed class SurumDenetleyici : BackgroundService
             var yazilan = await db.GuncellemeDurumlari.SingleOrDefaultAsync(ct);
             eski = yazilan?.PaketYolu;
             // Yeni paket onaysız başlar; eski onay silinir.
-            File.Delete(Path.Combine(_servis.Klasor, "onay.json"));
+            File.Delete(Path.Combine(_servis.Klasor, GuncellemeServisi.OnayDosyasi));
             // On the first download there is no row yet, so one is added; reads use
             // SingleOrDefault, so at most one row is expected.
             yazilan ??= db.GuncellemeDurumlari.Add(new GuncellemeDurumu()).Entity;

@@ -216,7 +216,7 @@ public static class ParolaSifirlayici
 
             // Only the names of enabled users whose role is exactly "Yonetici" are selected.
             var adlar = await db.Kullanicilar
-                .Where(k => k.Rol == "Yonetici" && k.Etkin)
+                .Where(k => k.Rol == YerelRoller.Yonetici && k.Etkin)
                 .Select(k => k.KullaniciAdi)
                 .ToListAsync();
 
