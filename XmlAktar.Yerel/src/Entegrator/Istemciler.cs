@@ -77,15 +77,15 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         // Incoming needs one query, while outgoing queries both the e-invoice and e-archive
         // operations with position "Submitted". Rows from both share one result list and one
         // duplicate set.
-        var fikirler = yon == BelgeYonu.Gelen
+        var sorgular = yon == BelgeYonu.Gelen
             ? [("getInvoiceFromDate", "Incoming")]
             : new[] { ("getInvoiceFromDate", "Submitted"), ("getEArchiveFromDate", "Submitted") };
 
-        foreach (var (islem, konum) in fikirler)
+        foreach (var (islem, konum) in sorgular)
         {
             // The body is built by a factory that takes the session id, so a retry after a fresh
             // login rebuilds it with the new session.
-            var yanit = await OturumluGonderAsync(b, islem, oturum => (XElement[])
+            var yanit = await OturumluGonderAsync(b, islem, oturum =>
             [
                 new(Ns + "sessionId", oturum),
                 new(Ns + "itemPosition", konum),
@@ -119,9 +119,9 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
                     null));
                 // The check runs after adding, so exactly 5000 rows are allowed and the 5001st
                 // throws, discarding everything collected so far.
-                if (sonuc.Count > 5000)
+                if (sonuc.Count > Soap.EnCokBelge)
                     throw new EntegratorHatasi(
-                        $"Bu aralıkta {5000} faturadan fazlası var. Tarih aralığını daraltın.");
+                        $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
             }
         }
 
@@ -146,7 +146,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         // Uses the same position values as listing, so an id is looked up in the box it was listed
         // from.
         var konum = yon == BelgeYonu.Gelen ? "Incoming" : "Submitted";
-        var yanit = await OturumluGonderAsync(b, "downloadUBLTR", oturum => (XElement[])
+        var yanit = await OturumluGonderAsync(b, "downloadUBLTR", oturum =>
         [
             new(Ns + "sessionId", oturum),
             new(Ns + "dwDataInfo",
@@ -207,7 +207,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         if (oturumlar.TryGetValue(anahtar, out var mevcut) && mevcut.Gecerli > simdi)
             return mevcut.Icerik;
 
-        var yanit = await GonderAsync("login", (XElement[])
+        var yanit = await GonderAsync("login",
         [
             new(Ns + "userName", KullaniciAdi(b.KullaniciAdi)),
             new(Ns + "password", b.Sifre),
@@ -233,7 +233,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         // The SOAPAction value is the operation name wrapped in double quotes, and no extra
         // request headers are added.
         var (yanit, _) = await Soap.GonderAsync(
-            istemciler.CreateClient("Entegrator"),
+            istemciler.CreateClient(Soap.IstemciAdi),
             Adres,
             "\"" + islem + "\"",
             Soap.Govde(parcalar, Ns),
@@ -315,9 +315,9 @@ public sealed class QnbIstemcisi(IHttpClientFactory istemciler) : IEntegratorIst
                 Soap.Alan(satir, "gonderenIsim") ?? Soap.Alan(satir, "aliciUnvan"),
                 Icerik(Soap.Alan(satir, "belgeVerisi"))));
             // The same 5000-row cap as the other clients: the 5001st row throws.
-            if (sonuc.Count > 5000)
+            if (sonuc.Count > Soap.EnCokBelge)
                 throw new EntegratorHatasi(
-                    $"Bu aralıkta {5000} faturadan fazlası var. Tarih aralığını daraltın.");
+                    $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
         }
 
         return sonuc;
@@ -386,7 +386,7 @@ public sealed class QnbIstemcisi(IHttpClientFactory istemciler) : IEntegratorIst
         // SOAPAction is an empty quoted string. Credentials travel inside the envelope through
         // Soap.GovdeWsse on every call, and no session is kept between calls.
         var (yanit, _) = await Soap.GonderAsync(
-            istemciler.CreateClient("Entegrator"),
+            istemciler.CreateClient(Soap.IstemciAdi),
             Adres,
             "\"\"",
             Soap.GovdeWsse(icerik, b.KullaniciAdi, b.Sifre, false),
@@ -468,9 +468,9 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
                     Soap.Alan(satir, "InsertDateTime"),
                     Soap.Alan(satir, "SENDER") ?? Soap.Alan(satir, "RECEIVER"),
                     null));
-                if (sonuc.Count > 5000)
+                if (sonuc.Count > Soap.EnCokBelge)
                     throw new EntegratorHatasi(
-                        $"Bu aralıkta {5000} faturadan fazlası var. Tarih aralığını daraltın.");
+                        $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
             }
         }
 
@@ -520,7 +520,7 @@ public sealed class SovosIstemcisi(IHttpClientFactory istemciler) : IEntegratorI
         // operation's namespace, as the published SOAP samples write them (ein:Identifier...).
         foreach (var e in icerik.Descendants()) e.Name = Ns + e.Name.LocalName;
         var (yanit, _) = await Soap.GonderAsync(
-            istemciler.CreateClient("Entegrator"),
+            istemciler.CreateClient(Soap.IstemciAdi),
             b.TestOrtami ? TestAdresi : CanliAdresi,
             islem,
             Soap.Govde(icerik),

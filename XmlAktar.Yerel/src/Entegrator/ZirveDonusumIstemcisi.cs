@@ -43,7 +43,7 @@ public sealed class ZirveDonusumIstemcisi(IHttpClientFactory istemciler) : IEnte
         EntegratorBaglantisi b, DateOnly baslangic, DateOnly bitis, BelgeYonu yon,
         CancellationToken ct)
     {
-        var istemci = istemciler.CreateClient("Entegrator");
+        var istemci = istemciler.CreateClient(Soap.IstemciAdi);
         var sonuc = new List<EntegratorBelgesi>();
         // Documents are keyed by UUID, ignoring case, so an entry repeated across pages is added
         // once.
@@ -139,10 +139,10 @@ public sealed class ZirveDonusumIstemcisi(IHttpClientFactory istemciler) : IEnte
                     xml));
 
                 // The 5001st unique document aborts the listing, and nothing is returned.
-                if (sonuc.Count > 5000)
+                if (sonuc.Count > Soap.EnCokBelge)
                 {
                     throw new EntegratorHatasi(
-                        "Bu aralıkta 5000 faturadan fazlası var. Tarih aralığını daraltın.");
+                        $"Bu aralıkta {Soap.EnCokBelge} faturadan fazlası var. Tarih aralığını daraltın.");
                 }
             }
 
@@ -174,7 +174,7 @@ public sealed class ZirveDonusumIstemcisi(IHttpClientFactory istemciler) : IEnte
 
         // Queries a single document by its UUID with XML included.
         var islem = yon == BelgeYonu.Gelen ? "QueryInboxDocument" : "QueryOutboxDocument";
-        var istemci = istemciler.CreateClient("Entegrator");
+        var istemci = istemciler.CreateClient(Soap.IstemciAdi);
         var icerik = new XElement(Ns + islem,
             new XElement("paramType", "UUID"),
             new XElement("parameter", belge.Ettn),
