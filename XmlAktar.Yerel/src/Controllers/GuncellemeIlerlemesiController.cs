@@ -26,7 +26,7 @@ namespace XmlAktar.Yerel.Controllers;
 /// onaylanmış hazır sürüm hedefse "kurulum-bekliyor"; aksi halde "yok".
 /// </remarks>
 [AllowAnonymous]
-[Route("/guncelleme/ilerleme/durum")]
+[Route(GuncelleyiciSozlesmesi.IlerlemeYolu)]
 public sealed class GuncellemeIlerlemesiController : ControllerBase
 {
     private readonly GuncellemeServisi _servis;
@@ -63,12 +63,12 @@ public sealed class GuncellemeIlerlemesiController : ControllerBase
         string klasor = _servis.Klasor;
         // When the file is absent or unreadable, Oku returns null and the ?. makes this comparison
         // false, so the check falls through.
-        if (Oku<GuncelleyiciDurumu>(Path.Combine(klasor, "guncelleyici.json"))?.BasarisizSurum == no)
+        if (Oku<GuncelleyiciDurumu>(Path.Combine(klasor, GuncelleyiciSozlesmesi.DurumDosyasi))?.BasarisizSurum == no)
         {
             return Ok(Yanit(kurulu, no, "basarisiz", "Güncelleme kurulamadı; önceki sürüm çalışmaya devam ediyor."));
         }
 
-        GuncelleyiciIlerlemesi? guncelleyici = Oku<GuncelleyiciIlerlemesi>(Path.Combine(klasor, "ilerleme.json"));
+        GuncelleyiciIlerlemesi? guncelleyici = Oku<GuncelleyiciIlerlemesi>(Path.Combine(klasor, GuncelleyiciSozlesmesi.IlerlemeDosyasi));
         if (guncelleyici is not null && guncelleyici.YeniSurum == no)
         {
             return Ok(Yanit(kurulu, no, "kuruluyor", guncelleyici.Mesaj));

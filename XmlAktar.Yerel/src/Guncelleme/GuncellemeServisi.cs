@@ -11,6 +11,7 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using XmlAktar.Sozlesme;
+using XmlAktar.Sozlesme.Guncelleme;
 using XmlAktar.Yerel.Lisans;
 using XmlAktar.Yerel.Veri;
 
@@ -33,7 +34,7 @@ public sealed class GuncellemeServisi
     { kapsamFabrikasi = kapsamlar; saat = zaman; yerelAyarlar = ayarlar; Kilit = new SemaphoreSlim(1, 1); }
 
     /// <summary>Veri kökü altında paketlerin durduğu klasör.</summary>
-    public string Klasor => Path.Combine(yerelAyarlar.Value.VeriKlasoru, "guncelleme");
+    public string Klasor => Path.Combine(yerelAyarlar.Value.VeriKlasoru, GuncelleyiciSozlesmesi.Klasor);
 
     /// <summary>Sürüme göre paket dosya yolu, geçersiz sürümde boş.</summary>
     public string? PaketYolu(string? surumNo)

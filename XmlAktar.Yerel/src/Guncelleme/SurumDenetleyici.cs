@@ -117,7 +117,7 @@ public sealed class SurumDenetleyici : BackgroundService
     /// </summary>
     private async Task SonucuBekleAsync(CancellationToken durdur)
     {
-        var dosya = Path.Combine(_servis.Klasor, "sonuc.json");
+        var dosya = Path.Combine(_servis.Klasor, GuncelleyiciSozlesmesi.SonucDosyasi);
         // With 40 steps of 15 seconds, the file is watched for at most about 10 minutes after the
         // first check.
         for (var deneme = 0; deneme < SonucBeklemeAdimi; deneme++)
@@ -454,7 +454,7 @@ public sealed class SurumDenetleyici : BackgroundService
     /// <summary>Uygulama güncellemesinden sonra kalan sonucu Merkez'e iletir.</summary>
     internal async Task SonucuBildirAsync(MerkezIstemcisi istemci, CancellationToken ct)
     {
-        var dosya = Path.Combine(_servis.Klasor, "sonuc.json");
+        var dosya = Path.Combine(_servis.Klasor, GuncelleyiciSozlesmesi.SonucDosyasi);
         if (!File.Exists(dosya)) return;
         GuncellemeSonucu? sonuc;
         // A result file that cannot be parsed, or that holds JSON null, is deleted instead of
