@@ -216,7 +216,7 @@ internal sealed class ReceiptWriter
             foreach (var satir in fis.Satirlar)
             {
                 var tarih = TarihSaat(satir.EvrakTarihi);
-                var borç = satir.Taraf == FisTarafi.Borc;
+                var borc = satir.Taraf == FisTarafi.Borc;
                 // A line counts as stocked only with a non-empty stock code and a non-null,
                 // non-zero quantity; a quantity of 0 leaves both quantity and stock code null.
                 bool stokluMu = !string.IsNullOrEmpty(satir.StokKodu) && satir.Miktar is not null and not 0m;
@@ -225,7 +225,7 @@ internal sealed class ReceiptWriter
                 parametreler[StringTable.GetString169()].Value = ++sira;
                 // The one-character side flag is chosen from two string table values by the line's
                 // debit or credit side.
-                parametreler[StringTable.GetString170()].Value = borç ? StringTable.GetString183() : StringTable.GetString182();
+                parametreler[StringTable.GetString170()].Value = borc ? StringTable.GetString183() : StringTable.GetString182();
                 parametreler[StringTable.GetString171()].Value = satir.HesapKodu;
                 parametreler[StringTable.GetString160()].Value = tarih;
                 parametreler[StringTable.GetString172()].Value = satir.Aciklama ?? (object)DBNull.Value;
@@ -233,8 +233,8 @@ internal sealed class ReceiptWriter
                 parametreler[StringTable.GetString174()].Value = stokluMu ? satir.StokKodu! : DBNull.Value;
                 // The amount goes into exactly one of the two amount columns: a debit line fills
                 // the first and nulls the second, a credit line the reverse.
-                parametreler[StringTable.GetString175()].Value = borç ? (object)(double)satir.Tutar : DBNull.Value;
-                parametreler[StringTable.GetString176()].Value = borç ? DBNull.Value : (object)(double)satir.Tutar;
+                parametreler[StringTable.GetString175()].Value = borc ? (object)(double)satir.Tutar : DBNull.Value;
+                parametreler[StringTable.GetString176()].Value = borc ? DBNull.Value : (object)(double)satir.Tutar;
                 // The line date is written to both date parameters.
                 parametreler[StringTable.GetString177()].Value = tarih;
                 parametreler[StringTable.GetString178()].Value = satir.EvrakNo ?? (object)DBNull.Value;
@@ -260,46 +260,46 @@ internal sealed class ReceiptWriter
             return StringTable.GetString91();
 
         if (fis.Aciklama is { Length: > HeaderDescriptionMaxLength })
-            return DeğerTaşıyorHata(StringTable.GetString92(), HeaderDescriptionMaxLength);
+            return DegerTasiyorHata(StringTable.GetString92(), HeaderDescriptionMaxLength);
 
         for (var i = 0; i < fis.Satirlar.Count; i++)
         {
-            var satır = fis.Satirlar[i];
+            var satir = fis.Satirlar[i];
             // Line positions in messages are one-based: a 21 character account code on the third
             // line yields the overflow message with limit 20 and position 3.
-            var sıra = i + 1;
+            var sira = i + 1;
 
-            if (satır.HesapKodu is null)
-                return $"{StringTable.GetString93()}{sıra}{StringTable.GetString94()}";
+            if (satir.HesapKodu is null)
+                return $"{StringTable.GetString93()}{sira}{StringTable.GetString94()}";
 
-            if (satır.HesapKodu.Length > AccountCodeMaxLength)
-                return DeğerTaşıyorHata(StringTable.GetString95(), AccountCodeMaxLength, sıra);
+            if (satir.HesapKodu.Length > AccountCodeMaxLength)
+                return DegerTasiyorHata(StringTable.GetString95(), AccountCodeMaxLength, sira);
 
-            if (satır.Aciklama is { Length: > LineDescriptionMaxLength })
-                return DeğerTaşıyorHata(StringTable.GetString96(), LineDescriptionMaxLength, sıra);
+            if (satir.Aciklama is { Length: > LineDescriptionMaxLength })
+                return DegerTasiyorHata(StringTable.GetString96(), LineDescriptionMaxLength, sira);
 
-            if (satır.EvrakNo is { Length: > DocumentRefMaxLength })
-                return DeğerTaşıyorHata(StringTable.GetString97(), DocumentRefMaxLength, sıra);
+            if (satir.EvrakNo is { Length: > DocumentRefMaxLength })
+                return DegerTasiyorHata(StringTable.GetString97(), DocumentRefMaxLength, sira);
 
-            if (satır.VergiNo is { Length: > TaxNoMaxLength })
-                return DeğerTaşıyorHata(StringTable.GetString98(), TaxNoMaxLength, sıra);
+            if (satir.VergiNo is { Length: > TaxNoMaxLength })
+                return DegerTasiyorHata(StringTable.GetString98(), TaxNoMaxLength, sira);
 
             // Stock codes share the account code limit of 20 characters.
-            if (satır.StokKodu is { Length: > AccountCodeMaxLength })
-                return DeğerTaşıyorHata(StringTable.GetString99(), AccountCodeMaxLength, sıra);
+            if (satir.StokKodu is { Length: > AccountCodeMaxLength })
+                return DegerTasiyorHata(StringTable.GetString99(), AccountCodeMaxLength, sira);
         }
 
         return null;
     }
 
-    private static string DeğerTaşıyorHata(string ad, int en, int? sıra = null)
+    private static string DegerTasiyorHata(string ad, int en, int? sira = null)
     {
         // Builds the field name, the limit and a location suffix; a null position gives the
         // header-level suffix, otherwise the line suffix with its number.
         var mesaj = $"{ad}{StringTable.GetString100()}{en}{StringTable.GetString101()}";
-        var konum = sıra is null
+        var konum = sira is null
             ? StringTable.GetString102()
-            : $"{StringTable.GetString103()}{sıra}{StringTable.GetString94()}";
+            : $"{StringTable.GetString103()}{sira}{StringTable.GetString94()}";
         return mesaj + konum;
     }
 
