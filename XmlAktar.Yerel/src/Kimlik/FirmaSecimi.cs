@@ -31,6 +31,6 @@ public static class FirmaSecimi
         var claimler = kisi.Claims.Where(c => c.Type != FirmaClaim && c.Type != YilClaim).ToList();
         claimler.Add(new Claim(FirmaClaim, firma));
         claimler.Add(new Claim(YilClaim, yil.ToString(CultureInfo.InvariantCulture)));
-        return new ClaimsPrincipal(new ClaimsIdentity(claimler, "Yerel"));
+        return new ClaimsPrincipal(new ClaimsIdentity(claimler, YerelKimlik.Sema));
     }
 }

@@ -35,7 +35,7 @@ public static class ParolaKurtarSiniri
         }
 
         http.Response.StatusCode = StatusCodes.Status429TooManyRequests;
-        // Sixty seconds matches the "one minute" in the message below.
+        // Sixty seconds matches the "one minute" in GirisSiniri.Mesaj, the message below.
         http.Response.Headers.RetryAfter = "60";
 
         var view = new ViewResult
@@ -47,7 +47,7 @@ public static class ParolaKurtarSiniri
             {
                 Model = new ParolaKurtarModeli
                 {
-                    Hata = "Çok fazla deneme yapıldı. Bir dakika sonra tekrar deneyin."
+                    Hata = GirisSiniri.Mesaj
                 }
             }
         };
