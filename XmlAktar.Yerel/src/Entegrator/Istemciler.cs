@@ -52,7 +52,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
     /// Keyed by Anahtar's hash of the user name and password; each value holds the session id and
     /// the instant it stops being reused.
     /// </summary>
-    private readonly ConcurrentDictionary<string, (string Icerik, DateTimeOffset Gecerli)> oturumlar = new();
+    private readonly ConcurrentDictionary<string, (string Oturum, DateTimeOffset Gecerli)> oturumlar = new();
 
     /// <summary>
     /// 10 ya da 11 haneli vergi/kimlik numarası girildiğinde portalın beklediği "tx:…:br:default"
@@ -205,7 +205,7 @@ public sealed class MikrogrupIstemcisi(IHttpClientFactory istemciler, TimeProvid
         var simdi = zaman.GetUtcNow();
         // A cached session is reused only while its expiry is still later than now.
         if (oturumlar.TryGetValue(anahtar, out var mevcut) && mevcut.Gecerli > simdi)
-            return mevcut.Icerik;
+            return mevcut.Oturum;
 
         var yanit = await GonderAsync("login",
         [
