@@ -223,8 +223,8 @@ public sealed class SurumDenetleyici : BackgroundService
         // A null from Normallestir marks an unusable version number. An offer also needs a hash, a
         // signature and a positive size, because the download is checked against all three; a
         // Boyut of null, 0 or -1 fails the "is not > 0" test.
-        var sonuc = SurumNo.Normallestir(bilgi.SurumNo);
-        if (sonuc is null || string.IsNullOrEmpty(bilgi.Sha256) || string.IsNullOrEmpty(bilgi.Imza)
+        var surum = SurumNo.Normallestir(bilgi.SurumNo);
+        if (surum is null || string.IsNullOrEmpty(bilgi.Sha256) || string.IsNullOrEmpty(bilgi.Imza)
             || bilgi.Boyut is not > 0)
         {
             _log.LogWarning("Merkezden gelen sürüm bilgisi geçersiz; yok sayıldı.");
@@ -232,16 +232,16 @@ public sealed class SurumDenetleyici : BackgroundService
             return;
         }
         // Kurulu sürümden yeni olmayan öneri teklif olmaz: güncelleme eski sürüme sarmaz.
-        if (!GuncellemeServisi.YeniMi(sonuc))
+        if (!GuncellemeServisi.YeniMi(surum))
         {
-            _log.LogWarning("Merkezin önerdiği sürüm kurulu sürümden yeni değil ({Surum}); yok sayıldı.", sonuc);
+            _log.LogWarning("Merkezin önerdiği sürüm kurulu sürümden yeni değil ({Surum}); yok sayıldı.", surum);
             _teklif = null;
             return;
         }
 
         // The expected hash is lowercased so the stored value has one case; PaketDogruMuAsync
         // compares it ignoring case.
-        var teklif = new SurumTeklifi(sonuc, bilgi.Notlar, bilgi.Zorunlu, bilgi.UygulamaSonTarihi,
+        var teklif = new SurumTeklifi(surum, bilgi.Notlar, bilgi.Zorunlu, bilgi.UygulamaSonTarihi,
             bilgi.Boyut.Value, bilgi.Sha256.ToLowerInvariant(), bilgi.Imza);
         // The offer is published before any download, so the UI can show it even when no download
         // starts now.
@@ -252,7 +252,7 @@ public sealed class SurumDenetleyici : BackgroundService
         // If the same version is already ready and its package file is still on disk, only the
         // notes, the mandatory flag and the deadline are refreshed, so changes to these on the
         // server reach the stored row without a new download.
-        if (durum?.HazirSurum == sonuc && File.Exists(_servis.PaketYolu(sonuc)))
+        if (durum?.HazirSurum == surum && File.Exists(_servis.PaketYolu(surum)))
         {
             // The row is changed under the service's Kilit, the same lock IndirIcAsync holds when
             // it rewrites the row, so the two writers do not interleave.
@@ -277,7 +277,7 @@ public sealed class SurumDenetleyici : BackgroundService
         // later check after the deadline downloads it. With a null deadline it is downloaded only
         // by hand through IndirmeyiBaslat.
         if (teklif.Zorunlu || (sonTarih is not null && _zaman.GetUtcNow() >= sonTarih))
-            await IndirAsync(sonuc, null, ct);
+            await IndirAsync(surum, null, ct);
     }
 
     /// <summary>
@@ -291,18 +291,18 @@ public sealed class SurumDenetleyici : BackgroundService
         // Accepts either the current offer's version or a version that is already prepared, still
         // newer than the installed one and present on disk, so a ready package can be confirmed
         // even after the offer has gone.
-        var sonuc = SurumNo.Normallestir(surumNo);
-        if (sonuc is null) return false;
+        var surum = SurumNo.Normallestir(surumNo);
+        if (surum is null) return false;
         var durum = _servis.Durum();
-        var zatenHazir = durum?.HazirSurum == sonuc && _servis.YeniMi(durum)
-            && File.Exists(_servis.PaketYolu(sonuc));
+        var zatenHazir = durum?.HazirSurum == surum && _servis.YeniMi(durum)
+            && File.Exists(_servis.PaketYolu(surum));
         var teklif = _teklif;
-        if (!zatenHazir && teklif?.SurumNo != sonuc) return false;
+        if (!zatenHazir && teklif?.SurumNo != surum) return false;
 
         // Progress is set before the task starts, so a caller that polls Ilerleme right after this
         // returns sees Indiriliyor. The total size is known only when the offer matches; otherwise
         // it is 0.
-        _ilerleme = new IndirmeIlerlemesi(sonuc, IndirmeAsamasi.Indiriliyor, 0, teklif?.SurumNo == sonuc ? teklif.Boyut : 0, null);
+        _ilerleme = new IndirmeIlerlemesi(surum, IndirmeAsamasi.Indiriliyor, 0, teklif?.SurumNo == surum ? teklif.Boyut : 0, null);
         // The task runs detached with no cancellation. IndirAsync records its own failures in
         // _ilerleme, and this catch covers anything it throws; true means the download started,
         // not that it succeeded.
@@ -310,12 +310,12 @@ public sealed class SurumDenetleyici : BackgroundService
         {
             try
             {
-                await IndirAsync(sonuc, onaylayan, CancellationToken.None);
+                await IndirAsync(surum, onaylayan, CancellationToken.None);
             }
             catch (Exception e)
             {
                 _log.LogError("Güncelleme paketi indirilirken beklenmeyen hata ({Tip}).", e.GetType().Name);
-                _ilerleme = new IndirmeIlerlemesi(sonuc, IndirmeAsamasi.Hata, 0, 0, "Beklenmeyen bir hata oluştu. Yeniden deneyin.");
+                _ilerleme = new IndirmeIlerlemesi(surum, IndirmeAsamasi.Hata, 0, 0, "Beklenmeyen bir hata oluştu. Yeniden deneyin.");
             }
         });
         return true;
