@@ -24,12 +24,12 @@ public static class I18n
         ["ubl.whtYuzde"] = "Percent",
         ["ubl.sifirMetin"] = "0",
         ["ubl.bosluk"] = " ",
-        ["ubl.stokAdTutqu"] = " ",
+        ["ubl.stokAdAyraci"] = " ",
         ["ubl.party.satici"] = "AccountingSupplierParty",
         ["ubl.party.alici"] = "AccountingCustomerParty",
 
         // Tax type codes
-        ["ubl.kodlar.apportion0"] = "0015",
+        ["ubl.kodlar.kdv0015"] = "0015",
         ["ubl.kodlar.oiv8017"] = "8017",
         ["ubl.kodlar.oiv9015"] = "9015",
 

@@ -10,5 +10,5 @@ public sealed record FaturaSatiri(string MalHizmet, decimal Miktar, decimal Biri
     public decimal Tutar => Math.Round(Miktar * BirimFiyat, 2, MidpointRounding.AwayFromZero);
 
     public string? SaticiUrunKodu =>
-        MalHizmet.IndexOf(I18n.Cevir("ubl.stokAdTutqu"), StringComparison.Ordinal) is > 0 and var i ? MalHizmet[..i] : null;
+        MalHizmet.IndexOf(I18n.Cevir("ubl.stokAdAyraci"), StringComparison.Ordinal) is > 0 and var i ? MalHizmet[..i] : null;
 }

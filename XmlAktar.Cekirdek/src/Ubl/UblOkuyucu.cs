@@ -171,21 +171,21 @@ public static class UblOkuyucu
             // and the others a positive one. Example: percent 20, amount 200, base 1000 adds 200
             // to kdv20Tutar and 1000 to kdv20Matrah. A rate of 18, or a non-positive amount at 20,
             // lands in no bucket but stays in VergiAltToplamlari.
-            if (altToplam.Yuzde == 0m && altToplam.Tutar == 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 0m && altToplam.Tutar == 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.kdv0015"))
             {
                 kdvsizMatrah += altToplam.Matrah;
             }
-            if (altToplam.Yuzde == 1m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 1m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.kdv0015"))
             {
                 kdv1Tutar += altToplam.Tutar;
                 kdv1Matrah += altToplam.Matrah;
             }
-            if (altToplam.Yuzde == 10m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 10m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.kdv0015"))
             {
                 kdv10Tutar += altToplam.Tutar;
                 kdv10Matrah += altToplam.Matrah;
             }
-            if (altToplam.Yuzde == 20m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 20m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.kdv0015"))
             {
                 kdv20Tutar += altToplam.Tutar;
                 kdv20Matrah += altToplam.Matrah;
@@ -269,7 +269,7 @@ public static class UblOkuyucu
             // The line's name joins the stock code, a looked-up separator and the stock name. A
             // line without a code therefore still starts with the separator.
             satirlar.Add(new FaturaSatiri(
-                stokKodu + I18n.Cevir("ubl.stokAdTutqu") + stokAdi, miktar, birimFiyat,
+                stokKodu + I18n.Cevir("ubl.stokAdAyraci") + stokAdi, miktar, birimFiyat,
                 string.IsNullOrEmpty(aciklama) ? null : aciklama));
         }
 
