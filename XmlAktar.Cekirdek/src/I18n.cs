@@ -64,9 +64,9 @@ public static class I18n
         ["ubl.xp.party.sonEk"] = "/cac:Party",
         ["ubl.xp.party.partyIdentityId"] = "/cac:PartyIdentification/cbc:ID[@schemeID='VKN'] | ",
         ["ubl.xp.party.partyIdentityIdSon"] = "/cac:PartyIdentification/cbc:ID[@schemeID='TCKN']",
-        ["ubl.xp.party.personFamily"] = "[not(cac:Person/cbc:FamilyName)]/cac:PartyName/cbc:Name",
-        ["ubl.xp.party.partyName"] = "/cac:Person/cbc:FirstName",
-        ["ubl.xp.party.firmPersonFamily"] = "/cac:Person/cbc:FamilyName",
+        ["ubl.xp.party.firmaAdi"] = "[not(cac:Person/cbc:FamilyName)]/cac:PartyName/cbc:Name",
+        ["ubl.xp.party.kisiAdi"] = "/cac:Person/cbc:FirstName",
+        ["ubl.xp.party.kisiSoyadi"] = "/cac:Person/cbc:FamilyName",
 
         // XPaths from an InvoiceLine
         ["ubl.xp.sellersItemID"] = "cac:Item/cac:SellersItemIdentification/cbc:ID",

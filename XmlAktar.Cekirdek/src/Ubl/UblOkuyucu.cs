@@ -391,15 +391,15 @@ public static class UblOkuyucu
         string? kimlikNo = DugumMetni(node,
             on + I18n.Cevir("ubl.xp.party.partyIdentityId") + on + I18n.Cevir("ubl.xp.party.partyIdentityIdSon"), ns);
 
-        // A person's family-name path is tried first. Only when it is absent is the firm name
-        // used, with a surname appended when one exists.
-        string? unvan = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.personFamily"), ns);
+        // The firm name path (a party without a person's surname) is tried first. Only when it is
+        // absent is the person's first name used, with a surname appended when one exists.
+        string? unvan = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.firmaAdi"), ns);
         if (unvan is null)
         {
-            string? firmaAdi = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.partyName"), ns);
-            string? soyad    = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.firmPersonFamily"), ns);
-            unvan = firmaAdi;
-            // C# concatenation treats a null firmaAdi as empty, so a surname without a firm name
+            string? kisiAdi  = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.kisiAdi"), ns);
+            string? soyad    = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.kisiSoyadi"), ns);
+            unvan = kisiAdi;
+            // C# concatenation treats a null kisiAdi as empty, so a surname without a first name
             // yields the separator followed by the surname. If both are absent, unvan stays null.
             if (soyad is not null) unvan += I18n.Cevir("ubl.bosluk") + soyad;
         }
