@@ -67,7 +67,7 @@ public sealed partial class AktarimServisi
                 ayarUyarilari.Add(ayarSonucu.Hata);
             }
 
-            var taslakYuv = ayarlar.Yuvarlama;
+            var yuvarlamaHesabi = ayarlar.Yuvarlama;
             // A negative rounding amount takes the rounding account of the opposite direction,
             // e.g. a sales invoice with Yuvarlama -0.02 uses the purchase settings' Yuvarlama
             // account.
@@ -81,7 +81,7 @@ public sealed partial class AktarimServisi
                     ayarUyarilari.Add(kusurAyar.Hata);
                 }
 
-                taslakYuv = kusurAyar.Ayar.Yuvarlama;
+                yuvarlamaHesabi = kusurAyar.Ayar.Yuvarlama;
             }
 
             var taraf = TarafSec(fatura, yon);
@@ -127,7 +127,7 @@ public sealed partial class AktarimServisi
                 }
             }
 
-            var hesap = new HesapAtamasi(KullanilanHesaplar(fatura, ayarlar, taslakYuv), cariKodu);
+            var hesap = new HesapAtamasi(KullanilanHesaplar(fatura, ayarlar, yuvarlamaHesabi), cariKodu);
             var durum = FaturaKontrolu.Kontrol(fatura, yon, hesap, _yil, s.HesapPlaniOlustur);
             sonuclar.Add(
                 new EslestirmeSonucu(
