@@ -352,13 +352,13 @@ public sealed class StokEslesmeDeposu
     }
 
     /// <summary>
-    /// Trims the value, then cuts it to the first kisaltilacak characters. A null value becomes an
+    /// Trims the value, then cuts it to the first enCok characters. A null value becomes an
     /// empty string, never null. For example, "  ABCDE  " with a limit of 3 gives "ABC".
     /// </summary>
-    private static string? AlKisalt(string? deger, int kisaltilacak)
+    private static string? AlKisalt(string? deger, int enCok)
     {
         var s = (deger ?? "").Trim();
-        return s.Length <= kisaltilacak ? s : s[..kisaltilacak];
+        return s.Length <= enCok ? s : s[..enCok];
     }
 
     /// <summary>
