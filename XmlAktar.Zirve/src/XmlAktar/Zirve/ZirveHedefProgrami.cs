@@ -454,7 +454,7 @@ public sealed class ZirveHedefProgrami : IHedefProgram
             // cases apart.
             return await okuyucu.ReadAsync().ConfigureAwait(false)
                 ? (okuyucu.IsDBNull(0) ? null! : okuyucu.GetString(0), okuyucu.IsDBNull(1) ? null! : okuyucu.GetString(1))
-                : (StokKodu: (string)null!, StokAdi: (string)null!);
+                : (null!, null!);
         }).ConfigureAwait(false);
     }
 
