@@ -171,21 +171,21 @@ public static class UblOkuyucu
             // and the others a positive one. Example: percent 20, amount 200, base 1000 adds 200
             // to kdv20Tutar and 1000 to kdv20Matrah. A rate of 18, or a non-positive amount at 20,
             // lands in no bucket but stays in VergiAltToplamlari.
-            if (altToplam.Yuzde == 0m && altToplam.Tutar == 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 0m && altToplam.Tutar == 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.kdv0015"))
             {
                 kdvsizMatrah += altToplam.Matrah;
             }
-            if (altToplam.Yuzde == 1m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 1m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.kdv0015"))
             {
                 kdv1Tutar += altToplam.Tutar;
                 kdv1Matrah += altToplam.Matrah;
             }
-            if (altToplam.Yuzde == 10m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 10m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.kdv0015"))
             {
                 kdv10Tutar += altToplam.Tutar;
                 kdv10Matrah += altToplam.Matrah;
             }
-            if (altToplam.Yuzde == 20m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.apportion0"))
+            if (altToplam.Yuzde == 20m && altToplam.Tutar > 0m && altToplam.Kod == I18n.Cevir("ubl.kodlar.kdv0015"))
             {
                 kdv20Tutar += altToplam.Tutar;
                 kdv20Matrah += altToplam.Matrah;
@@ -269,7 +269,7 @@ public static class UblOkuyucu
             // The line's name joins the stock code, a looked-up separator and the stock name. A
             // line without a code therefore still starts with the separator.
             satirlar.Add(new FaturaSatiri(
-                stokKodu + I18n.Cevir("ubl.stokAdTutqu") + stokAdi, miktar, birimFiyat,
+                stokKodu + I18n.Cevir("ubl.stokAdAyraci") + stokAdi, miktar, birimFiyat,
                 string.IsNullOrEmpty(aciklama) ? null : aciklama));
         }
 
@@ -391,15 +391,15 @@ public static class UblOkuyucu
         string? kimlikNo = DugumMetni(node,
             on + I18n.Cevir("ubl.xp.party.partyIdentityId") + on + I18n.Cevir("ubl.xp.party.partyIdentityIdSon"), ns);
 
-        // A person's family-name path is tried first. Only when it is absent is the firm name
-        // used, with a surname appended when one exists.
-        string? unvan = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.personFamily"), ns);
+        // The firm name path (a party without a person's surname) is tried first. Only when it is
+        // absent is the person's first name used, with a surname appended when one exists.
+        string? unvan = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.firmaAdi"), ns);
         if (unvan is null)
         {
-            string? firmaAdi = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.partyName"), ns);
-            string? soyad    = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.firmPersonFamily"), ns);
-            unvan = firmaAdi;
-            // C# concatenation treats a null firmaAdi as empty, so a surname without a firm name
+            string? kisiAdi  = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.kisiAdi"), ns);
+            string? soyad    = DugumMetni(node, on + I18n.Cevir("ubl.xp.party.kisiSoyadi"), ns);
+            unvan = kisiAdi;
+            // C# concatenation treats a null kisiAdi as empty, so a surname without a first name
             // yields the separator followed by the surname. If both are absent, unvan stays null.
             if (soyad is not null) unvan += I18n.Cevir("ubl.bosluk") + soyad;
         }
