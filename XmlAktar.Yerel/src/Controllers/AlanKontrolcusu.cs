@@ -52,7 +52,7 @@ public abstract class AlanKontrolcusu : Controller
         => alan.SurenIsId is null ? null : Cakisma(SurenIs);
 
     protected static JsonResult Cakisma(string mesaj)
-        => new(new { hata = mesaj }) { StatusCode = 409 };
+        => new(new { hata = mesaj }) { StatusCode = StatusCodes.Status409Conflict };
 
     public const string YonHatasi = "Yön Alis ya da Satis olmalıdır.";
 
@@ -114,9 +114,9 @@ public abstract class AlanKontrolcusu : Controller
 
         // Connection failures get the message that names the settings screen; other failures get
         // the generic one.
-        return new(new { hata = baglanti ? HedefHatasi : HedefIslemHatasi }) { StatusCode = 502 };
+        return new(new { hata = baglanti ? HedefHatasi : HedefIslemHatasi }) { StatusCode = StatusCodes.Status502BadGateway };
     }
 
     protected JsonResult Hata(string mesaj)
-        => new(new { hata = mesaj }) { StatusCode = 400 };
+        => new(new { hata = mesaj }) { StatusCode = StatusCodes.Status400BadRequest };
 }

@@ -175,5 +175,5 @@ public sealed class EntegratorHesaplariController(
     }
 
     /// <summary>Hata mesajı 400 ile döner.</summary>
-    private JsonResult Hata(string mesaj) => new(new { hata = mesaj }) { StatusCode = 400 };
+    private JsonResult Hata(string mesaj) => new(new { hata = mesaj }) { StatusCode = StatusCodes.Status400BadRequest };
 }

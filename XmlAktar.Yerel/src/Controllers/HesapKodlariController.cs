@@ -89,7 +89,7 @@ public sealed class HesapKodlariController : AlanKontrolcusu
             {
                 if (deger.Length > 0 && !hesapKodlari.Contains(deger))
                 {
-                    return new JsonResult(new { hata = KodYok, alan = ad }) { StatusCode = 400 };
+                    return new JsonResult(new { hata = KodYok, alan = ad }) { StatusCode = StatusCodes.Status400BadRequest };
                 }
             }
             // Saving happens only after every non-empty code has been found in the plan, so a
@@ -139,11 +139,11 @@ public sealed class HesapKodlariController : AlanKontrolcusu
         {
             if (!CariKodu.GrupGecerli(yeni.AlisGrup))
             {
-                return new JsonResult(new { hata = "Grup kodu 1-4 haneli rakam olmalıdır.", alan = "alisGrup" }) { StatusCode = 400 };
+                return new JsonResult(new { hata = "Grup kodu 1-4 haneli rakam olmalıdır.", alan = "alisGrup" }) { StatusCode = StatusCodes.Status400BadRequest };
             }
             if (!CariKodu.GrupGecerli(yeni.SatisGrup))
             {
-                return new JsonResult(new { hata = "Grup kodu 1-4 haneli rakam olmalıdır.", alan = "satisGrup" }) { StatusCode = 400 };
+                return new JsonResult(new { hata = "Grup kodu 1-4 haneli rakam olmalıdır.", alan = "satisGrup" }) { StatusCode = StatusCodes.Status400BadRequest };
             }
         }
         BuroAyari ayar = await _db.BuroAyarlari.SingleAsync(x => x.Id == 1);
