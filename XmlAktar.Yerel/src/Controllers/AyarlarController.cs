@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using XmlAktar.Yerel.Calisma;
 using XmlAktar.Yerel.Guvenlik;
+using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Veri;
 
 namespace XmlAktar.Yerel.Controllers;
@@ -20,7 +21,7 @@ namespace XmlAktar.Yerel.Controllers;
 /// yedek klasörü. Şifre sayfaya geri basılmaz. Kaydedildikten sonra aynı sayfaya
 /// yönlendirilir (PRG).
 /// </summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [Route("ayarlar")]
 public sealed class AyarlarController : Controller
 {

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using XmlAktar.Yerel.Entegrator;
 using XmlAktar.Yerel.Hedef;
+using XmlAktar.Yerel.Kimlik;
 
 namespace XmlAktar.Yerel.Controllers;
 
@@ -29,7 +30,7 @@ public sealed record EntegratorDenemeIstegi(string Firma, string Tur);
 /// Entegratör hesapları. Yalnız yönetici.
 /// Firma her zaman Zirve'den gelen listeden aranır.
 /// </summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [Route("entegrator-hesaplari")]
 public sealed class EntegratorHesaplariController(
     EntegratorHesaplari hesaplar,

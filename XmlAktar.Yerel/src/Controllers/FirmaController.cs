@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Mvc;
 using XmlAktar.Yerel.Hedef;
 using XmlAktar.Yerel.Kimlik;
+using XmlAktar.Yerel.Veri;
 
 namespace XmlAktar.Yerel.Controllers;
 
@@ -120,7 +121,7 @@ public sealed class FirmaController(IHedefOrtami hedef, TimeProvider zaman) : Co
     private FirmaModeli Modelle(FirmaModeli m)
     {
         m.Hazir = _hedef.HazirMi;
-        m.Yonetici = User.IsInRole("Yonetici");
+        m.Yonetici = User.IsInRole(YerelRoller.Yonetici);
         m.Firmalar = m.Hazir ? _hedef.Firmalar() : Array.Empty<string>();
         return m;
     }

@@ -83,11 +83,11 @@ namespace XmlAktar.Yerel.Controllers
             }
             // An administrator with incomplete setup goes to /kurulum and skips the version check
             // below.
-            if (kullanici.Rol == "Yonetici" && await KurulumController.EksikMiAsync(db, lisans))
+            if (kullanici.Rol == YerelRoller.Yonetici && await KurulumController.EksikMiAsync(db, lisans))
             {
                 return Redirect("/kurulum");
             }
-            if (kullanici.Rol == "Yonetici")
+            if (kullanici.Rol == YerelRoller.Yonetici)
             {
                 // Merkezin sunduğu son sürüm bilgisi panoda beklemesin diye girişte denetim başlatılır.
                 surumler.GiristeDenetle();

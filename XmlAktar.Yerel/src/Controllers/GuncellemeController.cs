@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using XmlAktar.Sozlesme;
 using XmlAktar.Yerel.Guncelleme;
+using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Lisans;
 using XmlAktar.Yerel.Veri;
 
@@ -46,7 +47,7 @@ namespace XmlAktar.Yerel.Controllers
     /// <summary>
     /// Kurulu sürümü merkezin sunduğu yeni sürümle güncelleme. Yalnız yöneticiler erişir.
     /// </summary>
-    [Authorize(Policy = "Yonetici")]
+    [Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
     [Route("guncelleme")]
     public sealed class GuncellemeController : Controller
     {

@@ -21,7 +21,7 @@ namespace XmlAktar.Yerel.Controllers;
 
 /// <summary>Hesap kodları: alış ve satış için varsayılan muhasebe hesapları ile cari kodu biçimi.
 /// Girilen her dolu kod hesap planında bulunmalıdır; boş kod serbesttir.</summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [FirmaGerekli]
 public sealed class HesapKodlariController : AlanKontrolcusu
 {

@@ -13,7 +13,7 @@ using XmlAktar.Yerel.Veri;
 namespace XmlAktar.Yerel.Controllers;
 
 /// <summary>Ofis kullanıcı yönetimi — yalnız yönetici. Kullanıcıyı silmek yoktur: etkin/pasif.</summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [Route("kullanicilar")]
 public sealed class KullanicilarController : Controller
 {
@@ -30,7 +30,7 @@ public sealed class KullanicilarController : Controller
         => Calistir(async () =>
         {
             // Null form values become empty strings, and a missing role defaults to "Kullanici".
-            await _servis.EkleAsync(kullaniciAdi ?? "", parola ?? "", rol ?? "Kullanici");
+            await _servis.EkleAsync(kullaniciAdi ?? "", parola ?? "", rol ?? YerelRoller.Kullanici);
             return "Kullanıcı eklendi.";
         });
 

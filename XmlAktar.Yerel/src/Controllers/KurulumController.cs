@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using XmlAktar.Yerel.Guvenlik;
 using XmlAktar.Yerel.Hedef;
+using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Lisans;
 using XmlAktar.Yerel.Veri;
 
@@ -43,7 +44,7 @@ public sealed class KurulumSayfaModeli
 }
 
 /// <summary>Kurulum sihirbazı — lisans, Zirve bağlantısı.</summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [Route("kurulum")]
 public sealed class KurulumController : Controller
 {

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using XmlAktar.Sozlesme.Lisans;
+using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Lisans;
 using XmlAktar.Yerel.Veri;
 
@@ -47,7 +48,7 @@ public sealed class LisansSayfaModeli
 }
 
 /// <summary>Lisans ekranı.</summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [Route("lisans")]
 public sealed class LisansController : Controller
 {

@@ -75,7 +75,7 @@ public sealed class ParolaDegistirController : Controller
         TempData["Mesaj"] = "Parolanız değiştirildi.";
 
         // İlk kurulum yarım kaldıysa tekrar kurulum sihirbazına düş.
-        var kurulumaDon = k.Rol == "Yonetici" && await KurulumController.EksikMiAsync(db, lisans);
+        var kurulumaDon = k.Rol == YerelRoller.Yonetici && await KurulumController.EksikMiAsync(db, lisans);
         return Redirect(kurulumaDon ? "/kurulum" : "/firma");
     }
 

@@ -14,7 +14,7 @@ using XmlAktar.Yerel.Isler;
 
 namespace XmlAktar.Yerel.Controllers;
 
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = Kimlik.YerelKimlik.YoneticiPolitikasi)]
 [Kimlik.FirmaGerekli]
 public sealed class YedekController : AlanKontrolcusu
 {
