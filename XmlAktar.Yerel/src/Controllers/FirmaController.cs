@@ -82,7 +82,7 @@ public sealed class FirmaController(IHedefOrtami hedef, TimeProvider zaman) : Co
         // The ! operators rest on DenetleAsync having returned null only after the company and
         // year were checked.
         await HttpContext.SignInAsync(
-            "Yerel",
+            YerelKimlik.Sema,
             FirmaSecimi.Yaz(User, m.Firma!, m.Yil!.Value));
 
         return Redirect("/aktarim");

@@ -51,7 +51,7 @@ namespace XmlAktar.Yerel.Controllers
         }
 
         [HttpPost("/giris")]
-        [EnableRateLimiting("yerel-giris")]
+        [EnableRateLimiting(GirisSiniri.Politika)]
         public async Task<IActionResult> Index(GirisModeli model)
         {
             var kullanici = await kullanicilar.DogrulaAsync(model.KullaniciAdi, model.Parola);
@@ -76,10 +76,10 @@ namespace XmlAktar.Yerel.Controllers
             }
             // The cookie is issued before any of the redirects below, so every target page sees
             // the user as signed in.
-            await HttpContext.SignInAsync("Yerel", YerelKimlik.Olustur(kullanici));
+            await HttpContext.SignInAsync(YerelKimlik.Sema, YerelKimlik.Olustur(kullanici));
             if (kullanici.ParolaDegismeli)
             {
-                return Redirect("/parola-degistir");
+                return Redirect(YerelKimlik.ParolaDegistirYolu);
             }
             // An administrator with incomplete setup goes to /kurulum and skips the version check
             // below.
@@ -96,7 +96,7 @@ namespace XmlAktar.Yerel.Controllers
             // falls back to /firma.
             return Redirect(!string.IsNullOrEmpty(model.ReturnUrl) && Url.IsLocalUrl(model.ReturnUrl)
                 ? model.ReturnUrl
-                : "/firma");
+                : YerelKimlik.VarsayilanSayfa);
         }
 
         /// <summary>
@@ -121,8 +121,8 @@ namespace XmlAktar.Yerel.Controllers
         public async Task<IActionResult> Cikis()
         {
             // Clears the "Yerel" cookie; the action accepts only an authenticated POST.
-            await HttpContext.SignOutAsync("Yerel");
-            return Redirect("/giris");
+            await HttpContext.SignOutAsync(YerelKimlik.Sema);
+            return Redirect(YerelKimlik.GirisYolu);
         }
     }
 }

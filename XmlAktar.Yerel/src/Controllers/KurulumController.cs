@@ -82,7 +82,7 @@ public sealed class KurulumController : Controller
         var (_, adim) = await AyarAsync();
         // Step 3 means done and leaves the wizard; otherwise the reached step is shown. For
         // example, an active licence with a blank folder gives step 2 and the Adim2 view.
-        return adim > 2 ? Redirect("/firma") : await GosterAsync(adim);
+        return adim > 2 ? Redirect(YerelKimlik.VarsayilanSayfa) : await GosterAsync(adim);
     }
 
     /// <summary>İleri-geri: henüz ulaşılmamış adıma gidilmez.</summary>
@@ -116,7 +116,7 @@ public sealed class KurulumController : Controller
         if (sonuc is not null) return await GosterAsync(2, hata: sonuc, zirveKlasoru: zirveKlasoru);
 
         TempData["Mesaj"] = "Kurulum tamamlandı. Firma ve yıl seçin.";
-        return Redirect("/firma");
+        return Redirect(YerelKimlik.VarsayilanSayfa);
     }
 
     /// <summary>Formdaki değerleri kaydeder, sonra Zirve bağlantısını dener ve sonucu sayfada gösterir.</summary>

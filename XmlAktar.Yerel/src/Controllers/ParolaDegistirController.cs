@@ -59,7 +59,7 @@ public sealed class ParolaDegistirController : Controller
         var k = await KullaniciAsync();
         // A missing or non-numeric id claim, or no matching user row, sends the browser to the
         // sign-in page.
-        if (k is null) return Redirect("/giris");
+        if (k is null) return Redirect(YerelKimlik.GirisYolu);
 
         try
         {
@@ -76,7 +76,7 @@ public sealed class ParolaDegistirController : Controller
 
         // İlk kurulum yarım kaldıysa tekrar kurulum sihirbazına düş.
         var kurulumaDon = k.Rol == YerelRoller.Yonetici && await KurulumController.EksikMiAsync(db, lisans);
-        return Redirect(kurulumaDon ? "/kurulum" : "/firma");
+        return Redirect(kurulumaDon ? "/kurulum" : YerelKimlik.VarsayilanSayfa);
     }
 
     /// <summary>Oturumdaki kullanıcı; kimlik okunamazsa null.</summary>

@@ -80,7 +80,7 @@ public sealed class ParolaKurtarController : Controller
 
     /// <summary>Anahtar bu bürodansa bilgisayarı onunla etkinleştirir ve admin parolasını sıfırlar.</summary>
     [HttpPost("/parola-kurtar")]
-    [EnableRateLimiting("parola-kurtar")]
+    [EnableRateLimiting(ParolaKurtarSiniri.Politika)]
     public async Task<IActionResult> Index(ParolaKurtarModeli model, CancellationToken ct)
     {
         // The inputs are copied to locals first because the next statement clears them on the
