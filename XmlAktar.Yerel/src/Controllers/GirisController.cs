@@ -112,7 +112,7 @@ namespace XmlAktar.Yerel.Controllers
             // True only for an enabled account named "admin" whose password still has to be
             // changed.
             return await db.Kullanicilar.AnyAsync(k =>
-                k.KullaniciAdi == "admin" && k.ParolaDegismeli && k.Etkin);
+                k.KullaniciAdi == KullaniciServisi.VarsayilanYoneticiAdi && k.ParolaDegismeli && k.Etkin);
         }
 
         [HttpPost("/cikis")]

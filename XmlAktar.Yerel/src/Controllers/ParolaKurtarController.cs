@@ -109,7 +109,7 @@ public sealed class ParolaKurtarController : Controller
             return Hatali(model, BaskaBuroMesaji);
 
         // The lookup matches the user name "admin" exactly as stored.
-        if (!await db.Kullanicilar.AnyAsync(k => k.KullaniciAdi == "admin", ct))
+        if (!await db.Kullanicilar.AnyAsync(k => k.KullaniciAdi == KullaniciServisi.VarsayilanYoneticiAdi, ct))
             return Hatali(model, AdminYokMesaji);
 
         // The match check runs before the rule check, so a mismatch is reported first; two nulls
@@ -121,7 +121,7 @@ public sealed class ParolaKurtarController : Controller
         {
             KullaniciServisi.ParolaDogrula(parola);
             // The comparison ignores case, so "Admin" or "ADMIN" is rejected too.
-            if (string.Equals(parola, "admin", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(parola, KullaniciServisi.VarsayilanParola, StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Varsayılan parola kullanılamaz.");
         }
         catch (ArgumentException e)
