@@ -8,6 +8,7 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using XmlAktar.Yerel.Calisma;
+using XmlAktar.Yerel.Hedef;
 using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Raporlar;
 
@@ -79,7 +80,7 @@ public abstract class AlanKontrolcusu : Controller
             // Missing program settings are grouped with connection failures, so the user is
             // pointed to the settings screen.
             if (h is InvalidOperationException io
-                && io.Message == "Program ayarları eksik.")
+                && io.Message == ZirveHedefOrtami.AyarEksik)
                 return true;
 
             if (h.GetType().Name == "SqlException"

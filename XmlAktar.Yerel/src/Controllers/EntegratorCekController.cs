@@ -76,7 +76,7 @@ public sealed class EntegratorCekController : AlanKontrolcusu
     {
         if (!EntegratorAdlari.Oku(istek?.Tur, out var tur))
         {
-            return Hata("Entegratör seçilmedi.");
+            return Hata(EntegratorHesaplariController.TurYok);
         }
         if (istek!.Baslangic is not { } bas || istek.Bitis is not { } bit || bas > bit)
         {

@@ -71,7 +71,7 @@ namespace XmlAktar.Yerel.Controllers
             {
                 // HTTPS ile kurulmuş bir kopyaya bile varsayılan parolayla girilemez:
                 // ilk parolayı belirleme, yalnızca XmlAktar'ın kurulu olduğu bilgisayarda olur.
-                model.Hata = "Varsayılan parola yalnız XmlAktar'ın kurulu olduğu bilgisayardan kullanılabilir. O bilgisayardan girip parolayı değiştirin.";
+                model.Hata = YerelKimlik.VarsayilanParolaUzaktanMesaji;
                 return View(model);
             }
             // The cookie is issued before any of the redirects below, so every target page sees

@@ -69,7 +69,7 @@ namespace XmlAktar.Yerel.Controllers
 
         private IActionResult Gecersiz()
         {
-            return BadRequest(new { hata = "Görünüm ayarı geçersiz." });
+            return BadRequest(new { hata = GorunumAyarServisi.Gecersiz });
         }
 
         private int KullaniciId()

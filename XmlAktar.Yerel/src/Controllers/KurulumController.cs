@@ -196,7 +196,7 @@ public sealed class KurulumController : Controller
         if (string.IsNullOrWhiteSpace(zirveKlasoru)) return "Zirve klasörünü girin.";
         var klasor = zirveKlasoru.Trim();
         // Only the presence of Ayar.ini under the trimmed folder is checked, not its contents.
-        if (!System.IO.File.Exists(Path.Combine(klasor, "Ayar.ini"))) return "Zirve klasöründe Ayar.ini bulunamadı. Klasörü kontrol edin.";
+        if (!System.IO.File.Exists(Path.Combine(klasor, "Ayar.ini"))) return AyarlarController.AyarIniYok;
 
         // The row is tracked here so SaveChangesAsync writes the changes.
         var ayar = await _db.BuroAyarlari.SingleAsync(x => x.Id == 1);

@@ -199,7 +199,7 @@ public sealed class StokEslesmeController(CalismaAlanlari alanlar, Hedef.IHedefO
             yon = k.GelenGiden == "Giden" ? "Satış" : "Alış",
             kapsam = string.IsNullOrEmpty(k.KarsiVkn) ? "Ortak" : "Firmaya özel",
             karsiVkn = k.KarsiVkn,
-            anahtarTuru = k.AnahtarTuru == "URUNKODU" ? "Ürün kodu" : "Ad",
+            anahtarTuru = k.AnahtarTuru == StokHesapHafizasi.UrunKodu ? "Ürün kodu" : "Ad",
             anahtar = k.Anahtar,
             orijinalAd = k.OrijinalAd,
             hesapKodu = k.HesapKodu,

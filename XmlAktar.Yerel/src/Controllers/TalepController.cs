@@ -124,7 +124,7 @@ public sealed class TalepController(MerkezIstemcisi merkez) : Controller
             {
                 // Bilgisayar etkinleştirilmemişse asıl sebebi göster; diğer
                 // durumlarda ulaşılamadı mesajı verilir.
-                var etkinDegil = sonuc.Mesaj == "Bu bilgisayar etkinleştirilmemiş. Lisans ekranından lisans anahtarını girin.";
+                var etkinDegil = sonuc.Mesaj == MerkezIstemcisi.BuroYokMesaji;
                 // Only this exact activation message is passed through; any other message for an
                 // unreachable server is replaced by UlasilamadiMesaji.
                 return Goster(konu, aciklama, etkinDegil ? sonuc.Mesaj! : UlasilamadiMesaji);
