@@ -12,6 +12,7 @@ using Microsoft.EntityFrameworkCore;
 using XmlAktar.Yerel.Calisma;
 using XmlAktar.Yerel.Guvenlik;
 using XmlAktar.Yerel.Kimlik;
+using XmlAktar.Yerel.Lisans;
 using XmlAktar.Yerel.Veri;
 
 namespace XmlAktar.Yerel.Controllers;
@@ -132,7 +133,7 @@ public sealed class AyarlarController : Controller
             // check.
             if (!(Uri.TryCreate(u, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)))
         {
-            return "Merkezi Sunucu adresi http:// ya da https:// ile başlamalıdır.";
+            return Etkinlestirici.GecersizAdresMesaji;
         }
         }
         return null;

@@ -110,7 +110,7 @@ public sealed class LisansController : Controller
         // The local release is always reported as done. The extra warning is added only when the
         // release result says the central server was not informed.
         if (!k.MerkezBilgilendirildi)
-            TempData["Uyari"] = "Merkez'e bildirilemedi; ürün sahibinden panelden iptal etmesini isteyin.";
+            TempData["Uyari"] = BirakmaSonucu.UyariMetni;
         return Redirect("/lisans");
     }
 
