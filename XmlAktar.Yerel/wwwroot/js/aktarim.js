@@ -70,11 +70,11 @@
             var isler = [];
             if ('sec' in degerler)
                 isler.push(istek('POST', '/aktarim/sec', { yon: yon, tumu: !!degerler.sec, idler: [id] }));
-            var govde = {}, var_ = false;
+            var govde = {}, kodVar = false;
             Object.keys(degerler).forEach(function (a) {
-                if (kodAlanlari[a]) { govde[kodAlanlari[a]] = degerler[a] == null ? '' : String(degerler[a]); var_ = true; }
+                if (kodAlanlari[a]) { govde[kodAlanlari[a]] = degerler[a] == null ? '' : String(degerler[a]); kodVar = true; }
             });
-            if (var_) isler.push(istek('PUT', '/aktarim/satir/' + encodeURIComponent(id), govde));
+            if (kodVar) isler.push(istek('PUT', '/aktarim/satir/' + encodeURIComponent(id), govde));
             return Promise.all(isler).catch(function (h) { hataGoster(h); throw h; });
         }
     });
