@@ -8,6 +8,7 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using XmlAktar.Yerel.Calisma;
+using XmlAktar.Yerel.Hedef;
 using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Raporlar;
 
@@ -52,7 +53,7 @@ public abstract class AlanKontrolcusu : Controller
         => alan.SurenIsId is null ? null : Cakisma(SurenIs);
 
     protected static JsonResult Cakisma(string mesaj)
-        => new(new { hata = mesaj }) { StatusCode = 409 };
+        => new(new { hata = mesaj }) { StatusCode = StatusCodes.Status409Conflict };
 
     public const string YonHatasi = "Yön Alis ya da Satis olmalıdır.";
 
@@ -79,7 +80,7 @@ public abstract class AlanKontrolcusu : Controller
             // Missing program settings are grouped with connection failures, so the user is
             // pointed to the settings screen.
             if (h is InvalidOperationException io
-                && io.Message == "Program ayarları eksik.")
+                && io.Message == ZirveHedefOrtami.AyarEksik)
                 return true;
 
             if (h.GetType().Name == "SqlException"
@@ -114,9 +115,9 @@ public abstract class AlanKontrolcusu : Controller
 
         // Connection failures get the message that names the settings screen; other failures get
         // the generic one.
-        return new(new { hata = baglanti ? HedefHatasi : HedefIslemHatasi }) { StatusCode = 502 };
+        return new(new { hata = baglanti ? HedefHatasi : HedefIslemHatasi }) { StatusCode = StatusCodes.Status502BadGateway };
     }
 
     protected JsonResult Hata(string mesaj)
-        => new(new { hata = mesaj }) { StatusCode = 400 };
+        => new(new { hata = mesaj }) { StatusCode = StatusCodes.Status400BadRequest };
 }

@@ -11,6 +11,8 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using XmlAktar.Yerel.Calisma;
 using XmlAktar.Yerel.Guvenlik;
+using XmlAktar.Yerel.Kimlik;
+using XmlAktar.Yerel.Lisans;
 using XmlAktar.Yerel.Veri;
 
 namespace XmlAktar.Yerel.Controllers;
@@ -20,7 +22,7 @@ namespace XmlAktar.Yerel.Controllers;
 /// yedek klasörü. Şifre sayfaya geri basılmaz. Kaydedildikten sonra aynı sayfaya
 /// yönlendirilir (PRG).
 /// </summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [Route("ayarlar")]
 public sealed class AyarlarController : Controller
 {
@@ -131,7 +133,7 @@ public sealed class AyarlarController : Controller
             // check.
             if (!(Uri.TryCreate(u, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)))
         {
-            return "Merkezi Sunucu adresi http:// ya da https:// ile başlamalıdır.";
+            return Etkinlestirici.GecersizAdresMesaji;
         }
         }
         return null;

@@ -51,7 +51,7 @@ namespace XmlAktar.Yerel.Controllers
         }
 
         [HttpPost("/giris")]
-        [EnableRateLimiting("yerel-giris")]
+        [EnableRateLimiting(GirisSiniri.Politika)]
         public async Task<IActionResult> Index(GirisModeli model)
         {
             var kullanici = await kullanicilar.DogrulaAsync(model.KullaniciAdi, model.Parola);
@@ -71,23 +71,23 @@ namespace XmlAktar.Yerel.Controllers
             {
                 // HTTPS ile kurulmuş bir kopyaya bile varsayılan parolayla girilemez:
                 // ilk parolayı belirleme, yalnızca XmlAktar'ın kurulu olduğu bilgisayarda olur.
-                model.Hata = "Varsayılan parola yalnız XmlAktar'ın kurulu olduğu bilgisayardan kullanılabilir. O bilgisayardan girip parolayı değiştirin.";
+                model.Hata = YerelKimlik.VarsayilanParolaUzaktanMesaji;
                 return View(model);
             }
             // The cookie is issued before any of the redirects below, so every target page sees
             // the user as signed in.
-            await HttpContext.SignInAsync("Yerel", YerelKimlik.Olustur(kullanici));
+            await HttpContext.SignInAsync(YerelKimlik.Sema, YerelKimlik.Olustur(kullanici));
             if (kullanici.ParolaDegismeli)
             {
-                return Redirect("/parola-degistir");
+                return Redirect(YerelKimlik.ParolaDegistirYolu);
             }
             // An administrator with incomplete setup goes to /kurulum and skips the version check
             // below.
-            if (kullanici.Rol == "Yonetici" && await KurulumController.EksikMiAsync(db, lisans))
+            if (kullanici.Rol == YerelRoller.Yonetici && await KurulumController.EksikMiAsync(db, lisans))
             {
                 return Redirect("/kurulum");
             }
-            if (kullanici.Rol == "Yonetici")
+            if (kullanici.Rol == YerelRoller.Yonetici)
             {
                 // Merkezin sunduğu son sürüm bilgisi panoda beklemesin diye girişte denetim başlatılır.
                 surumler.GiristeDenetle();
@@ -96,7 +96,7 @@ namespace XmlAktar.Yerel.Controllers
             // falls back to /firma.
             return Redirect(!string.IsNullOrEmpty(model.ReturnUrl) && Url.IsLocalUrl(model.ReturnUrl)
                 ? model.ReturnUrl
-                : "/firma");
+                : YerelKimlik.VarsayilanSayfa);
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace XmlAktar.Yerel.Controllers
             // True only for an enabled account named "admin" whose password still has to be
             // changed.
             return await db.Kullanicilar.AnyAsync(k =>
-                k.KullaniciAdi == "admin" && k.ParolaDegismeli && k.Etkin);
+                k.KullaniciAdi == KullaniciServisi.VarsayilanYoneticiAdi && k.ParolaDegismeli && k.Etkin);
         }
 
         [HttpPost("/cikis")]
@@ -121,8 +121,8 @@ namespace XmlAktar.Yerel.Controllers
         public async Task<IActionResult> Cikis()
         {
             // Clears the "Yerel" cookie; the action accepts only an authenticated POST.
-            await HttpContext.SignOutAsync("Yerel");
-            return Redirect("/giris");
+            await HttpContext.SignOutAsync(YerelKimlik.Sema);
+            return Redirect(YerelKimlik.GirisYolu);
         }
     }
 }

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using XmlAktar.Yerel.Guvenlik;
 using XmlAktar.Yerel.Hedef;
+using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Lisans;
 using XmlAktar.Yerel.Veri;
 
@@ -43,7 +44,7 @@ public sealed class KurulumSayfaModeli
 }
 
 /// <summary>Kurulum sihirbazı — lisans, Zirve bağlantısı.</summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [Route("kurulum")]
 public sealed class KurulumController : Controller
 {
@@ -81,7 +82,7 @@ public sealed class KurulumController : Controller
         var (_, adim) = await AyarAsync();
         // Step 3 means done and leaves the wizard; otherwise the reached step is shown. For
         // example, an active licence with a blank folder gives step 2 and the Adim2 view.
-        return adim > 2 ? Redirect("/firma") : await GosterAsync(adim);
+        return adim > 2 ? Redirect(YerelKimlik.VarsayilanSayfa) : await GosterAsync(adim);
     }
 
     /// <summary>İleri-geri: henüz ulaşılmamış adıma gidilmez.</summary>
@@ -115,7 +116,7 @@ public sealed class KurulumController : Controller
         if (sonuc is not null) return await GosterAsync(2, hata: sonuc, zirveKlasoru: zirveKlasoru);
 
         TempData["Mesaj"] = "Kurulum tamamlandı. Firma ve yıl seçin.";
-        return Redirect("/firma");
+        return Redirect(YerelKimlik.VarsayilanSayfa);
     }
 
     /// <summary>Formdaki değerleri kaydeder, sonra Zirve bağlantısını dener ve sonucu sayfada gösterir.</summary>
@@ -195,7 +196,7 @@ public sealed class KurulumController : Controller
         if (string.IsNullOrWhiteSpace(zirveKlasoru)) return "Zirve klasörünü girin.";
         var klasor = zirveKlasoru.Trim();
         // Only the presence of Ayar.ini under the trimmed folder is checked, not its contents.
-        if (!System.IO.File.Exists(Path.Combine(klasor, "Ayar.ini"))) return "Zirve klasöründe Ayar.ini bulunamadı. Klasörü kontrol edin.";
+        if (!System.IO.File.Exists(Path.Combine(klasor, "Ayar.ini"))) return AyarlarController.AyarIniYok;
 
         // The row is tracked here so SaveChangesAsync writes the changes.
         var ayar = await _db.BuroAyarlari.SingleAsync(x => x.Id == 1);

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using XmlAktar.Sozlesme.Lisans;
+using XmlAktar.Yerel.Kimlik;
 using XmlAktar.Yerel.Lisans;
 using XmlAktar.Yerel.Veri;
 
@@ -47,7 +48,7 @@ public sealed class LisansSayfaModeli
 }
 
 /// <summary>Lisans ekranı.</summary>
-[Authorize(Policy = "Yonetici")]
+[Authorize(Policy = YerelKimlik.YoneticiPolitikasi)]
 [Route("lisans")]
 public sealed class LisansController : Controller
 {
@@ -109,7 +110,7 @@ public sealed class LisansController : Controller
         // The local release is always reported as done. The extra warning is added only when the
         // release result says the central server was not informed.
         if (!k.MerkezBilgilendirildi)
-            TempData["Uyari"] = "Merkez'e bildirilemedi; ürün sahibinden panelden iptal etmesini isteyin.";
+            TempData["Uyari"] = BirakmaSonucu.UyariMetni;
         return Redirect("/lisans");
     }
 
