@@ -261,7 +261,7 @@ public static class UblOkuyucu
                                ?? string.Empty;
             decimal miktar   = SayiOku(DugumMetni(satirDugum, I18n.Cevir("ubl.xp.invoicedQuantity"), nsYoneticisi)
                                ?? I18n.Cevir("ubl.sifirMetin"));
-            decimal birimFiyat  = SayiOku(DugumMetni(satirDugum, I18n.Cevir("ubl.xp.priceAmount"), nsYoneticisi)
+            decimal birimFiyat = SayiOku(DugumMetni(satirDugum, I18n.Cevir("ubl.xp.priceAmount"), nsYoneticisi)
                                ?? I18n.Cevir("ubl.sifirMetin"));
             // The note is trimmed, and a blank or absent note is stored as null rather than empty.
             string? aciklama = DugumMetni(satirDugum, I18n.Cevir("ubl.xp.noteNode"), nsYoneticisi)?.Trim();
